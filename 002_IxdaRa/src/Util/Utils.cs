@@ -6,7 +6,7 @@ using Microsoft.Xna.Framework.Graphics;
 
 namespace IxdaRa.Util
 {
-	static class Utils
+	public static class Utils
 	{
 		private static readonly Dictionary<Texture2D, Vector2> CachedCenters =
 			new Dictionary<Texture2D, Vector2>();
