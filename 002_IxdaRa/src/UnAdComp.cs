@@ -194,7 +194,7 @@ namespace IxdaRa
                         SsIx = Ads[SelectedIndex].GetScreenCount() > 0 ? 0 : -1;
                         ssNext = ScreenshotTime;
                     }
-                    else if (DisplayState == DisplayState.Detail)
+                    else if (DisplayState == DisplayState.Detail && SsIx >= 0)
                     {
                         DisplayState = DisplayState.Screenshots;
                     }

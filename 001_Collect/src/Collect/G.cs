@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Util;
-using Util.Dranoren.AdSupport;
 using TDEngine;
 using Collect.Gameplay;
 
@@ -159,7 +158,7 @@ namespace Collect
             wasTrial = Guide.IsTrialMode;
         }
 
-        protected override void OnExiting(object sender, EventArgs args)
+        protected override void OnExiting(object sender, ExitingEventArgs args)
         {
             // Stops the HSO object before the base exit handling runs.
             UserData.Inst.HSO.stop(null, true);
@@ -463,4 +462,9 @@ namespace Collect
             Console.WriteLine("Level checks out. Performed " + total + " spot checks.");
         }
     }
+
+    /// <summary>
+    /// Indices into G.Fonts (mainfont0..5) for the screens that name their font by use.
+    /// </summary>
+    enum Fonts { Formal = 3, IntroScreen = 5 }
 }

@@ -57,7 +57,7 @@ namespace Collect {
         if (infoConfirm.Confirmed.Value && (User.GearBought & (1u << SelectedIndex)) == 0) {
           // Checks the coin balance but doesn't subtract from it here. Only SpentOnGear grows, for
           // example by 20 for the first item.
-          if (User.CoinsHeld >= GearPrices[SelectedIndex]) {
+          if (User.CoinsHeld >= (ulong)GearPrices[SelectedIndex]) {
             User.GearBought |= (1u << SelectedIndex);
             User.SpentOnGear += (uint)GearPrices[SelectedIndex];
             // Stores the user data and saves it before the menu changes, so the purchase is on

@@ -12,6 +12,11 @@ using Util;
 namespace Collect
 {
     /// <summary>
+    /// Weapon slots in GunData.GunNames order; UpgradableGunCount sizes User's per-gun arrays.
+    /// </summary>
+    enum PlayerGuns { Pistol, Automatic, Shotgun, Sniper, Rocket, UpgradableGunCount }
+
+    /// <summary>
     /// Static tables for all weapon types; rows of Stats and GunLevelPrices are indexed by weapon
     /// index, in the same order as GunNames.
     /// </summary>

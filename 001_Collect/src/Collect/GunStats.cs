@@ -3,6 +3,8 @@ using Microsoft.Xna.Framework;
 
 namespace Collect {
   class GunStats { // computed, not saved
+    public const int INDEX_SHOTGUN = 2, INDEX_SNIPER = 3; // weapon index, GunData.GunNames order
+    public const int INDEX_SLOWDOWN = 4; // stat index, GunData's stat order
     public readonly int WeaponIndex;
     public readonly int UpgradeLevel;
     public readonly float Power;

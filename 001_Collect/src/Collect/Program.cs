@@ -15,8 +15,9 @@ namespace Collect
             // Any exception escaping the game is shown by ErrorGame instead of ending the process.
             try
             {
-                using (G game = new G())
-                    game.Run();
+                // Not disposed: on MonoGame, a game disposed after its Run threw leaves no window
+                // that ErrorGame could open.
+                new G().Run();
             }
             catch (Exception e)
             {

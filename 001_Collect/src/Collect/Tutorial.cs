@@ -19,7 +19,7 @@ namespace Collect
 
 		readonly bool[] Condits;
 
-		public Tutorial(int id, string text, int maxDisplayCount, bool[] conditions)
+		public Tutorial(int id, string text, int maxDisplayCount, params bool[] conditions)
 		{
 			// Ids must be unique across all tutorials, since the registry is static.
 			if (TutsById.ContainsKey(Id = id))

@@ -186,9 +186,8 @@ namespace Collect {
                 if(GS.Players[ix].UData != null) {
                     for(int gn = 0; gn < 5 &&
                         (!Conditions[4] || !Conditions[5]); gn++) {
-                        // ix > 0 means only players after the first can set flag 4 by owning a gun
-                        // level.
-                        Conditions[4] |= ix > 0 && GS.Players[ix].UData.GunLevels[gn] > 0;
+                        // gn > 0 means owning any gun besides the pistol sets flag 4.
+                        Conditions[4] |= gn > 0 && GS.Players[ix].UData.GunLevels[gn] > 0;
                         Conditions[5] |= GS.Players[ix].UData.GunLevels[gn] > 1;
                     }
                 }

@@ -253,8 +253,7 @@ namespace Sprites {
 			Vector4 tmp4;
 			if( xml["pos"] != null ) {
 				tmp = Util.Utils.ParseVector2( xml["pos"] );
-				// The anim offset is not added here, unlike in readFrameset.
-				rect = new Rectangle( ( int )tmp.X * framesize.X, ( int )tmp.Y * framesize.Y, framesize.X, framesize.Y );
+				rect = new Rectangle( ( int )tmp.X * framesize.X + offset.X, ( int )tmp.Y * framesize.Y + offset.Y, framesize.X, framesize.Y );
 			} else if( xml["rect"] != null ) {
 				tmp4 = Util.Utils.ParseVector4( xml["rect"] );
 				rect = new Rectangle( ( int )tmp4.X, ( int )tmp4.Y, ( int )tmp4.Z, ( int )tmp4.W );
@@ -474,7 +473,7 @@ namespace Sprites {
 			// The fraction is this step's time over the time left in the frame, so values ease
 			// toward the frame's targets and reach them at its end. For example, 0.1 s of a 0.5 s
 			// frame with 0.2 s already counted gives 0.1/0.3 ≈ 0.33.
-			float amount = Math.Max( 0f, ( float )( elapsed.TotalSeconds / ( frame.Duration.TotalSeconds - FrameElapsed.TotalSeconds ) ) );
+			float amount = Math.Max( 0f, ( float )( elapsed.TotalSeconds / ( frame.Duration.TotalSeconds - left.TotalSeconds ) ) );
 			FrameScale = Vector2.Lerp( FrameScale, frame.Scale, amount );
 			FrameOffset = Vector2.Lerp( FrameOffset, frame.Offset, amount );
 			FrameRotation = MathHelper.Lerp( FrameRotation, frame.Rotation, amount );

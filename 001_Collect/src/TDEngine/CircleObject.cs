@@ -15,11 +15,10 @@ namespace TDEngine
 			}
 			set
 			{
-				// Negative radii are rejected. The NaN comparison with == is always false, so NaN
-				// values pass this check.
+				// Negative radii are rejected.
 				if (value < 0)
 					throw new ArgumentOutOfRangeException("Radius cannot be less than zero: " + value);
-				else if (value == float.NaN || value == float.PositiveInfinity)
+				else if (float.IsNaN(value) || value == float.PositiveInfinity)
 					throw new ArgumentException("Radius is not a real number.", "Radius");
 				
 				radius = value;

@@ -76,7 +76,7 @@ namespace TDEngine
 			// Life is computed from the spawn point before the delay moves it, so the wall hit
 			// distance covers the whole path.
 			p = calculateLife(p);
-			p.Move((float)delay.TotalSeconds, GridCellSize.X, GridCellSize.Y);
+			p = p.Move((float)delay.TotalSeconds, GridCellSize.X, GridCellSize.Y);
 
 			// A projectile spawned inside or touching a wall gets no life and is never added.
 			if (p.DistanceToLive > 0)

@@ -2,7 +2,7 @@ namespace Collect.Gameplay
 {
     using System;
     using System.Collections.Generic;
-    using Collect.Sprites;
+    using Sprites;
     using Microsoft.Xna.Framework;
     using Microsoft.Xna.Framework.Graphics;
     using ScreenMgmt;
@@ -562,9 +562,9 @@ namespace Collect.Gameplay
                 // play the sfx
                 foreach (var key in EnemiesSpawned.Keys)
                 {
-                    // Each enemy type's cry is the Enemy1 sound shifted by the type index. Hard
+                    // Each enemy type's cry is the EnBoogie sound shifted by the type index. Hard
                     // mode lowers the pitch by 0.5.
-                    Sounds.Play((SoundEffects)(SoundEffects.Enemy1 + key), 1f, this.GS.IsHardMode ? -0.5f : 0f, 0f);
+                    Sounds.Play((SoundEffects)(SoundEffects.EnBoogie + key), 1f, this.GS.IsHardMode ? -0.5f : 0f, 0f);
                 }
 
                 this.spawned = true;
@@ -635,7 +635,7 @@ namespace Collect.Gameplay
                 
                 // draw the info
                 string txt = "Round " + this.GS.Round;
-                SpriteFont font = G.Inst.Fonts[(int)G.Fonts.IntroScreen];
+                SpriteFont font = G.Inst.Fonts[(int)Fonts.IntroScreen];
                 Vector2 position = this.Owner.GraphicsDevice.Viewport.GetCenter() + (Vector2.UnitX * (1200 * loc));
                 // The black copy is drawn slightly down and to the right as a drop shadow under
                 // the white text.

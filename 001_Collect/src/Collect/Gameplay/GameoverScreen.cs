@@ -184,7 +184,7 @@ namespace Collect.Gameplay
                 if (user != null && NewHSList >= 0 && !Guide.IsTrialMode)
                 {
                     Owner.AddScreen(
-                        new HighscoreScreen(NewHSList, GS.Players.Length, GS.IsHardMode, user.Gamertag),
+                        new HighscoreScreen(NewHSList, GS.Players.Length, GS.IsHardMode, user.Gamertag, 0),
                         pi);
                 }
 
@@ -231,8 +231,8 @@ namespace Collect.Gameplay
                     // The padded zero entries count down silently.
                     if (bonus > 0)
                     {
-                        Sounds.Play(SoundEffects.Coin, 0.5f, -1);
-                        Sounds.Play(SoundEffects.Coin, 0.6f, 0.5f);
+                        Sounds.Play(SoundEffects.Coin, 0.5f, -1, 0);
+                        Sounds.Play(SoundEffects.Coin, 0.6f, 0.5f, 0);
                     }
                 }
             }

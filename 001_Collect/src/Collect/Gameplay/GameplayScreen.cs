@@ -8,7 +8,6 @@ using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.GamerServices;
 using TDEngine;
 using Util;
-using Sprites = Collect.Gameplay.Sprites;
 using ScreenMgmt;
 
 namespace Collect.Gameplay
@@ -209,15 +208,15 @@ namespace Collect.Gameplay
         #endregion
 
         /// <summary>
-        /// This is static, so only the first game since launch checks the HardGameStart story
-        /// trigger. Later games check EasyGameStart.
+        /// This is static, so only the first game since launch checks the FirstGame story
+        /// trigger. Later games check GameStart.
         /// </summary>
         static bool firstGame = true;
         public override void LoadContent()
         {
             // Add a chapter screen if this is the right chapter
             StoryTriggerActions action = firstGame ?
-                StoryTriggerActions.HardGameStart : StoryTriggerActions.EasyGameStart;
+                StoryTriggerActions.FirstGame : StoryTriggerActions.GameStart;
 
             // The loop only validates that the controlling player is among Players. The index it
             // finds is not used afterwards.
@@ -1154,13 +1153,13 @@ namespace Collect.Gameplay
             RespawnTimes[index].Add(TimeSpan.FromSeconds(respawnTime));
 
             // If the killer has no user data, or damagedBy is null, the kill is credited to the
-            // controlling player. A null p reaches this dereference.
-            User uData = p.UData != null ? p.UData : Players[GetControllingPlayerNum()].UData;
+            // controlling player.
+            User uData = p != null && p.UData != null ? p.UData : Players[GetControllingPlayerNum()].UData;
             if (uData != null)
                 uData.EnemiesKilled[index]++;
 
-            // This relies on the enemy sound effects following EnemyBoogie in SourceEnemies order.
-            Sounds.Play(SoundEffects.EnemyBoogie + index, 1, IsHardMode ? -0.5f : 0, 0);
+            // This relies on the enemy sound effects following EnBoogie in SourceEnemies order.
+            Sounds.Play(SoundEffects.EnBoogie + index, 1, IsHardMode ? -0.5f : 0, 0);
 
             // Roll to place a more valuable coin
             if (Pickup.Count < 10 && Utils.Random.NextDouble() <= 0.035)
@@ -1198,8 +1197,8 @@ namespace Collect.Gameplay
                 return;
 
             p.Health--;
-            Sounds.Play(p.CharType == CharacterTypes.Boomhildi ? SoundEffects.HBHurt :
-                SoundEffects.PlayerHurt);
+            Sounds.Play(p.CharType == CharacterTypes.Boomhildi ? SoundEffects.HurtF :
+                SoundEffects.HurtM);
 
             if (p.Health > 0)
             {

@@ -107,6 +107,29 @@ namespace Collect.Gameplay
         static readonly TopScoreEntry[] Buf500 = new TopScoreEntry[500];
 
         /// <summary>
+        /// Starts at the player number's spot, standing, in that number's colour.
+        /// </summary>
+        public Player( Game game, GameplayScreen gScreen, PlayerIndex controller, int playerNumber, CharacterTypes charType )
+            : base( PlayerIsCircle ? (PhysicalShape)new CircleObject( getStartingLoc( playerNumber ), 12 )
+                : new RectangleObject( getStartingLoc( playerNumber ), 24, 24 ) )
+        {
+            PlayerNumber = playerNumber;
+            GScreen = gScreen;
+            Controller = controller;
+            CharType = charType;
+            PlayerColor = CharColors[playerNumber];
+            DrawSprite = new ActiveSprite( Sprite.Create( CharSprites[(int)charType] ), Location );
+            DrawSprite.SetAnimation( "front-stand" );
+            // The circle texture holds the ring on its left half and the invincible ring on its
+            // right half; the hearts texture stacks four frames, full health at the top.
+            circleTex = game.Content.Load<Texture2D>( "sprites/player-circle" );
+            CircleMain = new Rectangle( 0, 0, circleTex.Width / 2, circleTex.Height );
+            CircleInvincible = new Rectangle( circleTex.Width / 2, 0, circleTex.Width / 2, circleTex.Height );
+            heartsTex = game.Content.Load<Texture2D>( "sprites/hearts" );
+            HeartsFrame = new Rectangle( 0, 0, heartsTex.Width, heartsTex.Height / 4 );
+        }
+
+        /// <summary>
         /// Each lookup returns -1 when this controller has no profile; scores are split by
         /// difficulty and player count.
         /// </summary>
@@ -228,7 +251,7 @@ namespace Collect.Gameplay
                 int gunIdx = (p[0].Tag as ProjTag).Gun.WeaponIndex;
 
                 // Relies on the firing sounds being laid out in gun index order after the pistol.
-                Sounds.Play( (SoundEffects)(SoundEffects.FiringPistol + gunIdx) );
+                Sounds.Play( (SoundEffects)(SoundEffects.Fire0 + gunIdx) );
                 for( int i = 0; i < p.Length; i++ ) pmgr.Add( ref p[i] );
             }
         }

@@ -182,7 +182,7 @@ namespace Collect.Gameplay
 				// Automatic guns fire while the trigger is held; other guns fire only when the
 				// trigger crosses the threshold from below.
 				if ((inputState.Triggers.Right >= SSGun.TriggerThreshold)
-					&& (this.FiringStyle == FireTypes.Automatic ||
+					&& (this.FiringStyle == FireTypes.Auto ||
 						last.Triggers.Right < SSGun.TriggerThreshold))
 				{
 					firingPos = location;

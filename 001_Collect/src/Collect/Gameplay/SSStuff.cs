@@ -147,5 +147,6 @@ namespace Collect.Gameplay {
   internal class AIP { // smart AI stuff
     internal bool Aim;
     public AIP(Player p) { }
+    internal void GetTwinStick(ref Vector2 left, ref Vector2 right) { }
   } // EOF smart AI stuff
 } // EOF ndspace

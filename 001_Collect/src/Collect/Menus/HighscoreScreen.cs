@@ -8,7 +8,6 @@ using System.Text;
 using ScreenMgmt;
 using ScoreMgmt;
 using Microsoft.Xna.Framework.GamerServices;
-using Collect.Style;
 using Util;
 using System.IO;
 

@@ -39,7 +39,7 @@ namespace Collect.Menus
         {
             // Index modulo 4 gives the player count from 1 to 4. Any index above 3 is a hard-mode
             // entry.
-            Owner.AddScreen(new HighscoreScreen(List, (entryIndex % 4) + 1, entryIndex > 3), ControllingPlayer);
+            Owner.AddScreen(new HighscoreScreen(List, (entryIndex % 4) + 1, entryIndex > 3, null, 0), ControllingPlayer);
             
             base.OnSelectEntry(entryIndex, playerIndex);
         }

@@ -8,11 +8,9 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using ScreenMgmt;
-using Collect.Controls;
-using Collect.Util;
+using Util;
 using Collect.Gameplay;
 using ScoreMgmt;
-using Collect.Gameplay.Entities;
 using Microsoft.Xna.Framework.GamerServices;
 using Collect.Menus;
 using IxdaRa;
@@ -81,7 +79,7 @@ namespace Collect.Menus
 			}
 			else if (cmd == Exit.Text)
 			{
-				if (DateTime.UtcNow < Menus.KickstartScreen.KSEnding)
+				if (DateTime.UtcNow < KickstartScreen.KSEnding)
 				{
 					UserData.Inst.HSO.stop(null, true);
 					menu.Owner.AddScreen(new KickstartScreen(), pi);

@@ -56,13 +56,13 @@ namespace Collect.Menus
 
 			// move on menu selection
 			if (base.SelectedIndex != prevSelection)
-				Sounds.Play( SoundEffects.MenuMove, gain: 0.6f );
+				Sounds.Play( SoundEffects.MenuMove, volume: 0.6f );
 		}
 
 		protected override void OnSelectEntry( int entryIndex, PlayerIndex playerIndex )
 		{
-			Sounds.Play( SoundEffects.Coin, gain: 0.5f, pan: -1.0f );
-			Sounds.Play( SoundEffects.Coin, gain: 0.5f, pan: 0.5f );
+			Sounds.Play( SoundEffects.Coin, volume: 0.5f, pitch: 0, pan: -1.0f );
+			Sounds.Play( SoundEffects.Coin, volume: 0.5f, pitch: 0, pan: 0.5f );
 			base.OnSelectEntry( entryIndex, playerIndex );
 		}
 

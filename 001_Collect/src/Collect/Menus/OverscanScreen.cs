@@ -7,12 +7,10 @@ using Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using ScreenMgmt;
-using Collect.Util;
+using Util;
 using Collect.Gameplay;
 using Microsoft.Xna.Framework.Net;
 using Collect.Menus;
-using Collect.Controls;
-using Collect.Gameplay.Entities;
 using IxdaRa;
 
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using G = Collect.Gameplay.Globals;
 using P = Microsoft.Xna.Framework.Input.Buttons;
 using K = Microsoft.Xna.Framework.Input.Keys;
 using Microsoft.Xna.Framework.GamerServices;
@@ -15,7 +14,6 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Media;
 using Microsoft.Xna.Framework.Content;
 using SoundEffectInstance = Microsoft.Xna.Framework.Audio.SoundEffectInstance;
-using Collect.Gameplay.Collectables;
 
 namespace Collect.Menus {
     /// <summary>

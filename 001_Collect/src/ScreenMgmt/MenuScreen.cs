@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Graphics;
+
+namespace ScreenMgmt
+{
+	/// <summary>
+	/// A titled list of entries. Up and down move the selection, wrapping at either end; select
+	/// and cancel go to OnSelectEntry and OnCancel. Only the ControllingPlayer drives it (any
+	/// player when that is null).
+	/// </summary>
+	public abstract class MenuScreen : GameScreen
+	{
+		readonly List<MenuEntry> menuEntries = new List<MenuEntry>();
+
+		protected string menuTitle;
+
+		protected IList<MenuEntry> MenuEntries
+		{
+			get { return menuEntries; }
+		}
+
+		protected int SelectedIndex { get; set; }
+
+		/// <summary>
+		/// Replaces the manager's Font for the title and entries when set.
+		/// </summary>
+		public SpriteFont MenuFont { get; protected set; }
+
+		/// <summary>
+		/// The height of the title area above the first entry.
+		/// </summary>
+		protected float TitleHeight;
+
+		/// <summary>
+		/// The sampler the entries and title are drawn with; null is the SpriteBatch default.
+		/// </summary>
+		protected SamplerState SBSampling;
+
+		protected MenuScreen( string menuTitle )
+		{
+			this.menuTitle = menuTitle;
+
+			TransitionOnTime = TimeSpan.FromSeconds( 0.5 );
+			TransitionOffTime = TimeSpan.FromSeconds( 0.5 );
+		}
+
+		public override void HandleInput( InputState input )
+		{
+			if (input.IsMenuUp( ControllingPlayer ))
+			{
+				SelectedIndex--;
+				if (SelectedIndex < 0)
+					SelectedIndex = menuEntries.Count - 1;
+			}
+
+			if (input.IsMenuDown( ControllingPlayer ))
+			{
+				SelectedIndex++;
+				if (SelectedIndex >= menuEntries.Count)
+					SelectedIndex = 0;
+			}
+
+			PlayerIndex playerIndex;
+			if (input.IsMenuSelect( ControllingPlayer, out playerIndex ))
+				OnSelectEntry( SelectedIndex, playerIndex );
+			else if (input.IsMenuCancel( ControllingPlayer, out playerIndex ))
+				OnCancel( playerIndex );
+		}
+
+		protected virtual void OnSelectEntry( int entryIndex, PlayerIndex playerIndex )
+		{
+		}
+
+		/// <summary>
+		/// Exits the menu.
+		/// </summary>
+		protected virtual void OnCancel( PlayerIndex playerIndex )
+		{
+			ExitScreen();
+		}
+
+		public override void Update( GameTime gameTime, bool otherScreenHasFocus, bool coveredByOtherScreen )
+		{
+			base.Update( gameTime, otherScreenHasFocus, coveredByOtherScreen );
+
+			// Menus that move the index themselves (SoundSettingMenu) or lose entries
+			// (MainMenu rebuilds its list) may leave it past an end; it is clamped back here.
+			SelectedIndex = Math.Min( Math.Max( SelectedIndex, 0 ), menuEntries.Count - 1 );
+
+			for (int i = 0; i < menuEntries.Count; i++)
+				menuEntries[i].Update( i == SelectedIndex, gameTime );
+		}
+
+		/// <summary>
+		/// Stacks the entries down from TitleHeight, centred across the viewport.
+		/// </summary>
+		protected virtual void UpdateMenuEntryLocations()
+		{
+			Vector2 position = new Vector2( Owner.GraphicsDevice.Viewport.Width / 2f, TitleHeight );
+
+			for (int i = 0; i < menuEntries.Count; i++)
+			{
+				menuEntries[i].Position = position;
+				position.Y += menuEntries[i].GetHeight( this );
+			}
+		}
+
+		public override void Draw( GameTime gameTime )
+		{
+			UpdateMenuEntryLocations();
+
+			SpriteBatch spriteBatch = Owner.SpriteBatch;
+			spriteBatch.Begin( SpriteSortMode.Deferred, null, SBSampling, null, null );
+
+			for (int i = 0; i < menuEntries.Count; i++)
+				menuEntries[i].Draw( this, i == SelectedIndex, gameTime );
+
+			DrawMenuTitle( gameTime );
+
+			spriteBatch.End();
+		}
+
+		/// <summary>
+		/// Draws the title centred in the title area; called inside the menu's SpriteBatch.
+		/// </summary>
+		protected virtual void DrawMenuTitle( GameTime gameTime )
+		{
+			SpriteFont font = MenuFont == null ? Owner.Font : MenuFont;
+			Vector2 position = new Vector2( Owner.GraphicsDevice.Viewport.Width / 2f, TitleHeight / 2 );
+
+			Owner.SpriteBatch.DrawString( font, menuTitle, position, Color.White * TransitionAlpha,
+				0, font.MeasureString( menuTitle ) / 2, 1, SpriteEffects.None, 0 );
+		}
+	}
+}
