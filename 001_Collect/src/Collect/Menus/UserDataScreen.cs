@@ -52,7 +52,7 @@ namespace Collect.Menus
         Owner.AddScreen(msg, p);
         // The font is assigned after AddScreen, so any content loading done by AddScreen does not
         // overwrite it.
-        msg.Font = msgFont;
+        msg.Font = font;
         return;
       }
 
