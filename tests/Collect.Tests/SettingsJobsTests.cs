@@ -156,10 +156,12 @@ namespace Tests
 			{
 				Private( "updateSaveInterval", null, minute );
 				Assert.False( Exists( "usr.dat" ) || Exists( "chaps.dat" ) );   // trial: never
+				TutorialManager.ResetTutorials( gt );
+				Assert.True( Exists( "tuts-" + gt + ".dat" ) );   // tips save in trial too
 
 				Guide.SetTrialModeForTest( false );
 				Private( "wasTrial", false );
-				Private( "updateSaveInterval", null, minute + 1 );
+				Private( "updateSaveInterval", null, minute + 2 );
 				Assert.False( Exists( "usr.dat" ) );
 				Private( "updateSaveInterval", null, (minute + 4) % 60 );
 				Assert.True( Exists( "usr.dat" ) );
