@@ -69,6 +69,7 @@ namespace Collect.Menus
       // or by clamping.
       if ((recordIndex < 0 || recordIndex >= CurSet.Length || CurSet[recordIndex] == null))
       {
+        int pageBak = pageIx;
         if (recordIndex < 0)
         {
           if (pageIx > 0)
@@ -83,12 +84,11 @@ namespace Collect.Menus
           pageIx++;
           recordIndex = 0;
         }
-        int pageBak = pageIx;
         // The last page is (recordCount-1)/25; with 60 records it is page 2. With zero records
         // this gives -1/25 = 0, so the page stays 0.
         pageIx = Math.Max(0, Math.Min((recordCount-1)/CurSet.Length, pageIx));
-        // The page is reloaded only when clamping changed pageIx, so paging past either end leaves
-        // the cached strings in place.
+        // The page is reloaded only when the page turned and stayed in range, so paging past either
+        // end leaves the cached strings in place.
         if(pageBak != pageIx)
           refillSet();
       }
