@@ -6,7 +6,7 @@ namespace Collect
 	/// <summary>
 	/// Backed by uint. The order sets each value, so add new items only at the end.
 	/// </summary>
-	enum GearItems : uint { CoinFinder, Accuracy, RunFaster, RunFasterPistol, ZoomFarther, IncDamage,
+	enum GearItems : uint { CoinFinder, Accuracy, RunFasterPistol, RunFaster, ZoomFarther, IncDamage,
 		TeamDistance, Adderall, MoreShotsPerSec, ExtraLife, LongerInvincible };
 
 	enum MusicTracks { TitleScreens, PlayEasy, PlayHard, GameEnd }
