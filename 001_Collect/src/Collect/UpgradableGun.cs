@@ -32,7 +32,7 @@ namespace Collect
         {
             this.GData = gunData;
             this.MaxZoom = gunData.ZoomDist;
-            this.MoveSpeed = gunData.SlowdownFactor;
+            this.MoveSpeed = gunData.SlowdownFactor * speedMult;
             this.OnFireFunc = onFireFunction;
             this.Player = p;
             
