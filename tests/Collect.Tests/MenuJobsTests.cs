@@ -187,7 +187,7 @@ namespace Tests
 				Press( Buttons.RightShoulder );
 				Assert.Contains( "11: Hs01 with", Text( Top ) );
 			}
-			finally { SignOut(); }
+			finally { SignOut(); UserData.Inst.HSO.stop( null, true ); } // lifting the trial started the sync
 		}
 
 		[Fact]
