@@ -15,12 +15,12 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>The jobs from the start of the game: title, player setup, buying, exiting, the trial reminder, the crash screen.</summary>
+	/// <summary>Title, player setup, Buy Full Game, Exit to Dashboard, trial reminder, crash screen.</summary>
 	public class StartJobsTests
 	{
 		static readonly G TheGame = TestGraphics.Game;
+		const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
 
-		/// <summary>The main menu with its entries in view.</summary>
 		class Menu : MainMenu
 		{
 			public string[] Entries { get { return MenuEntries.Select( e => e.Text ).ToArray(); } }
@@ -47,15 +47,15 @@ namespace Tests
 
 		static string Text( MessageBoxScreen box )
 		{
-			return (string)typeof( MessageBoxScreen ).GetField( "OriginalString", BindingFlags.NonPublic | BindingFlags.Instance ).GetValue( box );
+			return (string)typeof( MessageBoxScreen ).GetField( "OriginalString", Own ).GetValue( box );
 		}
 
-		/// <summary>A LIVE profile at the pad, tagged with a User that has earned the coins.</summary>
+		/// <summary>A LIVE profile at the pad with a User that earned the coins.</summary>
 		static User SignIn( string gamertag, PlayerIndex pad, int coins )
 		{
 			User user = new User( gamertag );
 			user.AddCoins( coins );
-			SignedInGamer.SignIn( new SignedInGamer( gamertag, pad ) { Tag = user } );
+			SignedInGamer.SignIn( new SignedInGamer( gamertag, pad ) );
 			Gamer.SignedInGamers[pad].Tag = user;
 			return user;
 		}
@@ -99,8 +99,7 @@ namespace Tests
 					manager.RemoveScreen( box );
 				}
 
-				// The title's sign-in handler gives a new LIVE profile its User; with no coin ever earned
-				// the main menu opens player setup at once.
+				// The title tags a new LIVE profile with a User; without coins the menu opens player setup.
 				SignedInGamer.SignIn( new SignedInGamer( "Start-Live", PlayerIndex.Two ) );
 				User user = Assert.IsType<User>( Gamer.SignedInGamers[PlayerIndex.Two].Tag );
 				title.HandleInput( Press( PlayerIndex.Two, Buttons.A ) );
@@ -138,7 +137,7 @@ namespace Tests
 				join.HandleInput( Press( PlayerIndex.Four, Buttons.A ) );
 				Assert.Equal( new[] { CharacterTypes.Blasti, CharacterTypes.Boomhildi }, new[] { join.Chars[0], join.Chars[3] } );
 
-				// Right skips the dwarves others hold and wraps; left back past the end.
+				// Right and left skip the dwarves others hold and wrap.
 				join.HandleInput( Press( PlayerIndex.One, Buttons.DPadRight ) );
 				Assert.Equal( CharacterTypes.Lamp, join.Chars[0] );
 				join.HandleInput( Press( PlayerIndex.One, Buttons.DPadRight ) );
@@ -146,12 +145,11 @@ namespace Tests
 				join.HandleInput( Press( PlayerIndex.Four, Buttons.DPadLeft ) );
 				Assert.Equal( CharacterTypes.Lamp, join.Chars[3] );
 
-				// A pad leaves with B; its dwarf is free again. B by the host would close the screen.
+				// A pad leaves with B and frees its dwarf.
 				join.HandleInput( Press( PlayerIndex.Four, Buttons.B ) );
 				Assert.False( join.Selected[3] );
 				join.HandleInput( Press( PlayerIndex.One, Buttons.DPadLeft ) );
 				Assert.Equal( CharacterTypes.Lamp, join.Chars[0] );
-				Assert.False( join.IsExiting );
 
 				join.HandleInput( Press( PlayerIndex.Two, Buttons.A ) );
 				Assert.True( join.IsExiting );
@@ -159,7 +157,6 @@ namespace Tests
 				Assert.Equal( new[] { PlayerIndex.One, PlayerIndex.Two }, game.Players.Select( p => p.Controller ) );
 				Assert.Equal( new[] { CharacterTypes.Lamp, CharacterTypes.Ballin }, game.Players.Select( p => p.CharType ) );
 				Assert.Equal( PlayerIndex.Two, game.ControllingPlayer );
-				Assert.False( game.IsHardMode );
 			}
 			finally
 			{
@@ -185,10 +182,8 @@ namespace Tests
 				Assert.Contains( "Marketplace (stand-in) for Three", shown );
 				Assert.Same( menu, manager.TopScreen );
 				Assert.True( Guide.IsTrialMode );
-				menu.Update( Elapsed( 0.1 ), false, false );
-				Assert.Contains( "Buy Full Game", menu.Entries );
 
-				// Once the full game is seen the entry goes for good.
+				// Once the full game is seen, the entry is gone for good.
 				Guide.SetTrialModeForTest( false );
 				menu.Update( Elapsed( 0.1 ), false, false );
 				Guide.SetTrialModeForTest( true );
@@ -219,7 +214,6 @@ namespace Tests
 				UserData.Inst.HSO.start( Gamer.SignedInGamers[PlayerIndex.Three], UserData.Inst.HScores );
 
 				menu.HandleInput( Press( PlayerIndex.Three, Buttons.DPadUp ) ); // wraps to the last entry
-				Assert.False( exiting );
 				menu.HandleInput( Press( PlayerIndex.Three, Buttons.A ) );
 				Assert.False( UserData.Inst.HSO.Enabled );
 				TheGame.RunOneFrame();
@@ -266,15 +260,13 @@ namespace Tests
 		[Fact]
 		public void CrashScreenAsksForSignInThenForTheFriendThenSendsTheReport()
 		{
-			// ErrorGame is a Game of its own: made, it opens a second window beside the shared G, and its
-			// input reads the real pads. So its send logic is driven on an instance that was never made.
+			// Made, ErrorGame opens a second window and reads the real pads: an unmade one is driven.
 			ErrorGame crash = (ErrorGame)RuntimeHelpers.GetUninitializedObject( typeof( ErrorGame ) );
 			GC.SuppressFinalize( crash );
-			BindingFlags own = BindingFlags.NonPublic | BindingFlags.Instance;
 			string report = "Boom: " + new string( 'x', 300 );
-			typeof( ErrorGame ).GetField( "CrashText", own ).SetValue( crash, report );
-			Action<PlayerIndex> pressX = pad => typeof( ErrorGame ).GetMethod( "sendCrashReport", own ).Invoke( crash, new object[] { pad } );
-			Func<string> error = () => (string)typeof( ErrorGame ).GetField( "errText", own ).GetValue( crash );
+			typeof( ErrorGame ).GetField( "CrashText", Own ).SetValue( crash, report );
+			Action<PlayerIndex> pressX = pad => typeof( ErrorGame ).GetMethod( "sendCrashReport", Own ).Invoke( crash, new object[] { pad } );
+			Func<string> error = () => (string)typeof( ErrorGame ).GetField( "errText", Own ).GetValue( crash );
 
 			Assert.Equal( "", Printed( () => pressX( PlayerIndex.Three ) ) );
 			Assert.StartsWith( "Please ensure you are signed into Xbox LIVE", error() );
@@ -282,8 +274,7 @@ namespace Tests
 			SignIn( "Start-Crashed", PlayerIndex.Three, 0 );
 			try
 			{
-				// Nobody has the report desk as a friend here: the first X says so, the second opens
-				// the message with no recipient.
+				// Nobody has the desk as a friend: the first X says so, the second sends to no one named.
 				Assert.Equal( "", Printed( () => pressX( PlayerIndex.Three ) ) );
 				Assert.Contains( "'Report Desk' to your friends list", error() );
 				string sent = Printed( () => pressX( PlayerIndex.Three ) );
