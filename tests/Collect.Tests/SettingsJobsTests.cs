@@ -84,7 +84,7 @@ namespace Tests
 				Sounds.Init( Game );   // the next start reads the file back
 				Assert.Equal( (step - 1) / 10f, Sounds.SavedEffectVolume );
 
-				settings.HandleInput( Pad( pad, Vector2.Zero, Buttons.DPadUp ) );   // wraps to the status toggle
+				for (int i = 0; i <= first; i++) settings.HandleInput( Pad( pad, Vector2.Zero, Buttons.DPadUp ) );   // wraps to the status toggle
 				settings.HandleInput( Pad( pad, Vector2.Zero, Buttons.A ) );
 				Assert.Equal( !top, StatusBar.StatusBarTop );
 				OverscanScreen overscan = new OverscanScreen();
