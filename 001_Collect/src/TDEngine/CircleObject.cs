@@ -15,10 +15,11 @@ namespace TDEngine
 			}
 			set
 			{
-				// Negative radii are rejected.
+				// Negative radii are rejected. The NaN comparison with == is always false, so NaN
+				// values pass this check.
 				if (value < 0)
 					throw new ArgumentOutOfRangeException("Radius cannot be less than zero: " + value);
-				else if (float.IsNaN(value) || value == float.PositiveInfinity)
+				else if (value == float.NaN || value == float.PositiveInfinity)
 					throw new ArgumentException("Radius is not a real number.", "Radius");
 				
 				radius = value;
