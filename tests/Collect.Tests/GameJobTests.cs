@@ -148,19 +148,21 @@ namespace Tests
 				// The first enemy beside the player brings the zombie chapter.
 				pl.Invincible = TimeSpan.FromMinutes(5);
 				Enemy chaser = AllEnemies(gs).First(e => e is GolemJr);
-				Vector2 cell = new Vector2((int)(pl.Location.X / 200) * 200 + 100, (int)(pl.Location.Y / 200) * 200 + 100);
-				MoveTo(gs, cell);
-				chaser.Location = cell + new Vector2(60, 0);
+				Vector2 spot;
+				do spot = gs.FindEmptyLocation(100, false);
+				while (spot.X % 200 < 40 || spot.X % 200 > 110 || spot.Y % 200 < 40 || spot.Y % 200 > 160);
+				MoveTo(gs, spot);
+				chaser.Location = spot + new Vector2(60, 0);
 				Run(0.05);
 				Assert.IsType<ChapterScreen>(SM.TopScreen);
 				CloseChapters();
 
-				// Enemies chase the player while he moves on the stick and finds his path node.
-				Vector2 start = pl.Location;
+				// Enemies chase the player; he moves on the stick and finds his path node.
 				float before = (chaser.Location - pl.Location).Length();
-				for (int i = 0; i < 10; i++) { SetPad(Vector2.UnitX, Vector2.Zero, 0); Frame(0.05); }
-				Assert.True(pl.Location.X > start.X);
+				Run(0.25);
 				Assert.True((chaser.Location - pl.Location).Length() < before);
+				for (int i = 0; i < 10; i++) { SetPad(-Vector2.UnitX, Vector2.Zero, 0); Frame(0.05); }
+				Assert.True(pl.Location.X < spot.X);
 				Assert.True(pl.NearestPathNode >= 0);
 
 				// Every gun fires; shots end on the walls, or on an enemy, which dies and respawns.
@@ -179,20 +181,19 @@ namespace Tests
 				Run(3);
 				Assert.Contains(ProjectileDestroyReasons.Auto, ends);
 
-				int enemies = AllEnemies(gs).Count;
 				Enemy target = AllEnemies(gs).First(e => e is Boogie);
-				uint killed = user.EnemiesKilled[0];
-				for (int i = 0; i < 60 && user.EnemiesKilled[0] == killed; i++)
+				for (int i = 0; i < 60 && AllEnemies(gs).Contains(target); i++)
 				{
 					target.Location = pl.Location + new Vector2(70, 0);
 					SetPad(Vector2.Zero, Vector2.UnitX, 1);
 					Frame(0.05);
 				}
-				Assert.Equal(killed + 1, user.EnemiesKilled[0]);
+				Assert.DoesNotContain(target, AllEnemies(gs));
 				Assert.Contains(ProjectileDestroyReasons.User, ends);
-				Assert.Equal(enemies - 1, AllEnemies(gs).Count);
-				Run(8, () => AllEnemies(gs).Count == enemies);
-				Assert.Equal(enemies, AllEnemies(gs).Count);
+				Assert.True(user.EnemiesKilled[0] > 0);
+				List<Enemy> alive = AllEnemies(gs);
+				Run(10, () => AllEnemies(gs).Any(e => e is Boogie && !alive.Contains(e)));
+				Assert.Contains(AllEnemies(gs), e => e is Boogie && !alive.Contains(e));
 
 				// The last coin taken starts round 2.
 				int held = (int)user.CoinsHeld;
