@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Collect;
 using Collect.Gameplay;
+using Collect.Menus;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
 using Microsoft.Xna.Framework.Input;
@@ -71,26 +73,61 @@ namespace Tests
 		{
 			for (int i = 0; i < 400 && SM.GetScreens().Any(s => s is ChapterScreen); i++)
 			{
-				SetPad(Vector2.Zero, Vector2.Zero, 0, i % 2 == 0 ? new[] { Buttons.A } : new Buttons[0]);
+				bool read = i % 2 == 0 && SM.TopScreen is ChapterScreen && SM.TopScreen.ScreenState == ScreenState.Active;
+				SetPad(Vector2.Zero, Vector2.Zero, 0, read ? new[] { Buttons.A } : new Buttons[0]);
 				Frame(0.05);
 			}
 			Assert.DoesNotContain(SM.GetScreens(), s => s is ChapterScreen);
 		}
 
+		/// <summary>Signs the profile in on the pad and opens the main menu over the screens already there.</summary>
 		static User SignIn(string gamertag)
 		{
-			foreach (GameScreen s in SM.GetScreens())
-				SM.RemoveScreen(s);
 			SignedInGamer.SignIn(new SignedInGamer(gamertag, Pad));
+			SM.AddScreen(new MainMenu(), Pad);
 			// The title screen's sign-in handler tags the profile with its User.
 			return Assert.IsType<User>(Gamer.SignedInGamers[Pad].Tag);
 		}
 
-		static GameplayScreen Start(bool hard)
+		/// <summary>Takes off the screens this test put on and signs the profile out.</summary>
+		static void CleanUp(GameScreen[] before)
 		{
-			GameplayScreen gs = new GameplayScreen(TestGraphics.Game, TestGraphics.Game.TheOnlyLevel, new[] { Pad }, new[] { CharacterTypes.Ballin }, hard, Pad);
-			SM.AddScreen(gs, Pad);
-			return gs;
+			Sounds.MuteAllSound = false;
+			foreach (GameScreen s in SM.GetScreens())
+				if (!before.Contains(s))
+					SM.RemoveScreen(s);
+			SignedInGamer.SignOut(Pad);
+		}
+
+		/// <summary>Takes the tutorial's giant coin and waits out the chapter and the round 1 coin drop.</summary>
+		void ToRoundOne(GameplayScreen gs)
+		{
+			CloseChapters();
+			MoveTo(gs, FirstCoin(gs));
+			Run(0.05);
+			CloseChapters();
+			Run(12, () => !SM.GetScreens().Any(s => s is CoinDropScreen));
+		}
+
+		/// <summary>
+		/// A profile without coins goes from the menu straight to player setup; the host's A starts an easy
+		/// game there. Hard is offered from chapter 9 on, so it is pushed as the menu then pushes it.
+		/// </summary>
+		GameplayScreen Start(bool hard)
+		{
+			PlayerJoinScreen setup = Assert.IsType<PlayerJoinScreen>(SM.TopScreen);
+			Run(0.05);
+			if (hard)
+			{
+				SM.AddScreen(GameplayScreen.CreateFromPlayerJoinData(setup, true), Pad);
+				setup.ExitScreen();
+			}
+			else
+			{
+				SetPad(Vector2.Zero, Vector2.Zero, 0, Buttons.A);
+				Frame(0.05);
+			}
+			return SM.GetScreens().OfType<GameplayScreen>().Single();
 		}
 
 		static Vector2 FirstCoin(GameplayScreen gs)
@@ -116,6 +153,7 @@ namespace Tests
 		[Fact]
 		public void TutorialThenRoundsSpawnFightCollectAndStartTheNext()
 		{
+			GameScreen[] before = SM.GetScreens();
 			User user = SignIn("Job-Rounds");
 			// Frames here take far less than their game time: sounds would outlast OpenAL's sources.
 			Sounds.MuteAllSound = true;
@@ -158,9 +196,9 @@ namespace Tests
 				CloseChapters();
 
 				// Enemies chase the player; he moves on the stick and finds his path node.
-				float before = (chaser.Location - pl.Location).Length();
+				float distance = (chaser.Location - pl.Location).Length();
 				Run(0.25);
-				Assert.True((chaser.Location - pl.Location).Length() < before);
+				Assert.True((chaser.Location - pl.Location).Length() < distance);
 				for (int i = 0; i < 10; i++) { SetPad(-Vector2.UnitX, Vector2.Zero, 0); Frame(0.05); }
 				Assert.True(pl.Location.X < spot.X);
 				Assert.True(pl.NearestPathNode >= 0);
@@ -208,8 +246,110 @@ namespace Tests
 			}
 			finally
 			{
-				Sounds.MuteAllSound = false;
-				SignedInGamer.SignOut(Pad);
+				CleanUp(before);
+			}
+		}
+
+		[Fact]
+		public void HitsCostHealthThenLivesThenGameOverScoresAndReturnsToTheMenu()
+		{
+			GameScreen[] before = SM.GetScreens();
+			User user = SignIn("Job-Over");
+			user.GearBought = 1u << (int)GearItems.ExtraLife;
+			Sounds.MuteAllSound = true;
+			try
+			{
+				GameplayScreen gs = Start(true);
+				Player pl = gs.Players[0];
+				// One life per player, one for the gear, one taken for the tutorial's giant coin.
+				Assert.Equal(1, gs.Lives);
+				ToRoundOne(gs);
+
+				// A chest taken in play is a bonus at game over.
+				PickupContainer chests = (PickupContainer)typeof(GameplayScreen).GetField("Pickup", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gs);
+				chests.Add(new Pickup(gs, pl.Location));
+				Run(0.05);
+				Assert.Equal(1, pl.MatchBonuses);
+
+				// A touching enemy takes a heart, then the player is invincible for a while.
+				Enemy biter = AllEnemies(gs).First();
+				Action bite = () => { CloseChapters(); biter.Location = pl.Location + new Vector2(10, 0); SetPad(Vector2.Zero, Vector2.Zero, 0); Frame(0.05); };
+				bite();
+				Assert.Equal(2, pl.Health);
+				Assert.True(pl.Invincible > TimeSpan.Zero);
+				bite();
+				Assert.Equal(2, pl.Health);
+				Assert.True(Tutorial.TutsById[5].AlreadyShown, "the tip on losing a heart");
+
+				// The third heart lost costs the one life: the player comes back with three hearts.
+				for (int i = 0; i < 600 && gs.Lives == 1; i++)
+					bite();
+				Assert.Equal(new[] { 0, 3 }, new[] { gs.Lives, pl.Health });
+
+				// With no life left the next death ends the game: finished, bonus and score saved.
+				ulong coins = user.CoinsHeld;
+				for (int i = 0; i < 1200 && !SM.GetScreens().Any(s => s is GameoverScreen); i++)
+					bite();
+				Assert.DoesNotContain(gs, SM.GetScreens());
+				Assert.Equal(1, (int)user.GamesFinishedH);
+				Assert.Equal(1u, user.BonusesHard);
+				Assert.InRange(user.CoinsHeld - coins, 3ul, 5ul);
+				Assert.Equal(gs.CoinsCollected, user.GetHighScoreDay(true, 1));
+
+				// Any button leaves the game-over screen; the menu is back once the chapter is read.
+				SetPad(Vector2.Zero, Vector2.Zero, 0, Buttons.A);
+				Frame(0.05);
+				CloseChapters();
+				Run(1);
+				Assert.IsType<MainMenu>(SM.TopScreen);
+			}
+			finally
+			{
+				CleanUp(before);
+			}
+		}
+
+		[Fact]
+		public void PauseResumesOnContinueAndOnAPadLostRetireQuits()
+		{
+			GameScreen[] before = SM.GetScreens();
+			User user = SignIn("Job-Pause");
+			Sounds.MuteAllSound = true;
+			try
+			{
+				GameplayScreen gs = Start(false);
+				CloseChapters();
+
+				SetPad(Vector2.Zero, Vector2.Zero, 0, Buttons.Start);
+				Frame(0.05);
+				Run(0.5);
+				Assert.IsType<PauseMenu>(SM.TopScreen);
+				SetPad(Vector2.Zero, Vector2.Zero, 0, Buttons.A);
+				Frame(0.05);
+				Run(1);
+				Assert.Same(gs, SM.TopScreen);
+
+				// A pad that goes away pauses too; Retire ends the game without a game-over screen.
+				input.CurrentGamePadStates[(int)Pad] = new GamePadState();
+				Frame(0.05);
+				Run(0.5);
+				Assert.IsType<PauseMenu>(SM.TopScreen);
+				foreach (Buttons b in new[] { Buttons.DPadDown, Buttons.DPadDown, Buttons.A })
+				{
+					SetPad(Vector2.Zero, Vector2.Zero, 0, b);
+					Frame(0.05);
+					Run(0.05);
+				}
+				Assert.DoesNotContain(gs, SM.GetScreens());
+				Assert.DoesNotContain(SM.GetScreens(), s => s is GameoverScreen);
+				Assert.Equal(1, (int)user.GamesRetiredE);
+				CloseChapters();
+				Run(1);
+				Assert.IsType<MainMenu>(SM.TopScreen);
+			}
+			finally
+			{
+				CleanUp(before);
 			}
 		}
 	}
