@@ -17,12 +17,29 @@ namespace Tests
 	/// <summary>
 	/// A game as the main menu starts it, in the shared G, driven frame by frame with a connected pad.
 	/// </summary>
-	public class GameJobTests
+	public class GameJobTests : IDisposable
 	{
 		const PlayerIndex Pad = PlayerIndex.Two;
 		static TimeSpan clock;
 		static ScreenManager SM { get { return TestGraphics.Game.SMgr; } }
 		readonly InputState input = new InputState();
+		readonly GameScreen[] before = SM.GetScreens();
+
+		public GameJobTests()
+		{
+			// Frames here take far less than their game time: sounds would outlast OpenAL's sources.
+			Sounds.MuteAllSound = true;
+		}
+
+		/// <summary>Takes off the screens this test put on and signs the profile out.</summary>
+		public void Dispose()
+		{
+			Sounds.MuteAllSound = false;
+			foreach (GameScreen s in SM.GetScreens())
+				if (!before.Contains(s))
+					SM.RemoveScreen(s);
+			SignedInGamer.SignOut(Pad);
+		}
 
 		/// <summary>Sets the pad (connected) for the next frame; the last state is kept for new presses.</summary>
 		void SetPad(Vector2 left, Vector2 right, float rightTrigger, params Buttons[] buttons)
@@ -59,6 +76,12 @@ namespace Tests
 			sm.Draw(gt);
 		}
 
+		void Press(params Buttons[] buttons)
+		{
+			SetPad(Vector2.Zero, Vector2.Zero, 0, buttons);
+			Frame(0.05);
+		}
+
 		void Run(double seconds, Func<bool> until = null)
 		{
 			for (double t = 0; t < seconds && (until == null || !until()); t += 0.05)
@@ -74,8 +97,7 @@ namespace Tests
 			for (int i = 0; i < 400 && SM.GetScreens().Any(s => s is ChapterScreen); i++)
 			{
 				bool read = i % 2 == 0 && SM.TopScreen is ChapterScreen && SM.TopScreen.ScreenState == ScreenState.Active;
-				SetPad(Vector2.Zero, Vector2.Zero, 0, read ? new[] { Buttons.A } : new Buttons[0]);
-				Frame(0.05);
+				Press(read ? new[] { Buttons.A } : new Buttons[0]);
 			}
 			Assert.DoesNotContain(SM.GetScreens(), s => s is ChapterScreen);
 		}
@@ -87,16 +109,6 @@ namespace Tests
 			SM.AddScreen(new MainMenu(), Pad);
 			// The title screen's sign-in handler tags the profile with its User.
 			return Assert.IsType<User>(Gamer.SignedInGamers[Pad].Tag);
-		}
-
-		/// <summary>Takes off the screens this test put on and signs the profile out.</summary>
-		static void CleanUp(GameScreen[] before)
-		{
-			Sounds.MuteAllSound = false;
-			foreach (GameScreen s in SM.GetScreens())
-				if (!before.Contains(s))
-					SM.RemoveScreen(s);
-			SignedInGamer.SignOut(Pad);
 		}
 
 		/// <summary>Takes the tutorial's giant coin and waits out the chapter and the round 1 coin drop.</summary>
@@ -124,8 +136,7 @@ namespace Tests
 			}
 			else
 			{
-				SetPad(Vector2.Zero, Vector2.Zero, 0, Buttons.A);
-				Frame(0.05);
+				Press(Buttons.A);
 			}
 			return SM.GetScreens().OfType<GameplayScreen>().Single();
 		}
@@ -153,204 +164,171 @@ namespace Tests
 		[Fact]
 		public void TutorialThenRoundsSpawnFightCollectAndStartTheNext()
 		{
-			GameScreen[] before = SM.GetScreens();
 			User user = SignIn("Job-Rounds");
-			// Frames here take far less than their game time: sounds would outlast OpenAL's sources.
-			Sounds.MuteAllSound = true;
 			user.GunLevels = new byte[] { 1, 1, 1, 1, 1 };
-			try
+			GameplayScreen gs = Start(false);
+			Player pl = gs.Players[0];
+
+			// A new profile gets the first chapter and the tutorial: round 0, one giant coin, no enemies.
+			Assert.IsType<ChapterScreen>(SM.TopScreen);
+			Assert.Equal(new[] { 0, 1, 0 }, new[] { gs.Round, gs.Coins.CoinCount, AllEnemies(gs).Count });
+			CloseChapters();
+
+			// Collecting the coin credits the profile, shows chapter 2, then round 1 drops its coins.
+			MoveTo(gs, FirstCoin(gs));
+			Run(0.05);
+			Assert.Equal(1, gs.CoinsCollected);
+			Assert.Equal(1u, user.CoinsHeld);
+			Assert.IsType<ChapterScreen>(SM.TopScreen);
+			CloseChapters();
+			Assert.Equal(1, gs.Round);
+			Assert.Contains(SM.GetScreens(), s => s is CoinDropScreen);
+			Run(12, () => !SM.GetScreens().Any(s => s is CoinDropScreen));
+			int b, g, bi, be, f, gr, p;
+			Assert.Equal(GameplayScreen.doEnemySpawnAlgorithm(1, false, out b, out g, out bi, out be, out f, out gr, out p), AllEnemies(gs).Count);
+			Assert.Equal(5, gs.Coins.CoinCount);
+
+			// The first enemy beside the player brings the zombie chapter.
+			pl.Invincible = TimeSpan.FromMinutes(5);
+			Enemy chaser = AllEnemies(gs).First(e => e is GolemJr);
+			Vector2 spot;
+			do spot = gs.FindEmptyLocation(100, false);
+			while (spot.X % 200 < 40 || spot.X % 200 > 110 || spot.Y % 200 < 40 || spot.Y % 200 > 160);
+			MoveTo(gs, spot);
+			chaser.Location = spot + new Vector2(60, 0);
+			Run(0.05);
+			Assert.IsType<ChapterScreen>(SM.TopScreen);
+			CloseChapters();
+
+			// Enemies chase the player; he moves on the stick and finds his path node.
+			float distance = (chaser.Location - pl.Location).Length();
+			Run(0.25);
+			Assert.True((chaser.Location - pl.Location).Length() < distance);
+			for (int i = 0; i < 10; i++) { SetPad(-Vector2.UnitX, Vector2.Zero, 0); Frame(0.05); }
+			Assert.True(pl.Location.X < spot.X);
+			Assert.True(pl.NearestPathNode >= 0);
+
+			// Every gun fires; shots end on the walls, or on an enemy, which dies and respawns.
+			List<ProjectileDestroyReasons> ends = new List<ProjectileDestroyReasons>();
+			gs.Projectiles.ProjectileDestroyed += (o, e) => ends.Add(e.Cause);
+			HashSet<int> fired = new HashSet<int>();
+			for (int gun = 0; gun < 5; gun++)
 			{
-				GameplayScreen gs = Start(false);
-				Player pl = gs.Players[0];
+				for (int i = 0; i < 60 && pl.Weapon.ReadyState; i++) { SetPad(Vector2.Zero, Vector2.Zero, i % 2); Frame(0.05); }
+				Assert.False(pl.Weapon.ReadyState, "gun " + pl.Weapon.WeaponIndex + " did not fire");
+				fired.Add(pl.Weapon.WeaponIndex);
+				Press(Buttons.X);
+			}
+			Assert.Equal(5, fired.Count);
+			Run(3);
+			Assert.Contains(ProjectileDestroyReasons.Auto, ends);
 
-				// A new profile gets the first chapter and the tutorial: round 0, one giant coin, no enemies.
-				Assert.IsType<ChapterScreen>(SM.TopScreen);
-				Assert.Equal(new[] { 0, 1, 0 }, new[] { gs.Round, gs.Coins.CoinCount, AllEnemies(gs).Count });
-				CloseChapters();
+			Enemy target = AllEnemies(gs).First(e => e is Boogie);
+			for (int i = 0; i < 60 && AllEnemies(gs).Contains(target); i++)
+			{
+				target.Location = pl.Location + new Vector2(70, 0);
+				SetPad(Vector2.Zero, Vector2.UnitX, 1);
+				Frame(0.05);
+			}
+			Assert.DoesNotContain(target, AllEnemies(gs));
+			Assert.Contains(ProjectileDestroyReasons.User, ends);
+			Assert.True(user.EnemiesKilled[0] > 0);
+			List<Enemy> alive = AllEnemies(gs);
+			Run(10, () => AllEnemies(gs).Any(e => e is Boogie && !alive.Contains(e)));
+			Assert.Contains(AllEnemies(gs), e => e is Boogie && !alive.Contains(e));
 
-				// Collecting the coin credits the profile, shows chapter 2, then round 1 drops its coins.
+			// The last coin taken starts round 2.
+			int held = (int)user.CoinsHeld, left = gs.Coins.CoinCount;
+			for (int c = 0; c < left; c++)
+			{
 				MoveTo(gs, FirstCoin(gs));
 				Run(0.05);
-				Assert.Equal(1, gs.CoinsCollected);
-				Assert.Equal(1u, user.CoinsHeld);
-				Assert.IsType<ChapterScreen>(SM.TopScreen);
-				CloseChapters();
-				Assert.Equal(1, gs.Round);
-				Assert.Contains(SM.GetScreens(), s => s is CoinDropScreen);
-				Run(12, () => !SM.GetScreens().Any(s => s is CoinDropScreen));
-				int b, g, bi, be, f, gr, p;
-				int expected = GameplayScreen.doEnemySpawnAlgorithm(1, false, out b, out g, out bi, out be, out f, out gr, out p);
-				Assert.Equal(expected, AllEnemies(gs).Count);
-				Assert.Equal(5, gs.Coins.CoinCount);
-
-				// The first enemy beside the player brings the zombie chapter.
-				pl.Invincible = TimeSpan.FromMinutes(5);
-				Enemy chaser = AllEnemies(gs).First(e => e is GolemJr);
-				Vector2 spot;
-				do spot = gs.FindEmptyLocation(100, false);
-				while (spot.X % 200 < 40 || spot.X % 200 > 110 || spot.Y % 200 < 40 || spot.Y % 200 > 160);
-				MoveTo(gs, spot);
-				chaser.Location = spot + new Vector2(60, 0);
-				Run(0.05);
-				Assert.IsType<ChapterScreen>(SM.TopScreen);
-				CloseChapters();
-
-				// Enemies chase the player; he moves on the stick and finds his path node.
-				float distance = (chaser.Location - pl.Location).Length();
-				Run(0.25);
-				Assert.True((chaser.Location - pl.Location).Length() < distance);
-				for (int i = 0; i < 10; i++) { SetPad(-Vector2.UnitX, Vector2.Zero, 0); Frame(0.05); }
-				Assert.True(pl.Location.X < spot.X);
-				Assert.True(pl.NearestPathNode >= 0);
-
-				// Every gun fires; shots end on the walls, or on an enemy, which dies and respawns.
-				List<ProjectileDestroyReasons> ends = new List<ProjectileDestroyReasons>();
-				gs.Projectiles.ProjectileDestroyed += (o, e) => ends.Add(e.Cause);
-				HashSet<int> fired = new HashSet<int>();
-				for (int gun = 0; gun < 5; gun++)
-				{
-					for (int i = 0; i < 60 && pl.Weapon.ReadyState; i++) { SetPad(Vector2.Zero, Vector2.Zero, i % 2); Frame(0.05); }
-					Assert.False(pl.Weapon.ReadyState, "gun " + pl.Weapon.WeaponIndex + " did not fire");
-					fired.Add(pl.Weapon.WeaponIndex);
-					SetPad(Vector2.Zero, Vector2.Zero, 0, Buttons.X);
-					Frame(0.05);
-				}
-				Assert.Equal(5, fired.Count);
-				Run(3);
-				Assert.Contains(ProjectileDestroyReasons.Auto, ends);
-
-				Enemy target = AllEnemies(gs).First(e => e is Boogie);
-				for (int i = 0; i < 60 && AllEnemies(gs).Contains(target); i++)
-				{
-					target.Location = pl.Location + new Vector2(70, 0);
-					SetPad(Vector2.Zero, Vector2.UnitX, 1);
-					Frame(0.05);
-				}
-				Assert.DoesNotContain(target, AllEnemies(gs));
-				Assert.Contains(ProjectileDestroyReasons.User, ends);
-				Assert.True(user.EnemiesKilled[0] > 0);
-				List<Enemy> alive = AllEnemies(gs);
-				Run(10, () => AllEnemies(gs).Any(e => e is Boogie && !alive.Contains(e)));
-				Assert.Contains(AllEnemies(gs), e => e is Boogie && !alive.Contains(e));
-
-				// The last coin taken starts round 2.
-				int held = (int)user.CoinsHeld;
-				for (int c = 0; c < 5; c++)
-				{
-					MoveTo(gs, FirstCoin(gs));
-					Run(0.05);
-				}
-				Assert.Equal(held + 5, (int)user.CoinsHeld);
-				Assert.Equal(2, gs.Round);
-				Assert.Contains(SM.GetScreens(), s => s is CoinDropScreen);
 			}
-			finally
-			{
-				CleanUp(before);
-			}
+			Assert.Equal(held + left, (int)user.CoinsHeld);
+			Assert.Equal(2, gs.Round);
+			Assert.Contains(SM.GetScreens(), s => s is CoinDropScreen);
 		}
 
 		[Fact]
 		public void HitsCostHealthThenLivesThenGameOverScoresAndReturnsToTheMenu()
 		{
-			GameScreen[] before = SM.GetScreens();
 			User user = SignIn("Job-Over");
 			user.GearBought = 1u << (int)GearItems.ExtraLife;
-			Sounds.MuteAllSound = true;
-			try
-			{
-				GameplayScreen gs = Start(true);
-				Player pl = gs.Players[0];
-				// One life per player, one for the gear, one taken for the tutorial's giant coin.
-				Assert.Equal(1, gs.Lives);
-				ToRoundOne(gs);
+			GameplayScreen gs = Start(true);
+			Player pl = gs.Players[0];
+			// One life per player, one for the gear, one taken for the tutorial's giant coin.
+			Assert.Equal(1, gs.Lives);
+			ToRoundOne(gs);
 
-				// A chest taken in play is a bonus at game over.
-				PickupContainer chests = (PickupContainer)typeof(GameplayScreen).GetField("Pickup", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gs);
-				chests.Add(new Pickup(gs, pl.Location));
-				Run(0.05);
-				Assert.Equal(1, pl.MatchBonuses);
+			// A chest taken in play is a bonus at game over.
+			PickupContainer chests = (PickupContainer)typeof(GameplayScreen).GetField("Pickup", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gs);
+			chests.Add(new Pickup(gs, pl.Location));
+			Run(0.05);
+			Assert.Equal(1, pl.MatchBonuses);
 
-				// A touching enemy takes a heart, then the player is invincible for a while.
-				Enemy biter = AllEnemies(gs).First();
-				Action bite = () => { CloseChapters(); biter.Location = pl.Location + new Vector2(10, 0); SetPad(Vector2.Zero, Vector2.Zero, 0); Frame(0.05); };
+			// A touching enemy takes a heart, then the player is invincible for a while.
+			Enemy biter = AllEnemies(gs).First();
+			Action bite = () => { CloseChapters(); biter.Location = pl.Location + new Vector2(10, 0); SetPad(Vector2.Zero, Vector2.Zero, 0); Frame(0.05); };
+			bite();
+			Assert.Equal(2, pl.Health);
+			Assert.True(pl.Invincible > TimeSpan.Zero);
+			bite();
+			Assert.Equal(2, pl.Health);
+			Assert.True(Tutorial.TutsById[5].AlreadyShown, "the tip on losing a heart");
+
+			// The third heart lost costs the one life: the player comes back with three hearts.
+			for (int i = 0; i < 600 && gs.Lives == 1; i++)
 				bite();
-				Assert.Equal(2, pl.Health);
-				Assert.True(pl.Invincible > TimeSpan.Zero);
+			Assert.Equal(new[] { 0, 3 }, new[] { gs.Lives, pl.Health });
+
+			// With no life left the next death ends the game: finished, bonus and score saved.
+			ulong coins = user.CoinsHeld;
+			for (int i = 0; i < 1200 && !SM.GetScreens().Any(s => s is GameoverScreen); i++)
 				bite();
-				Assert.Equal(2, pl.Health);
-				Assert.True(Tutorial.TutsById[5].AlreadyShown, "the tip on losing a heart");
+			Assert.DoesNotContain(gs, SM.GetScreens());
+			Assert.Equal(1, (int)user.GamesFinishedH);
+			Assert.Equal(1u, user.BonusesHard);
+			Assert.InRange(user.CoinsHeld - coins, 3ul, 5ul);
+			Assert.Equal(gs.CoinsCollected, user.GetHighScoreDay(true, 1));
 
-				// The third heart lost costs the one life: the player comes back with three hearts.
-				for (int i = 0; i < 600 && gs.Lives == 1; i++)
-					bite();
-				Assert.Equal(new[] { 0, 3 }, new[] { gs.Lives, pl.Health });
-
-				// With no life left the next death ends the game: finished, bonus and score saved.
-				ulong coins = user.CoinsHeld;
-				for (int i = 0; i < 1200 && !SM.GetScreens().Any(s => s is GameoverScreen); i++)
-					bite();
-				Assert.DoesNotContain(gs, SM.GetScreens());
-				Assert.Equal(1, (int)user.GamesFinishedH);
-				Assert.Equal(1u, user.BonusesHard);
-				Assert.InRange(user.CoinsHeld - coins, 3ul, 5ul);
-				Assert.Equal(gs.CoinsCollected, user.GetHighScoreDay(true, 1));
-
-				// Any button leaves the game-over screen; the menu is back once the chapter is read.
-				SetPad(Vector2.Zero, Vector2.Zero, 0, Buttons.A);
-				Frame(0.05);
-				CloseChapters();
-				Run(1);
-				Assert.IsType<MainMenu>(SM.TopScreen);
-			}
-			finally
-			{
-				CleanUp(before);
-			}
+			// Any button leaves the game-over screen; the menu is back once the chapter is read.
+			Run(4);
+			Press(Buttons.A);
+			CloseChapters();
+			Run(1);
+			Assert.IsType<MainMenu>(SM.TopScreen);
 		}
 
 		[Fact]
 		public void PauseResumesOnContinueAndOnAPadLostRetireQuits()
 		{
-			GameScreen[] before = SM.GetScreens();
 			User user = SignIn("Job-Pause");
-			Sounds.MuteAllSound = true;
-			try
-			{
-				GameplayScreen gs = Start(false);
-				CloseChapters();
+			GameplayScreen gs = Start(false);
+			CloseChapters();
 
-				SetPad(Vector2.Zero, Vector2.Zero, 0, Buttons.Start);
-				Frame(0.05);
-				Run(0.5);
-				Assert.IsType<PauseMenu>(SM.TopScreen);
-				SetPad(Vector2.Zero, Vector2.Zero, 0, Buttons.A);
-				Frame(0.05);
-				Run(1);
-				Assert.Same(gs, SM.TopScreen);
+			Press(Buttons.Start);
+			Run(0.5);
+			Assert.IsType<PauseMenu>(SM.TopScreen);
+			Press(Buttons.A);
+			Run(1);
+			Assert.Same(gs, SM.TopScreen);
 
-				// A pad that goes away pauses too; Retire ends the game without a game-over screen.
-				input.CurrentGamePadStates[(int)Pad] = new GamePadState();
-				Frame(0.05);
-				Run(0.5);
-				Assert.IsType<PauseMenu>(SM.TopScreen);
-				foreach (Buttons b in new[] { Buttons.DPadDown, Buttons.DPadDown, Buttons.A })
-				{
-					SetPad(Vector2.Zero, Vector2.Zero, 0, b);
-					Frame(0.05);
-					Run(0.05);
-				}
-				Assert.DoesNotContain(gs, SM.GetScreens());
-				Assert.DoesNotContain(SM.GetScreens(), s => s is GameoverScreen);
-				Assert.Equal(1, (int)user.GamesRetiredE);
-				CloseChapters();
-				Run(1);
-				Assert.IsType<MainMenu>(SM.TopScreen);
-			}
-			finally
+			// A pad that goes away pauses too; Retire ends the game without a game-over screen.
+			input.CurrentGamePadStates[(int)Pad] = new GamePadState();
+			Frame(0.05);
+			Run(0.5);
+			Assert.IsType<PauseMenu>(SM.TopScreen);
+			foreach (Buttons b in new[] { Buttons.DPadDown, Buttons.DPadDown, Buttons.A })
 			{
-				CleanUp(before);
+				Press(b);
+				Run(0.05);
 			}
+			Assert.DoesNotContain(gs, SM.GetScreens());
+			Assert.DoesNotContain(SM.GetScreens(), s => s is GameoverScreen);
+			Assert.Equal(1, (int)user.GamesRetiredE);
+			CloseChapters();
+			Run(1);
+			Assert.IsType<MainMenu>(SM.TopScreen);
 		}
 	}
 }
