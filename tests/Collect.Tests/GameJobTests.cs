@@ -14,9 +14,7 @@ using Xunit;
 
 namespace Tests
 {
-	/// <summary>
-	/// A game as the main menu starts it, in the shared G, driven frame by frame with a connected pad.
-	/// </summary>
+	/// <summary>Games as the main menu starts them, in the shared G, driven frame by frame with a connected pad.</summary>
 	public class GameJobTests : IDisposable
 	{
 		const PlayerIndex Pad = PlayerIndex.Two;
@@ -25,11 +23,8 @@ namespace Tests
 		readonly InputState input = new InputState();
 		readonly GameScreen[] before = SM.GetScreens();
 
-		public GameJobTests()
-		{
-			// Frames here take far less than their game time: sounds would outlast OpenAL's sources.
-			Sounds.MuteAllSound = true;
-		}
+		// Frames here take far less than their game time: sounds would outlast OpenAL's sources.
+		public GameJobTests() { Sounds.MuteAllSound = true; }
 
 		/// <summary>Takes off the screens this test put on and signs the profile out.</summary>
 		public void Dispose()
@@ -41,7 +36,7 @@ namespace Tests
 			SignedInGamer.SignOut(Pad);
 		}
 
-		/// <summary>Sets the pad (connected) for the next frame; the last state is kept for new presses.</summary>
+		/// <summary>The pad's state for the next frame (all four connected); the last one is kept for new presses.</summary>
 		void SetPad(Vector2 left, Vector2 right, float rightTrigger, params Buttons[] buttons)
 		{
 			for (int i = 0; i < 4; i++)
@@ -55,16 +50,15 @@ namespace Tests
 		/// <summary>One update of every screen as the ScreenManager does it, with this test's input, then a draw.</summary>
 		void Frame(double seconds)
 		{
-			ScreenManager sm = SM;
 			clock += TimeSpan.FromSeconds(seconds);
 			GameTime gt = new GameTime(clock, TimeSpan.FromSeconds(seconds));
-			List<GameScreen> todo = new List<GameScreen>(sm.GetScreens());
+			List<GameScreen> todo = SM.GetScreens().ToList();
 			bool focus = false, covered = false;
 			while (todo.Count > 0)
 			{
-				GameScreen s = todo[todo.Count - 1];
-				todo.RemoveAt(todo.Count - 1);
-				if (!sm.GetScreens().Contains(s))
+				GameScreen s = todo.Last();
+				todo.Remove(s);
+				if (!SM.GetScreens().Contains(s))
 					continue;
 				s.Update(gt, focus, covered);
 				if (s.ScreenState == ScreenState.TransitionOn || s.ScreenState == ScreenState.Active)
@@ -73,7 +67,7 @@ namespace Tests
 					if (!s.IsPopup) covered = true;
 				}
 			}
-			sm.Draw(gt);
+			SM.Draw(gt);
 		}
 
 		void Press(params Buttons[] buttons)
@@ -85,13 +79,10 @@ namespace Tests
 		void Run(double seconds, Func<bool> until = null)
 		{
 			for (double t = 0; t < seconds && (until == null || !until()); t += 0.05)
-			{
-				SetPad(Vector2.Zero, Vector2.Zero, 0);
-				Frame(0.05);
-			}
+				Press();
 		}
 
-		/// <summary>Presses A on every page of the chapter on top until the game is on top again.</summary>
+		/// <summary>Presses A on each chapter page until no chapter is left.</summary>
 		void CloseChapters()
 		{
 			for (int i = 0; i < 400 && SM.GetScreens().Any(s => s is ChapterScreen); i++)
@@ -102,7 +93,7 @@ namespace Tests
 			Assert.DoesNotContain(SM.GetScreens(), s => s is ChapterScreen);
 		}
 
-		/// <summary>Signs the profile in on the pad and opens the main menu over the screens already there.</summary>
+		/// <summary>Signs in on the pad and opens the main menu over the screens already there.</summary>
 		static User SignIn(string gamertag)
 		{
 			SignedInGamer.SignIn(new SignedInGamer(gamertag, Pad));
@@ -121,10 +112,8 @@ namespace Tests
 			Run(12, () => !SM.GetScreens().Any(s => s is CoinDropScreen));
 		}
 
-		/// <summary>
-		/// A profile without coins goes from the menu straight to player setup; the host's A starts an easy
-		/// game there. Hard is offered from chapter 9 on, so it is pushed as the menu then pushes it.
-		/// </summary>
+		/// <summary>A new profile's menu opens player setup, where the host's A starts an easy game; hard
+		/// (offered from chapter 9) is pushed as the menu pushes it.</summary>
 		GameplayScreen Start(bool hard)
 		{
 			PlayerJoinScreen setup = Assert.IsType<PlayerJoinScreen>(SM.TopScreen);
@@ -135,9 +124,7 @@ namespace Tests
 				setup.ExitScreen();
 			}
 			else
-			{
 				Press(Buttons.A);
-			}
 			return SM.GetScreens().OfType<GameplayScreen>().Single();
 		}
 
@@ -156,10 +143,7 @@ namespace Tests
 			gs.Cam.TargetLocation = location;
 		}
 
-		static List<Enemy> AllEnemies(GameplayScreen gs)
-		{
-			return gs.Enemies.Values.SelectMany(l => l).ToList();
-		}
+		static List<Enemy> AllEnemies(GameplayScreen gs) { return gs.Enemies.Values.SelectMany(l => l).ToList(); }
 
 		[Fact]
 		public void TutorialThenRoundsSpawnFightCollectAndStartTheNext()
@@ -268,7 +252,7 @@ namespace Tests
 
 			// A touching enemy takes a heart, then the player is invincible for a while.
 			Enemy biter = AllEnemies(gs).First();
-			Action bite = () => { CloseChapters(); biter.Location = pl.Location + new Vector2(10, 0); SetPad(Vector2.Zero, Vector2.Zero, 0); Frame(0.05); };
+			Action bite = () => { CloseChapters(); biter.Location = pl.Location + new Vector2(10, 0); Press(); };
 			bite();
 			Assert.Equal(2, pl.Health);
 			Assert.True(pl.Invincible > TimeSpan.Zero);
