@@ -21,18 +21,23 @@ namespace Tests
 		static TimeSpan clock;
 		static ScreenManager SM { get { return TestGraphics.Game.SMgr; } }
 		readonly InputState input = new InputState();
-		readonly GameScreen[] before = SM.GetScreens();
 
-		// Frames here take far less than their game time: sounds would outlast OpenAL's sources.
-		public GameJobTests() { Sounds.MuteAllSound = true; }
+		/// <summary>Whatever other tests left, starts on the game's own foot, trial and title: a game's end passes
+		/// over the two bottom screens. Frames take far less than their game time: sounds would outlast OpenAL's.</summary>
+		public GameJobTests()
+		{
+			Dispose();
+			Sounds.MuteAllSound = true;
+			SM.AddScreen(new TrialScreen(), null);
+			SM.AddScreen(new TitleScreen(), null);
+		}
 
-		/// <summary>Takes off the screens this test put on and signs the profile out.</summary>
+		/// <summary>Takes off the screens and signs the profile out.</summary>
 		public void Dispose()
 		{
 			Sounds.MuteAllSound = false;
 			foreach (GameScreen s in SM.GetScreens())
-				if (!before.Contains(s))
-					SM.RemoveScreen(s);
+				SM.RemoveScreen(s);
 			SignedInGamer.SignOut(Pad);
 		}
 
