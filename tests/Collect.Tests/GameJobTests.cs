@@ -189,10 +189,12 @@ namespace Tests
 			Assert.IsType<ChapterScreen>(SM.TopScreen);
 			CloseChapters();
 
-			// Enemies chase the player; he moves on the stick and finds his path node.
-			float distance = (chaser.Location - pl.Location).Length();
+			// Enemies chase the player (set off afresh: under the chapter one may have bounced off him already);
+			// he moves on the stick and finds his path node.
+			chaser.Location = pl.Location + new Vector2(60, 0);
+			chaser.Velocity = Vector2.Zero;
 			Run(0.25);
-			Assert.True((chaser.Location - pl.Location).Length() < distance);
+			Assert.True((chaser.Location - pl.Location).Length() < 60);
 			for (int i = 0; i < 10; i++) { SetPad(-Vector2.UnitX, Vector2.Zero, 0); Frame(0.05); }
 			Assert.True(pl.Location.X < spot.X);
 			Assert.True(pl.NearestPathNode >= 0);
