@@ -21,18 +21,23 @@ namespace Tests
 		static TimeSpan clock;
 		static ScreenManager SM { get { return TestGraphics.Game.SMgr; } }
 		readonly InputState input = new InputState();
-		readonly GameScreen[] before = SM.GetScreens();
 
-		// Frames here take far less than their game time: sounds would outlast OpenAL's sources.
-		public GameJobTests() { Sounds.MuteAllSound = true; }
+		/// <summary>Whatever other tests left, starts on the game's own foot, trial and title: a game's end passes
+		/// over the two bottom screens. Frames take far less than their game time: sounds would outlast OpenAL's.</summary>
+		public GameJobTests()
+		{
+			Dispose();
+			Sounds.MuteAllSound = true;
+			SM.AddScreen(new TrialScreen(), null);
+			SM.AddScreen(new TitleScreen(), null);
+		}
 
-		/// <summary>Takes off the screens this test put on and signs the profile out.</summary>
+		/// <summary>Takes off the screens and signs the profile out.</summary>
 		public void Dispose()
 		{
 			Sounds.MuteAllSound = false;
 			foreach (GameScreen s in SM.GetScreens())
-				if (!before.Contains(s))
-					SM.RemoveScreen(s);
+				SM.RemoveScreen(s);
 			SignedInGamer.SignOut(Pad);
 		}
 
@@ -184,10 +189,12 @@ namespace Tests
 			Assert.IsType<ChapterScreen>(SM.TopScreen);
 			CloseChapters();
 
-			// Enemies chase the player; he moves on the stick and finds his path node.
-			float distance = (chaser.Location - pl.Location).Length();
+			// Enemies chase the player (set off afresh: under the chapter one may have bounced off him already);
+			// he moves on the stick and finds his path node.
+			chaser.Location = pl.Location + new Vector2(60, 0);
+			chaser.Velocity = Vector2.Zero;
 			Run(0.25);
-			Assert.True((chaser.Location - pl.Location).Length() < distance);
+			Assert.True((chaser.Location - pl.Location).Length() < 60);
 			for (int i = 0; i < 10; i++) { SetPad(-Vector2.UnitX, Vector2.Zero, 0); Frame(0.05); }
 			Assert.True(pl.Location.X < spot.X);
 			Assert.True(pl.NearestPathNode >= 0);
