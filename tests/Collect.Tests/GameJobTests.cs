@@ -36,8 +36,7 @@ namespace Tests
 		public void Dispose()
 		{
 			Sounds.MuteAllSound = false;
-			foreach (GameScreen s in SM.GetScreens())
-				SM.RemoveScreen(s);
+			TestGraphics.ClearScreens();
 			SignedInGamer.SignOut(Pad);
 		}
 

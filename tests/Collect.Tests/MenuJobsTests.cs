@@ -11,6 +11,7 @@ using Microsoft.Xna.Framework.Input;
 using ScoreMgmt;
 using ScreenMgmt;
 using Xunit;
+using static Tests.TestGraphics;
 
 namespace Tests
 {
@@ -41,15 +42,11 @@ namespace Tests
 		/// <summary>Hands the top screen a new press of the buttons on pad Three, then runs a frame.</summary>
 		static void Press( params Buttons[] buttons )
 		{
-			InputState input = new InputState();
-			input.CurrentGamePadStates[(int)Pad] = new GamePadState( Vector2.Zero, Vector2.Zero, 0, 0, buttons );
-			Top.HandleInput( input );
+			Top.HandleInput( TestGraphics.Press( Pad, buttons ) );
 			Game.RunOneFrame();
 		}
 
 		static void Down( int times ) { for (int i = 0; i < times; i++) Press( Buttons.DPadDown ); }
-
-		static void ClearScreens() { foreach (GameScreen s in Game.SMgr.GetScreens()) Game.SMgr.RemoveScreen( s ); }
 
 		/// <summary>Signs in a new profile on pad Three; the title screen's handler tags it with a User.</summary>
 		static User SignIn( string prefix, ulong coins )

@@ -4,6 +4,7 @@ using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
 using ScreenMgmt;
 using Xunit;
+using static Tests.TestGraphics;
 
 namespace Tests
 {
@@ -57,19 +58,6 @@ namespace Tests
 				Calls.Add( "cancel " + playerIndex );
 				base.OnCancel( playerIndex );
 			}
-		}
-
-		static GameTime Elapsed( double seconds )
-		{
-			return new GameTime( TimeSpan.Zero, TimeSpan.FromSeconds( seconds ) );
-		}
-
-		/// <summary>An InputState where the given pad has just pressed the buttons.</summary>
-		static InputState Press( PlayerIndex pad, params Buttons[] buttons )
-		{
-			InputState input = new InputState();
-			input.CurrentGamePadStates[(int)pad] = new GamePadState( Vector2.Zero, Vector2.Zero, 0, 0, buttons );
-			return input;
 		}
 
 		[Fact]

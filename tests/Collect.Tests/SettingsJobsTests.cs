@@ -12,6 +12,7 @@ using Microsoft.Xna.Framework.Input;
 using ScreenMgmt;
 using Util;
 using Xunit;
+using static Tests.TestGraphics;
 
 namespace Tests
 {
@@ -20,18 +21,6 @@ namespace Tests
 	{
 		static readonly G Game = TestGraphics.Game;
 		static SettingsJobsTests() { }   // G loads the sprites before any test makes a User
-
-		static InputState Pad( PlayerIndex pad, Vector2 leftStick, params Buttons[] buttons )
-		{
-			InputState input = new InputState();
-			input.CurrentGamePadStates[(int)pad] = new GamePadState( leftStick, Vector2.Zero, 0, 0, buttons );
-			return input;
-		}
-
-		static void ClearScreens()
-		{
-			foreach (GameScreen s in Game.SMgr.GetScreens()) Game.SMgr.RemoveScreen( s );
-		}
 
 		static BinaryReader Open( string file )
 		{

@@ -12,6 +12,7 @@ using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using ScreenMgmt;
 using Xunit;
+using static Tests.TestGraphics;
 
 namespace Tests
 {
@@ -24,25 +25,6 @@ namespace Tests
 		class Menu : MainMenu
 		{
 			public string[] Entries { get { return MenuEntries.Select( e => e.Text ).ToArray(); } }
-		}
-
-		static InputState Press( PlayerIndex pad, params Buttons[] buttons )
-		{
-			InputState input = new InputState();
-			input.CurrentGamePadStates[(int)pad] = new GamePadState( Vector2.Zero, Vector2.Zero, 0, 0, buttons );
-			return input;
-		}
-
-		static GameTime Elapsed( double seconds )
-		{
-			return new GameTime( TimeSpan.Zero, TimeSpan.FromSeconds( seconds ) );
-		}
-
-		static ScreenManager NoScreens()
-		{
-			foreach (GameScreen s in TheGame.SMgr.GetScreens())
-				TheGame.SMgr.RemoveScreen( s );
-			return TheGame.SMgr;
 		}
 
 		static string Text( MessageBoxScreen box )
@@ -73,7 +55,7 @@ namespace Tests
 		[Fact]
 		public void TitlePlaysItsMusicSkipsTheIntroAndStartsOnlyALiveProfile()
 		{
-			ScreenManager manager = NoScreens();
+			ScreenManager manager = ClearScreens();
 			Sounds.Play( MusicTracks.GameEnd );
 			TitleScreen title = new TitleScreen();
 			manager.AddScreen( title, null );
@@ -117,14 +99,14 @@ namespace Tests
 			{
 				SignedInGamer.SignOut( PlayerIndex.Two );
 				SignedInGamer.SignOut( PlayerIndex.Four );
-				NoScreens();
+				ClearScreens();
 			}
 		}
 
 		[Fact]
 		public void PadsJoinLeaveAndChangeCharactersWithoutSharingAndTheHostStartsTheGame()
 		{
-			ScreenManager manager = NoScreens();
+			ScreenManager manager = ClearScreens();
 			SignIn( "Start-Host", PlayerIndex.Two, 0 );
 			try
 			{
@@ -161,14 +143,14 @@ namespace Tests
 			finally
 			{
 				SignedInGamer.SignOut( PlayerIndex.Two );
-				NoScreens();
+				ClearScreens();
 			}
 		}
 
 		[Fact]
 		public void BuyFullGameOpensTheStoreAndTheGameStaysInTrial()
 		{
-			ScreenManager manager = NoScreens();
+			ScreenManager manager = ClearScreens();
 			SignIn( "Start-Buyer", PlayerIndex.Three, 5 );
 			Menu menu = new Menu();
 			try
@@ -194,14 +176,14 @@ namespace Tests
 			{
 				Guide.SetTrialModeForTest( true );
 				SignedInGamer.SignOut( PlayerIndex.Three );
-				NoScreens();
+				ClearScreens();
 			}
 		}
 
 		[Fact]
 		public void ExitToDashboardStopsTheSyncAndExitsTheGame()
 		{
-			ScreenManager manager = NoScreens();
+			ScreenManager manager = ClearScreens();
 			SignIn( "Start-Leaver", PlayerIndex.Three, 5 );
 			Menu menu = new Menu();
 			bool exiting = false;
@@ -223,14 +205,14 @@ namespace Tests
 			{
 				TheGame.Exiting -= keepRunning;
 				SignedInGamer.SignOut( PlayerIndex.Three );
-				NoScreens();
+				ClearScreens();
 			}
 		}
 
 		[Fact]
 		public void TrialReminderComesAfterSevenMinutesOverTheMenuAndItsAOpensTheStore()
 		{
-			ScreenManager manager = NoScreens();
+			ScreenManager manager = ClearScreens();
 			SignIn( "Start-Trial", PlayerIndex.Two, 5 );
 			try
 			{
@@ -253,7 +235,7 @@ namespace Tests
 			finally
 			{
 				SignedInGamer.SignOut( PlayerIndex.Two );
-				NoScreens();
+				ClearScreens();
 			}
 		}
 
