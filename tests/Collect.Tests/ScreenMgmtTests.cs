@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Input;
+using Collect.Menus;
 using ScreenMgmt;
 using Xunit;
 using static Tests.TestGraphics;
@@ -36,14 +37,14 @@ namespace Tests
 			public override void Draw( GameTime gameTime ) { Draws++; }
 		}
 
-		class Menu : MenuScreen
+		class Menu : MyMenuScreen
 		{
 			public readonly List<string> Calls = new List<string>();
 
 			public Menu() : base( "menu" )
 			{
 				for (int i = 0; i < 3; i++)
-					MenuEntries.Add( new MenuEntry( "entry" + i ) );
+					MenuEntries.Add( new MyMenuEntry( "entry" + i ) );
 			}
 
 			public int Selected { get { return SelectedIndex; } set { SelectedIndex = value; } }

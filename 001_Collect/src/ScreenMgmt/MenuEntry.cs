@@ -8,7 +8,7 @@ namespace ScreenMgmt
 	/// One line of a MenuScreen. The selection fades in and out, and a selected entry pulses
 	/// between its normal size and FadeScale.
 	/// </summary>
-	public class MenuEntry
+	public abstract class MenuEntry
 	{
 		public string Text { get; set; }
 
@@ -51,33 +51,10 @@ namespace ScreenMgmt
 				selectionFade = Math.Max( selectionFade - fadeSpeed, 0 );
 		}
 
-		public virtual void Draw( MenuScreen screen, bool isSelected, GameTime gameTime )
-		{
-			Color color = (isSelected ? SelectedColor : DeselectedColor) * screen.TransitionAlpha;
+		public abstract void Draw( MenuScreen screen, bool isSelected, GameTime gameTime );
 
-			// One pulse a second, from 1 up to FadeScale, as far as the selection has faded in.
-			float pulsate = (float)Math.Sin( gameTime.TotalGameTime.TotalSeconds * MathHelper.TwoPi ) * 0.5f + 0.5f;
-			float scale = 1 + pulsate * (FadeScale - 1) * selectionFade;
+		public abstract int GetHeight( MenuScreen screen );
 
-			SpriteFont font = fontOf( screen );
-			Vector2 origin = CenterScaleOrigin ? font.MeasureString( Text ) / 2 : Vector2.Zero;
-
-			screen.Owner.SpriteBatch.DrawString( font, Text, Position, color, 0, origin, scale, SpriteEffects.None, 0 );
-		}
-
-		public virtual int GetHeight( MenuScreen screen )
-		{
-			return (int)fontOf( screen ).MeasureString( Text ).Y;
-		}
-
-		public virtual int GetWidth( MenuScreen screen )
-		{
-			return (int)fontOf( screen ).MeasureString( Text ).X;
-		}
-
-		static SpriteFont fontOf( MenuScreen screen )
-		{
-			return screen.MenuFont == null ? screen.Owner.Font : screen.MenuFont;
-		}
+		public abstract int GetWidth( MenuScreen screen );
 	}
 }

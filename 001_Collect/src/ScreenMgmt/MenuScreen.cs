@@ -94,18 +94,9 @@ namespace ScreenMgmt
 		}
 
 		/// <summary>
-		/// Stacks the entries down from TitleHeight, centred across the viewport.
+		/// Places the entries; called before every draw.
 		/// </summary>
-		protected virtual void UpdateMenuEntryLocations()
-		{
-			Vector2 position = new Vector2( Owner.GraphicsDevice.Viewport.Width / 2f, TitleHeight );
-
-			for (int i = 0; i < menuEntries.Count; i++)
-			{
-				menuEntries[i].Position = position;
-				position.Y += menuEntries[i].GetHeight( this );
-			}
-		}
+		protected abstract void UpdateMenuEntryLocations();
 
 		public override void Draw( GameTime gameTime )
 		{
@@ -123,15 +114,8 @@ namespace ScreenMgmt
 		}
 
 		/// <summary>
-		/// Draws the title centred in the title area; called inside the menu's SpriteBatch.
+		/// Draws the title; called inside the menu's SpriteBatch.
 		/// </summary>
-		protected virtual void DrawMenuTitle( GameTime gameTime )
-		{
-			SpriteFont font = MenuFont == null ? Owner.Font : MenuFont;
-			Vector2 position = new Vector2( Owner.GraphicsDevice.Viewport.Width / 2f, TitleHeight / 2 );
-
-			Owner.SpriteBatch.DrawString( font, menuTitle, position, Color.White * TransitionAlpha,
-				0, font.MeasureString( menuTitle ) / 2, 1, SpriteEffects.None, 0 );
-		}
+		protected abstract void DrawMenuTitle( GameTime gameTime );
 	}
 }
