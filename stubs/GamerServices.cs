@@ -3,7 +3,8 @@
 // - Sign-in: the profiles come from the environment variable COLLECT_GAMERTAGS, a comma-separated list of
 //   gamertags for pads One to Four (an empty entry leaves that pad empty). Unset, one profile "Player1" is
 //   signed in on pad One. They are signed in to LIVE, not guests, and may join online sessions. They sign in
-//   on the first Update of the GamerServicesComponent, raising SignedInGamer.SignedIn for each.
+//   on the first Update of the GamerServicesComponent, raising SignedInGamer.SignedIn for each; a profile
+//   whose pad is not connected then gets the stand-in pad of stubs/GamePad.cs.
 //   Nobody has friends here; a composed message is written to the console.
 // - Store: a billing stand-in that answers unpaid. Guide.IsTrialMode stays true whatever SimulateTrialMode is
 //   set to, and ShowMarketplace buys nothing. Only a test's own call to Guide.SetTrialModeForTest changes it.
@@ -159,7 +160,8 @@ namespace Microsoft.Xna.Framework.GamerServices
 
     /// <summary>
     /// Signs in the profiles of the setting on its first Update, after the screens have subscribed to
-    /// SignedInGamer.SignedIn, as the console does at start-up.
+    /// SignedInGamer.SignedIn, as the console does at start-up, and connects their stand-in pads. It moves those
+    /// pads' buttons every frame; G adds it before its ScreenManager, so the screens read them in the same frame.
     /// </summary>
     public class GamerServicesComponent : GameComponent
     {
@@ -174,7 +176,9 @@ namespace Microsoft.Xna.Framework.GamerServices
             {
                 signedInOnce = true;
                 SignInProfilesFromSetting();
+                StandInPads.ConnectForSignedInGamers();
             }
+            StandInPads.FollowKeyboard();
             base.Update(gameTime);
         }
 
