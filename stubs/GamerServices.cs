@@ -133,9 +133,11 @@ namespace Microsoft.Xna.Framework.GamerServices
         private FriendGamer(string gamertag) : base(gamertag) { }
     }
 
-    public sealed class FriendCollection : ReadOnlyCollection<FriendGamer>
+    public sealed class FriendCollection : ReadOnlyCollection<FriendGamer>, IDisposable
     {
         internal FriendCollection() : base(new List<FriendGamer>()) { }
+
+        public void Dispose() { }
     }
 
     public class SignedInEventArgs : EventArgs

@@ -75,9 +75,10 @@ namespace IxdaRa
 				if (size.X > extents.X || c == '\n')
 				{
 					// With no space in the line, the break falls just before the overflowing
-					// character, which is carried to the next line.
+					// character, which is carried to the next line. A character alone on its line
+					// stays there, as it would overflow any line.
 					if (lastSpace == -1)
-						lastSpace = i-1;
+						lastSpace = currentLine.Length > 1 ? i-1 : i;
 
 					// Removes everything after the break point. For "ab cd" overflowing at 'd'
 					// (i=4, lastSpace=2), the two characters "cd" are dropped.

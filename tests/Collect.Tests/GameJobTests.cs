@@ -170,8 +170,17 @@ namespace Tests
 			Assert.IsType<ChapterScreen>(SM.TopScreen);
 			CloseChapters();
 			Assert.Equal(1, gs.Round);
-			Assert.Contains(SM.GetScreens(), s => s is CoinDropScreen);
-			Run(12, () => !SM.GetScreens().Any(s => s is CoinDropScreen));
+			// The coins fall onto their spots, then bounce up from them without a jump.
+			CoinDropScreen drop = SM.GetScreens().OfType<CoinDropScreen>().Single();
+			Func<string, Vector2> coin = name => ((Vector2[])typeof(CoinDropScreen).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(drop))[0];
+			float lastY = float.NaN, lift = 0;
+			for (int i = 0; i < 1200 && SM.GetScreens().Contains(drop); i++)
+			{
+				Frame(0.01);
+				if (coin("CoinTargets").Y - lastY < 50) lift = Math.Max(lift, lastY - coin("fallingCoins").Y);
+				lastY = coin("fallingCoins").Y;
+			}
+			Assert.InRange(lift, 1, 100);
 			int b, g, bi, be, f, gr, p;
 			Assert.Equal(GameplayScreen.doEnemySpawnAlgorithm(1, false, out b, out g, out bi, out be, out f, out gr, out p), AllEnemies(gs).Count);
 			Assert.Equal(5, gs.Coins.CoinCount);

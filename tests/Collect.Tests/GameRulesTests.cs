@@ -122,6 +122,12 @@ namespace Tests
 					seen[i] = player.Weapon.WeaponIndex;
 				}
 				Assert.Equal( new[] { 0, 2, 4, 0, 4 }, seen );
+
+				// A profile that owns no gun leaves a new player his fists.
+				user.GunLevels = new byte[5];
+				Player bare = new Player( TheGame, null, PlayerIndex.Four, 3, CharacterTypes.Ballin );
+				Assert.True( System.Threading.Tasks.Task.Run( () => bare.ChangeGun( true ) ).Wait( 5000 ), "the gun change never ended" );
+				Assert.Null( bare.Weapon );
 			}
 			finally
 			{

@@ -147,6 +147,9 @@ namespace Tests
 				user.GearBought |= 1u << (int)GearItems.RunFaster;
 				player.ChangeGun( true );
 				Assert.Equal( 300 * 1.2f * GunData.Stats[1][0].SlowdownFactor, player.MaxSpeed, 3 );
+				user.GearBought |= 1u << (int)GearItems.ZoomFarther;
+				player.ChangeGun( true );
+				Assert.Equal( GunData.Stats[2][0].ZoomDist * 1.14f, player.Weapon.MaxZoom, 3 );
 			}
 			finally { SignOut(); }
 		}
@@ -168,6 +171,8 @@ namespace Tests
 
 				MainMenu.ProcessMenuCommand( Menu(), "Highscores", Pad );
 				Assert.Equal( new[] { "Total Coins", "Daily Highscores", "Weekly Highscores", "All-Time Highscores" }, Entries( Top ) );
+				// The graph takes a top profile of millions of coins.
+				UserData.Inst.UpdateUserData( new User( "Rich" + Guid.NewGuid().ToString( "N" ).Substring( 0, 8 ) ) { TotalCoins = 5000000 } );
 				Press( Buttons.A );
 				Assert.IsType<HighscoreGraphScreen>( Top );
 				Press( Buttons.B );

@@ -164,6 +164,12 @@ namespace Tests
 				UserData next = new UserData( Game );
 				Game.Components.Remove( next.HSO );
 				AssertProfileLoaded( next, gt );
+
+				// A profile last saved two days ago counts one more day played when it is loaded, and no more when saved.
+				next.HScores.addEntry( 0, new ScoreMgmt.TopScoreEntry( gt + "old", User.DateScore - 2 * 86400, user.ToScoreEntry().Tags ), null );
+				User back = next.GetUserData( gt + "old" );
+				next.UpdateUserData( back );
+				Assert.Equal( 1, (int)back.DaysPlayed );
 			}
 			finally
 			{

@@ -41,6 +41,10 @@ public class AdViewerTests
 			Press(game, Keys.Up);
 			Press(game, Keys.Enter);
 			Assert.Equal(DisplayState.Detail, comp.DisplayState);
+			// A description so large that one letter overflows its box still draws.
+			comp.LongOptions.Scale = 100;
+			game.RunOneFrame();
+			comp.LongOptions.Scale = 0.9f;
 			Press(game, Keys.Enter);
 			Assert.Equal(DisplayState.Screenshots, comp.DisplayState);
 			Press(game, Keys.Escape);

@@ -174,7 +174,7 @@ namespace Collect
             #endregion
             #region Error Highlight
             Vector2 em;
-            if( errText != null )
+            if( errText != null && ErrorMsgTime > TimeSpan.Zero )
             {
                 em = Font.MeasureString( errText );
                 Rectangle rt = new Rectangle( vpBounds.X + 50, vpBounds.Bottom - 150,
@@ -254,9 +254,16 @@ namespace Collect
                 "\npress X again and send to 'Report Team' or 'Report Desk'." );
                 if( tries++ > 0 )
                 {
-                    Guide.ShowComposeMessage( pi,
-                        prepend + CrashText.Substring( 0, bodyLength ),
-                        null );
+                    try
+                    {
+                        Guide.ShowComposeMessage( pi,
+                            prepend + CrashText.Substring( 0, bodyLength ),
+                            null );
+                    }
+                    catch( Exception )
+                    {
+                        crashScreenError( "Please ensure you are signed into Xbox LIVE and can send messages." );
+                    }
                 }
             }
         }
@@ -273,7 +280,7 @@ namespace Collect
         /// </summary>
         private Gamer GetMessageTarget( PlayerIndex pi )
         {
-            FriendCollection friends = Gamer.SignedInGamers[pi].GetFriends();
+            using FriendCollection friends = Gamer.SignedInGamers[pi].GetFriends();
             foreach( FriendGamer fg in friends )
             {
                 if( fg.Gamertag == TargetGamertag ) return fg;

@@ -31,7 +31,7 @@ namespace Collect
                    gunData.Velocity)
         {
             this.GData = gunData;
-            this.MaxZoom = gunData.ZoomDist;
+            this.MaxZoom = gunData.ZoomDist * zoomMult;
             this.MoveSpeed = gunData.SlowdownFactor * speedMult;
             this.OnFireFunc = onFireFunction;
             this.Player = p;

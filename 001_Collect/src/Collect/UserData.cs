@@ -53,7 +53,8 @@ namespace Collect {
                 u = User.CreateFromScoreEntry(OneEntryTmp[0], VersionNumber);
             }
             CachedData[gamertag] = u;
-            if(u!=null) updateDaysPlayed(u);
+            // Stored back at once, so the day is counted here and the stored save time is today's.
+            if(u!=null) UpdateUserData(u);
             return u;
         }
         public void UpdateUserData(User data) {

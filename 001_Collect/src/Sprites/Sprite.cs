@@ -32,7 +32,7 @@ namespace Sprites {
 			game = g;
 
 			string path = "";
-			XmlReader xml = XmlReader.Create( xmlfile );
+			using XmlReader xml = XmlReader.Create( xmlfile );
 			while( xml.Read() ) {
 				if( xml.NodeType == XmlNodeType.Element || xml.NodeType == XmlNodeType.EndElement ) {
 					if( xml.Name.ToLowerInvariant() == "sprites" ) {

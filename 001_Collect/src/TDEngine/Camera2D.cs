@@ -101,11 +101,9 @@ namespace TDEngine {
     public void ResizeWorldBounds(Vector2 newSize) { Bounds = new Rectangle((int)(Location.X - newSize.X / 2f), (int)(Location.Y - newSize.Y / 2f), (int)newSize.X, (int)newSize.Y); }
     public void Add(ICameraDrawable drawable) { Add(drawable, 0U); }
     public void Add(ICameraDrawable drawable, uint layerIndex) {
-      // layerIndex equal to DrawLayerCount passes this check and then fails on the array index, so
-      // valid layers are 0 to 4.
-      if (layerIndex > DrawLayerCount) throw new ArgumentException("Too high drawLayerIndex, max is " + DrawLayerCount + ", given " + layerIndex);
-      // Adding a drawable again overwrites its recorded layer but leaves it in the earlier layer's
-      // list as well.
+      if (layerIndex >= DrawLayerCount) throw new ArgumentException("Too high drawLayerIndex, max is " + (DrawLayerCount - 1) + ", given " + layerIndex);
+      // Adding a drawable again moves it from the earlier layer's list to the new one.
+      if (Drawables.ContainsKey(drawable)) Layers[Drawables[drawable]].Remove(drawable);
       Drawables[drawable] = layerIndex; Layers[layerIndex].Add(drawable);
     }
     /// <summary>

@@ -486,9 +486,9 @@ namespace TDEngine
             // Each candidate is the offset from p to its foot on one edge. The shortest one is
             // returned, and the containment result comes from the test without a corrective
             // vector.
-            Vector2 aline = p - PointToLine(a, b, p);
-            Vector2 bline = p - PointToLine(a, c, p);
-            Vector2 cline = p - PointToLine(b, c, p);
+            Vector2 aline = PointToLine(a, b, p) - p;
+            Vector2 bline = PointToLine(a, c, p) - p;
+            Vector2 cline = PointToLine(b, c, p) - p;
             correctiveVector = aline.LengthSquared() < bline.LengthSquared() ? aline : bline;
             correctiveVector = correctiveVector.LengthSquared() < cline.LengthSquared() ? correctiveVector : cline;
             return PointTriangleIntersection(a, b, c, p);

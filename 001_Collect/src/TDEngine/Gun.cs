@@ -54,7 +54,7 @@ namespace TDEngine
         {
             this.Name = name;
             // Zero roundsPerSecond gives an infinite delay.
-            this.FiringDelay = TimeSpan.FromSeconds(1f / roundsPerSecond);
+            this.FiringDelay = roundsPerSecond == 0 ? TimeSpan.MaxValue : TimeSpan.FromSeconds(1f / roundsPerSecond);
             this.Damage = damage;
             this.AccuracyMin = baseAccuracy;
             this.AccuracyMax = aimedAccuracy;

@@ -78,7 +78,7 @@ namespace IxdaRa.Util
 		public static string fillLine(SpriteFont font, string text, float desiredLength, bool cutOffOverflow)
 		{
 			string[] split = text.Split(' ');
-			int curLineLength = 0;
+			int curLineLength = 0, lineCount = 0;
 			StringBuilder resultBuilder = new StringBuilder("");
 			for (int i = 0; i < split.Length; i++)
 			{
@@ -99,12 +99,12 @@ namespace IxdaRa.Util
 						split[i + 1] = "";
 				}
 				// Breaks the line when the pixel width divided by desiredLength changes from the
-				// stored count.
+				// stored line count.
 				int expectedLength = (int)((curLineLength + size) / desiredLength);
-				if (expectedLength != curLineLength)
+				if (expectedLength != lineCount)
 				{
 					resultBuilder.Append('\n');
-					curLineLength = expectedLength;
+					lineCount = expectedLength;
 				}
 				resultBuilder.Append(split[i] + ' ');
 				curLineLength += (int)size + 1;

@@ -457,7 +457,7 @@ namespace Collect.Gameplay
                 }
 
                 // bounce down and back up this remaining 20%
-                dist = startFall * 0.2f * this.getBouncePos(p, 0.5f, 0.8f);
+                dist = startFall * 0.2f * this.getBouncePos(p, 0.55f, 0.8f);
             }
             else
             {
@@ -583,9 +583,9 @@ namespace Collect.Gameplay
             // draw the shadows for the coins
             foreach (var ct in this.CoinTargets)
             {
-                // Shadows stay at 0.9 opacity, except during ZoomIn, where they scale with
-                // progress, from 0 up to 0.9.
-                var alpha = 0.9f * (this.State != CoinDropStates.ZoomIn ? 1f : (float)(this.stateTime.TotalSeconds / StateDurations[(int)this.State].TotalSeconds));
+                // Shadows stay at 0.9 opacity, except during ZoomIn, where they fade out with
+                // progress, from 0.9 down to 0.
+                var alpha = 0.9f * (this.State != CoinDropStates.ZoomIn ? 1f : 1f - (float)(this.stateTime.TotalSeconds / StateDurations[(int)this.State].TotalSeconds));
                 // Shadows sit 30 world units below each coin's landing spot.
                 var coinLoc = this.GS.Cam.CamInfo.TransformWorldLocation(ct + (Vector2.UnitY * 30));
                 var scale = new Vector2(1.1f, 0.8f);

@@ -912,9 +912,10 @@ namespace Collect.Gameplay
         private void fillBuckets(Vector2 location, float radius, int cellSizeX, int cellSizeY)
         {
             tmpPoints.Clear();
-            int cellCountX = Level.MapSize.X / cellSizeX, cellCountY = Level.MapSize.Y / cellSizeY;
+            int cellCountX = (Level.MapSize.X - 1) / cellSizeX, cellCountY = (Level.MapSize.Y - 1) / cellSizeY;
             // Each of the nine probe points (centre, edges, corners) is clamped to cells
-            // 0..cellCount. tmpPoints works as a set, so duplicate cells collapse.
+            // 0..cellCount, the last cell the map reaches. tmpPoints works as a set, so duplicate
+            // cells collapse.
             tmpPoints[new Point((int)Math.Max(0, Math.Min(cellCountX, location.X / cellSizeX)),
                                 (int)Math.Max(0, Math.Min(cellCountY, location.Y / cellSizeY)))] = null;
             tmpPoints[new Point((int)Math.Max(0, Math.Min(cellCountX, (location.X-radius) / cellSizeX)),

@@ -161,8 +161,8 @@ namespace Collect.Gameplay
             MaxSpeed = 300;
             // Without its own profile, this player uses the controlling player's gear.
             User tmp = (UData != null ? UData : GScreen.Players[GScreen.GetControllingPlayerNum()].UData);
-            // With no profile at all, speed stays at the plain 300.
-            if( tmp == null ) return;
+            // With no profile at all, or with fists, speed stays at the plain 300.
+            if( tmp == null || Weapon == null ) return;
             if( Weapon.WeaponIndex == 0 )
             {
                 MaxSpeed *= tmp.HasGear( GearItems.RunFasterPistol ) ? 1.25f : 1f;
@@ -200,11 +200,13 @@ namespace Collect.Gameplay
             if( u == null ) return;
             int dir = cycleForward ? 1 : -1;
             int max = 5;
-            int currIdx = Weapon == null ? -1 : Weapon.GData.WeaponIndex;
+            // With no weapon the search starts at the first slot in the cycle direction and ends on
+            // the last one.
+            int currIdx = Weapon == null ? (cycleForward ? max - 1 : 0) : Weapon.GData.WeaponIndex;
             // Adding max before the modulo keeps the index non-negative when stepping back from 0.
             int nextIdx = (currIdx + dir + max) % max;
             // Stops when it returns to the starting slot, so a single owned gun just gets
-            // recreated.
+            // recreated, and a starting slot the profile does not own leaves fists.
             while( nextIdx != currIdx )
             {
                 if( nextIdx == 5 // Always have fists
@@ -215,7 +217,7 @@ namespace Collect.Gameplay
                 }
                 nextIdx = (nextIdx + dir + max) % max;
             }
-            if( nextIdx == 5 )
+            if( nextIdx == 5 || u.GunLevels[nextIdx] == 0 )
             {
                 Weapon = null;
             }
@@ -244,7 +246,8 @@ namespace Collect.Gameplay
             {
                 ChangeGun( true );
             }
-            Projectile[] p = Weapon.Update( gt, Location, Angle, Aiming, Firing );
+            // Fists (no weapon) fire nothing.
+            Projectile[] p = Weapon == null ? null : Weapon.Update( gt, Location, Angle, Aiming, Firing );
             if( p != null )
             {
                 // All projectiles from one shot share a gun, so the first one picks the sound.

@@ -92,7 +92,8 @@ namespace Collect.Menus {
             HighScore = highScore;
             // The +.25 keeps the top score below Buckets.Length after division, so it lands in the
             // last bucket rather than one past it. For example, a high score of 1000 with 50
-            // buckets gives a step of about 20.005, and 1000 maps to bucket 49.
+            // buckets gives a step of about 20.005, and 1000 maps to bucket 49. Above a few million
+            // the .25 is lost to float rounding, so the index is also capped at the last bucket.
             float bucketStep = (highScore + .25f) / Buckets.Length;
             if(UData != null) {
                 // tmpl holds the player's coins for the percentile count. Without user data it
@@ -100,7 +101,7 @@ namespace Collect.Menus {
                 MyBucket = Math.Min(Buckets.Length - 1, (int)((tmpl = UData.TotalCoins) / bucketStep));
             }
             for(int ix = 0; ix < scores.Count; ix++) {
-                Buckets[(int)(scores[ix] / bucketStep)]++;
+                Buckets[Math.Min(Buckets.Length - 1, (int)(scores[ix] / bucketStep))]++;
                 if((uint)scores[ix] < tmpl) {
                     below++;
                 }
@@ -125,18 +126,19 @@ namespace Collect.Menus {
                 }
             }
             int nonMax = 0;
-            // nonMax is the tallest bucket that did not set a new running maximum. Capping the
-            // height scale at twice that keeps one huge bucket from flattening the rest, and
-            // drawGraph clamps taller bars to full height.
+            // nonMax is the tallest bucket other than the tallest one. Capping the height scale at
+            // twice that keeps one huge bucket from flattening the rest, and drawGraph clamps
+            // taller bars to full height. With a single filled bucket the scale is that bucket.
             for(int ix = 0; ix < Buckets.Length; ix++) {
                 if((uint)Buckets[ix] > (uint)bucketMax) {
+                    nonMax = Math.Max(nonMax, bucketMax);
                     bucketMax = Buckets[ix];
                 } else {
                     nonMax = Math.Max(nonMax, Buckets[ix]);
                 }
             }
 
-            BucketMax = Math.Min(nonMax * 2, bucketMax);
+            BucketMax = nonMax == 0 ? bucketMax : Math.Min(nonMax * 2, bucketMax);
             // At 100 or below, no intermediate ticks are drawn.
             if(HighScore <= 100) {
                 Scorestep = 0;
@@ -322,8 +324,8 @@ namespace Collect.Menus {
                 down = (Vector2.UnitY * size), cur;
             cur = lefttop;
             for(int index = 0; index < Buckets.Length; index++) {
-                // Bars above BucketMax are clamped to full height. A BucketMax of 0 gives NaN or
-                // infinity here.
+                // Bars above BucketMax are clamped to full height. A BucketMax of 0 (no scores at
+                // all) gives NaN or infinity here.
                 float heightPercentage = (float)Math.Min(1, ((float)Buckets[index] / (float)BucketMax));
                 if(index != MyBucket) {
                     Utils.DrawLine(Owner.SpriteBatch, cur + down, cur + down * (1 - heightPercentage), barWidth - 1,

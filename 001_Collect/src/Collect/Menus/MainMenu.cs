@@ -230,7 +230,8 @@ namespace Collect.Menus
 				MenuEntries.Clear();
 
 			var sig = Gamer.SignedInGamers[(PlayerIndex)ControllingPlayer];
-			if (sig == null || !(sig.Tag is User))
+			// Once signed out, this runs on the first frame only; the screen then transitions off.
+			if ((sig == null || !(sig.Tag is User)) && !IsExiting)
 			{
 				var screens = Owner.GetScreens();
 				// Closes every screen stacked above this one, from the top down, before this one
@@ -241,7 +242,7 @@ namespace Collect.Menus
 				Owner.AddScreen(new MessageBoxScreen("The primary profile signed out."), null);
 
 			}
-			else if (ScreenState != ScreenMgmt.ScreenState.Hidden)
+			else if (ScreenState != ScreenMgmt.ScreenState.Hidden && sig != null && sig.Tag is User)
 			{
 				var profile = (sig.Tag as User);
 				var chapter = ChapterMonitoring.GetCurrentChapter(profile.Gamertag);
@@ -463,10 +464,10 @@ namespace Collect.Menus
 
 			MenuEntries.Add(new MyMenuEntry("Chapters"));
 			MenuEntries.Add(new MyMenuEntry("Reset Data"));
-			MenuEntries.Add(new MyMenuEntry("Enable Tutorial"));
+			MenuEntries.Add(new MyMenuEntry("Enable Tips"));
 			MenuEntries.Add(new MyMenuEntry("More Games"));
 			MenuEntries.Add(new MyMenuEntry("Highscores"));
-			MenuEntries.Add(new MyMenuEntry("Exit"));
+			MenuEntries.Add(new MyMenuEntry("Exit to Dashboard"));
 			SetMenuTextScale(2);
 		}
 

@@ -30,6 +30,8 @@ namespace Collect.Menus {
         OnSelectEntry(SelectedIndex, idx);
       }
       else if (input.IsMenuCancel(ControllingPlayer, out idx)) {
+        // Cancelling puts the previewed music volume back to the saved one.
+        if (!IsSfx) { try { MediaPlayer.Volume = Sounds.SavedMusicVolume * 0.4f; } catch { } }
         OnCancel(idx);
       }
 

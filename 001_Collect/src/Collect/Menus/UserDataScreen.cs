@@ -88,9 +88,10 @@ namespace Collect.Menus
         // this gives -1/25 = 0, so the page stays 0.
         pageIx = Math.Max(0, Math.Min((recordCount-1)/CurSet.Length, pageIx));
         // The page is reloaded only when the page turned and stayed in range, so paging past either
-        // end leaves the cached strings in place.
+        // end leaves the cached strings in place; the cursor is then pulled back onto a filled slot.
         if(pageBak != pageIx)
           refillSet();
+        else for (; recordIndex > 0 && CurSet[recordIndex] == null; recordIndex--);
       }
       base.HandleInput(input);
     }
