@@ -172,13 +172,14 @@ namespace Tests
 			Assert.Equal(1, gs.Round);
 			// The coins fall onto their spots, then bounce up from them without a jump.
 			CoinDropScreen drop = SM.GetScreens().OfType<CoinDropScreen>().Single();
-			Func<string, Vector2> coin = name => ((Vector2[])typeof(CoinDropScreen).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(drop))[0];
+			Func<string, Vector2[]> coins = name => (Vector2[])typeof(CoinDropScreen).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(drop);
+			Vector2[] targets = coins("CoinTargets"), falling = coins("fallingCoins");
 			float lastY = float.NaN, lift = 0;
 			for (int i = 0; i < 1200 && SM.GetScreens().Contains(drop); i++)
 			{
 				Frame(0.01);
-				if (coin("CoinTargets").Y - lastY < 50) lift = Math.Max(lift, lastY - coin("fallingCoins").Y);
-				lastY = coin("fallingCoins").Y;
+				if (targets[0].Y - lastY < 50) lift = Math.Max(lift, lastY - falling[0].Y);
+				lastY = falling[0].Y;
 			}
 			Assert.InRange(lift, 1, 100);
 			int b, g, bi, be, f, gr, p;
