@@ -417,12 +417,12 @@ namespace IxdaRa
             DrawBorderedRect(fBounds, ButtonGradient, Color.White, ButtonBorder, ButtonBorderWidth);
             // In Detail the box art matches the header height; otherwise it fits the selected
             // button's inner height. Either way it is clamped to the current button height.
-            int bannerHeight = this.DisplayState == IxdaRa.DisplayState.Detail ? ButtonHeight : ButtonSelectHeight - (ButtonBorderWidth * 4);
-            int bannerHeight2 = Math.Min(fBounds.Height - (ButtonBorderWidth * 4), bannerHeight);
-            int bannerWidth = (int)(bannerHeight2 * ad.BoxAspect);
-            fBounds = new Rectangle(fBounds.X + (SelectorSize * 2) + ButtonBorderWidth, fBounds.Y + (ButtonBorderWidth * 2), bannerWidth, bannerHeight2);
+            int maxBoxHeight = this.DisplayState == IxdaRa.DisplayState.Detail ? ButtonHeight : ButtonSelectHeight - (ButtonBorderWidth * 4);
+            int boxHeight = Math.Min(fBounds.Height - (ButtonBorderWidth * 4), maxBoxHeight);
+            int boxWidth = (int)(boxHeight * ad.BoxAspect);
+            fBounds = new Rectangle(fBounds.X + (SelectorSize * 2) + ButtonBorderWidth, fBounds.Y + (ButtonBorderWidth * 2), boxWidth, boxHeight);
             Spb.Draw(ad.GetBox(), fBounds, Color.White);
-            Vector2 fPosition = new Vector2(fBounds.X + bannerWidth + (SelectorSize * 2), fBounds.Y);
+            Vector2 fPosition = new Vector2(fBounds.X + boxWidth + (SelectorSize * 2), fBounds.Y);
             Spb.DrawString(Font, ad.Title, fPosition, TitleText, 0, Vector2.Zero, FontScaleTitle, SpriteEffects.None, 0);
             if (this.DisplayState == IxdaRa.DisplayState.Detail && ad.Keywords != null)
                 Spb.DrawString(Font, ad.Keywords, fPosition + Vector2.UnitY * (Font.LineSpacing * FontScaleTitle), TitleText * .75f, 0, Vector2.Zero, FontScaleKeywords, SpriteEffects.None, 0);
