@@ -400,14 +400,14 @@ namespace IxdaRa
                 if (AdHeights[SelectedIndex] > threshold && AButtonTex != null)
                 {
                     Vector2 pos = new Vector2(descriptionBounds.X + (descriptionBounds.Width / 2) - 80, descriptionBounds.Bottom + 4 + 16);
-                    float effect = (AdHeights[SelectedIndex] - threshold) / (fMaxHeight - threshold);
-                    effect *= effect;
-                    Vector2 rot = new Vector2(AButtonTex.Width, AButtonTex.Height) * 0.5f;
-                    float size1 = 32f / AButtonTex.Width;
-                    float size2 = 32f / Font.LineSpacing;
-                    Spb.Draw(AButtonTex, pos, null, Color.White * effect, 0, rot, size1, SpriteEffects.None, 0f);
-                    Spb.DrawString(Font, "View Fullscreen", pos + Vector2.UnitX * 24, LongText * effect, 0,
-                         Vector2.UnitY * (1f + Font.LineSpacing / 2f), size2, SpriteEffects.None, 0);
+                    float fade = (AdHeights[SelectedIndex] - threshold) / (fMaxHeight - threshold);
+                    fade *= fade;
+                    Vector2 origin = new Vector2(AButtonTex.Width, AButtonTex.Height) * 0.5f;
+                    float buttonScale = 32f / AButtonTex.Width;
+                    float textScale = 32f / Font.LineSpacing;
+                    Spb.Draw(AButtonTex, pos, null, Color.White * fade, 0, origin, buttonScale, SpriteEffects.None, 0f);
+                    Spb.DrawString(Font, "View Fullscreen", pos + Vector2.UnitX * 24, LongText * fade, 0,
+                         Vector2.UnitY * (1f + Font.LineSpacing / 2f), textScale, SpriteEffects.None, 0);
                 }
             }
         }
@@ -429,11 +429,11 @@ namespace IxdaRa
             // Shows the "Details & Screenshots" prompt only on the selected ad in the list view.
             if (AButtonTex != null && Ads[SelectedIndex] == ad && DisplayState == DisplayState.Main)
             {
-                float size1 = 36f / AButtonTex.Height, size2 = 32f / Font.LineSpacing;
+                float buttonScale = 36f / AButtonTex.Height, textScale = 32f / Font.LineSpacing;
                 Vector2 fAButtonPos = new Vector2(bounds.Right - (36 + ButtonBorderWidth + 4), bounds.Top + 8);
-                Spb.Draw(AButtonTex, fAButtonPos, null, Color.White, 0, Vector2.Zero, size1, SpriteEffects.None, 0f);
-                Spb.DrawString(Font, "Details & \nScreenshots", fAButtonPos - new Vector2(size2 * Font.MeasureString("Details & ").X, 1), LongText * .94f,
-                   0, Vector2.Zero, size2, SpriteEffects.None, 0f);
+                Spb.Draw(AButtonTex, fAButtonPos, null, Color.White, 0, Vector2.Zero, buttonScale, SpriteEffects.None, 0f);
+                Spb.DrawString(Font, "Details & \nScreenshots", fAButtonPos - new Vector2(textScale * Font.MeasureString("Details & ").X, 1), LongText * .94f,
+                   0, Vector2.Zero, textScale, SpriteEffects.None, 0f);
             }
         }
         /// <summary>
