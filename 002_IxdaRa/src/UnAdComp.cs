@@ -223,9 +223,9 @@ namespace IxdaRa
                 // The list slides toward its target by a fixed step per update, 2/3 of the screen
                 // height every 60 updates (8 px at 720), and never overshoots.
                 if (Position.Y < TargPosition.Y)
-                    Position.Y = (float)Math.Min(TargPosition.Y, Position.Y + ((1f / 60f) * ScreenSize.Y * (2f / 3f)));
+                    Position.Y = Math.Min(TargPosition.Y, Position.Y + ((1f / 60f) * ScreenSize.Y * (2f / 3f)));
                 else if (Position.Y > TargPosition.Y)
-                    Position.Y = (float)Math.Max(TargPosition.Y, Position.Y - ((1f / 60f) * ScreenSize.Y * (2f / 3f)));
+                    Position.Y = Math.Max(TargPosition.Y, Position.Y - ((1f / 60f) * ScreenSize.Y * (2f / 3f)));
                 for (int i = 0; i < Ads.Length; i++)
                 {
                     float maxHeight = ButtonHeight;
@@ -385,7 +385,7 @@ namespace IxdaRa
             Rectangle descriptionBounds = new Rectangle(screenBounds.X, screenBounds.Y, screenBounds.Width / 2, screenBounds.Height);
             Rectangle fTextBounds = descriptionBounds;
             fTextBounds.X += (int)(ButtonBorderWidth * 2.5f);
-            fTextBounds.Width -= (int)(ButtonBorderWidth * 4);
+            fTextBounds.Width -= ButtonBorderWidth * 4;
             TextBox.DrawTextBox(Spb, Font, ad.LongDescription, fTextBounds, LongOptions);
             if (SsIx >= 0)
             {
