@@ -178,14 +178,14 @@ namespace IxdaRa
 			if (Screens != null)
 				return;
 
-			List<Texture2D> s = new List<Texture2D>();
+			List<Texture2D> screens = new List<Texture2D>();
 			// Loads prefix + "0", prefix + "1" and so on until the first load fails. A gap ends
 			// the list: if "fs2" is missing, "fs3" is never tried.
 			for (int i = 0; true; ++i)
 			{
 				try
 				{
-					s.Add(Content.Load<Texture2D>(ContentPrefix + "" + i));
+					screens.Add(Content.Load<Texture2D>(ContentPrefix + "" + i));
 				}
 				catch
 				{
@@ -194,7 +194,7 @@ namespace IxdaRa
 				}
 			}
 			// Screens becomes non-null even when empty, so later calls never retry loading.
-			Screens = s.ToArray();
+			Screens = screens.ToArray();
 		}
 
 		/// <summary>
