@@ -109,8 +109,7 @@ namespace IxdaRa.Util
 				resultBuilder.Append(split[i] + ' ');
 				curLineLength += (int)size + 1;
 			}
-			string result = resultBuilder.ToString();
-			return result;
+			return resultBuilder.ToString();
 		}
 		public struct TextBoxOptions
 		{
