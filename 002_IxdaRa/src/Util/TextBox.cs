@@ -100,11 +100,11 @@ namespace IxdaRa.Util
 				}
 				// Breaks the line when the pixel width divided by desiredLength changes from the
 				// stored line count.
-				int expectedLength = (int)((curLineLength + size) / desiredLength);
-				if (expectedLength != lineCount)
+				int expectedLineCount = (int)((curLineLength + size) / desiredLength);
+				if (expectedLineCount != lineCount)
 				{
 					resultBuilder.Append('\n');
-					lineCount = expectedLength;
+					lineCount = expectedLineCount;
 				}
 				resultBuilder.Append(split[i] + ' ');
 				curLineLength += (int)size + 1;
