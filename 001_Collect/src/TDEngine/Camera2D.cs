@@ -70,8 +70,7 @@ namespace TDEngine {
     }
     public Camera(Game g, Viewport drawBounds) {
       Game = g; View = drawBounds;
-      Vector2 vol = new Vector2((int)View.Width, (int)View.Height);
-      Vector2 nativeCenter = vol / 2f;
+      Vector2 vol = new Vector2(View.Width, View.Height);
       SpriteBatch = new SpriteBatch(g.GraphicsDevice);
       // At construction the world view equals the viewport size, so the scale starts at (1, 1).
       Vector2 scale = new Vector2(View.Width / vol.X, View.Height / vol.Y);
@@ -123,7 +122,7 @@ namespace TDEngine {
     }
 
     public void Draw(GameTime gt) {
-      GraphicsDevice prevDevice = Game.GraphicsDevice; Viewport prevPort = prevDevice.Viewport; Game.GraphicsDevice.Viewport = View;
+      Viewport prevPort = Game.GraphicsDevice.Viewport; Game.GraphicsDevice.Viewport = View;
       Rectangle wb = Bounds;
       SpriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.PointClamp, DepthStencilState.None, RasterizerState.CullCounterClockwise);
       for (int i = 0; i < DrawLayerCount; i++) {
