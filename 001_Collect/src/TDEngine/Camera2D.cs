@@ -70,11 +70,11 @@ namespace TDEngine {
     }
     public Camera(Game g, Viewport drawBounds) {
       Game = g; View = drawBounds;
-      Vector2 vol = new Vector2(View.Width, View.Height);
+      Vector2 viewSize = new Vector2(View.Width, View.Height);
       SpriteBatch = new SpriteBatch(g.GraphicsDevice);
       // At construction the world view equals the viewport size, so the scale starts at (1, 1).
-      Vector2 scale = new Vector2(View.Width / vol.X, View.Height / vol.Y);
-      CamInfo = new CameraRenderInfo(scale, Vector2.Zero, vol, SpriteBatch);
+      Vector2 scale = new Vector2(View.Width / viewSize.X, View.Height / viewSize.Y);
+      CamInfo = new CameraRenderInfo(scale, Vector2.Zero, viewSize, SpriteBatch);
       TargetLocation = Location;
       // Layer 0 is the default and holds most drawables, so it starts with a larger capacity.
       for (int i = 0; i < DrawLayerCount; i++) Layers[i] = new List<ICameraDrawable>(i == 0 ? 50 : 4);
