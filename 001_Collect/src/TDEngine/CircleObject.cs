@@ -58,23 +58,23 @@ namespace TDEngine
 
 		public override bool Collision(Vector2 p, float radius, out Vector2 correctiveVector)
 		{
-			float dist = Radius + radius, v;
-			Vector2 u = p - Center;
+			float combinedRadius = Radius + radius, distance;
+			Vector2 direction = p - Center;
 
 			// When the point sits exactly on the centre there is no direction to push, so it is
 			// pushed along +X by the full combined radius.
-			if (u == Vector2.Zero)
+			if (direction == Vector2.Zero)
 			{
-				correctiveVector = Vector2.UnitX * dist;
+				correctiveVector = Vector2.UnitX * combinedRadius;
 				return true;
 			}
 
-			v = u.Length();
-			u.Normalize();
+			distance = direction.Length();
+			direction.Normalize();
 			// The vector pushes the point away from the centre by the overlap. When there is no
 			// collision it is negative and points inward.
-			correctiveVector = u * (dist - v);
-			return v <= dist;
+			correctiveVector = direction * (combinedRadius - distance);
+			return distance <= combinedRadius;
 		}
 
 		public override bool Collision(Vector2 location, Vector2 size, out Vector2 correctiveVector)
