@@ -52,8 +52,7 @@ namespace TDEngine
 
 		public override bool Intersects(Vector2 p)
 		{
-			float v = (Center - p).Length();
-			return v <= radius;
+			return (Center - p).Length() <= radius;
 		}
 
 		public override bool Collision(Vector2 p, float radius, out Vector2 correctiveVector)
