@@ -148,7 +148,7 @@ namespace TDEngine
             else {
                 // if you are any other type of shape, then use a rectangular collision
                 // this doesnt catch every object, but should work for 99% of cases
-                Vector2 wh = new Vector2((float)Shape.BoundingRect.Width, (float)Shape.BoundingRect.Height);
+                Vector2 wh = new Vector2(Shape.BoundingRect.Width, Shape.BoundingRect.Height);
                 // Location is the centre, so the rectangle's corner sits half its width and height
                 // up and to the left of it.
                 return obj.Collision(Location - 0.5f * wh, wh, out temp);
