@@ -48,7 +48,7 @@ namespace TDEngine
 
         public PlayableAgent(PhysicalShape phys) : base(phys, Vector2.Zero, Vector2.Zero) {
             MaxSpeed = 200f;
-            TurnSpeed = (float)Math.PI;
+            TurnSpeed = MathHelper.Pi;
             Friction = 500;
             DesiredAngle = 0;
         }
