@@ -139,19 +139,19 @@ namespace TDEngine
         /// Tests if this object collides with another.
         /// </summary>
         /// <param name="obj">The object to test collision with.</param>
-        /// <param name="temp">Output parameter indicating the magnitude of the correction needed to resolve the intersection.</param>
+        /// <param name="correctiveVector">Output parameter indicating the magnitude of the correction needed to resolve the intersection.</param>
         /// <returns>True if this object collides with obj</returns>
-        protected bool collidesWith(PhysicalShape obj, out Vector2 temp) {
+        protected bool collidesWith(PhysicalShape obj, out Vector2 correctiveVector) {
             // if we are a circle, pass it to the Collision function as a circle collision
             if (Shape is CircleObject)
-                return obj.Collision(Location, Shape.BoundingRadius, out temp);
+                return obj.Collision(Location, Shape.BoundingRadius, out correctiveVector);
             else {
                 // if you are any other type of shape, then use a rectangular collision
                 // this doesnt catch every object, but should work for 99% of cases
                 Vector2 wh = new Vector2(Shape.BoundingRect.Width, Shape.BoundingRect.Height);
                 // Location is the centre, so the rectangle's corner sits half its width and height
                 // up and to the left of it.
-                return obj.Collision(Location - 0.5f * wh, wh, out temp);
+                return obj.Collision(Location - 0.5f * wh, wh, out correctiveVector);
             }
         }
     }
