@@ -115,8 +115,7 @@ namespace TDEngine
             angle = MathHelper.WrapAngle(angle + MathHelper.Lerp(-accu / 2, accu / 2, Utils.RandomFloat()));
 
             var velocity = new Vector2((float)Math.Cos(angle), (float)Math.Sin(angle)) * BulletSpeed;
-            var ret = new Projectile(location, velocity) { Tag = this };
-            return ret;
+            return new Projectile(location, velocity) { Tag = this };
         }
     }
 }

@@ -18,8 +18,8 @@ namespace TDEngine {
             // construction before the projectile can move.
             this = new Projectile();
             this.Position = position;
-            Vector2 v = this.Velocity = velocity;
-			this.Speed = v.Length();
+            this.Velocity = velocity;
+			this.Speed = velocity.Length();
         }
 
         public Projectile Move( float secs, float cellSizeX, float cellSizeY ) {
