@@ -45,9 +45,9 @@ namespace TDEngine
                 var loc = info.TransformWorldLocation(p.Position);
                 // The trail tail is where the projectile was 1/40 s ago; at speed 600 that is 15
                 // units back.
-                var tlocc = info.TransformWorldLocation(p.Position - p.Velocity * (1/40f));
+                var tailLoc = info.TransformWorldLocation(p.Position - p.Velocity * (1/40f));
                 
-                Util.Utils.DrawLine(info.SpriteBatch, loc, tlocc, 0.8f, color);
+                Util.Utils.DrawLine(info.SpriteBatch, loc, tailLoc, 0.8f, color);
                 info.SpriteBatch.Draw(
                     tex,
                     loc,
