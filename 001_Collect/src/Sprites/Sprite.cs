@@ -379,27 +379,27 @@ namespace Sprites {
 		#endregion
 
 		EventHandler
-			ae = null;
+			animationComplete = null;
 		/// <summary>
 		/// The add and remove accessors swap the delegate with CompareExchange and retry until no
 		/// other thread changed it in between.
 		/// </summary>
 		public event EventHandler AnimationComplete {
 			add {
-				EventHandler dg = ae;
+				EventHandler current = animationComplete;
 				EventHandler read;
 				do {
-					read = dg;
-					dg = System.Threading.Interlocked.CompareExchange( ref ae, ( EventHandler )Delegate.Combine( read, value ), read );
-				} while( dg != read );
+					read = current;
+					current = System.Threading.Interlocked.CompareExchange( ref animationComplete, ( EventHandler )Delegate.Combine( read, value ), read );
+				} while( current != read );
 			}
 			remove {
-				EventHandler dg = ae;
+				EventHandler current = animationComplete;
 				EventHandler read;
 				do {
-					read = dg;
-					dg = System.Threading.Interlocked.CompareExchange( ref ae, ( EventHandler )Delegate.Remove( read, value ), read );
-				} while( dg != read );
+					read = current;
+					current = System.Threading.Interlocked.CompareExchange( ref animationComplete, ( EventHandler )Delegate.Remove( read, value ), read );
+				} while( current != read );
 			}
 		}
 
@@ -451,8 +451,8 @@ namespace Sprites {
 						// A non-looping animation clears AnimationId on its last frame, which
 						// stops drawing and updates, and then raises AnimationComplete.
 						AnimationId = null;
-						if( ae != null ) {
-							ae( this, new EventArgs() );
+						if( animationComplete != null ) {
+							animationComplete( this, new EventArgs() );
 						}
 					}
 				}
