@@ -329,11 +329,11 @@ namespace Sprites {
 			if( !isInit ) {
 				throw new ArgumentException( "You must call Sprite.Init before creating." );
 			}
-			Sprite t;
-			if( !SpriteCache.TryGetValue( sheetId, out t ) ) {
+			Sprite template;
+			if( !SpriteCache.TryGetValue( sheetId, out template ) ) {
 				throw new ArgumentException( "No sheetId=" + sheetId );
 			}
-			return new Sprite( t.Id, t.SheetSourceFile, t.Animations.Values );
+			return new Sprite( template.Id, template.SheetSourceFile, template.Animations.Values );
 		}
 
 
@@ -372,8 +372,8 @@ namespace Sprites {
 			Id = id;
 			SheetSourceFile = sheetSourceFile;
 			Sheet = game.Content.Load<Texture2D>( sheetSourceFile );
-			foreach( var a in anims ) {
-				Animations.Add( a.Id, a );
+			foreach( var anim in anims ) {
+				Animations.Add( anim.Id, anim );
 			}
 		}
 		#endregion
@@ -501,14 +501,14 @@ namespace Sprites {
 			if( AnimationId == null || AnimationFrame < 0 || AnimationFrame >= Animations[AnimationId].Frames.Length ) {
 				return;
 			}
-			SpriteFrame df = Animations[AnimationId].Frames[AnimationFrame];
+			SpriteFrame frame = Animations[AnimationId].Frames[AnimationFrame];
 			// The origin is the center of the frame, so rotation and scale act around the draw
 			// position.
-			Vector2 origin = new Vector2( df.SourceFrame.Width / 2f, df.SourceFrame.Height / 2f );
+			Vector2 origin = new Vector2( frame.SourceFrame.Width / 2f, frame.SourceFrame.Height / 2f );
 			// FrameOffset is given in source pixels and is scaled together with the sprite.
 			var offset = scale * FrameOffset;
 
-			sb.Draw( this.Sheet, position + offset, df.SourceFrame, FrameColor * alpha, FrameRotation + rotation, origin, scale * FrameScale, df.FlipEffects, 0 );
+			sb.Draw( this.Sheet, position + offset, frame.SourceFrame, FrameColor * alpha, FrameRotation + rotation, origin, scale * FrameScale, frame.FlipEffects, 0 );
 		}
 	}
 }
