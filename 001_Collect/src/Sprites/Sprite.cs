@@ -249,14 +249,14 @@ namespace Sprites {
 				throw new System.Exception( "Cannot use both pos and rect to define frame" );
 			}
 			Rectangle rect = Rectangle.Empty;
-			Vector2 tmp;
-			Vector4 tmp4;
+			Vector2 pos;
+			Vector4 rectValues;
 			if( xml["pos"] != null ) {
-				tmp = Util.Utils.ParseVector2( xml["pos"] );
-				rect = new Rectangle( ( int )tmp.X * framesize.X + offset.X, ( int )tmp.Y * framesize.Y + offset.Y, framesize.X, framesize.Y );
+				pos = Util.Utils.ParseVector2( xml["pos"] );
+				rect = new Rectangle( ( int )pos.X * framesize.X + offset.X, ( int )pos.Y * framesize.Y + offset.Y, framesize.X, framesize.Y );
 			} else if( xml["rect"] != null ) {
-				tmp4 = Util.Utils.ParseVector4( xml["rect"] );
-				rect = new Rectangle( ( int )tmp4.X, ( int )tmp4.Y, ( int )tmp4.Z, ( int )tmp4.W );
+				rectValues = Util.Utils.ParseVector4( xml["rect"] );
+				rect = new Rectangle( ( int )rectValues.X, ( int )rectValues.Y, ( int )rectValues.Z, ( int )rectValues.W );
 			} else {
 				throw new System.Exception( "frame must define pos or rect" );
 			}
