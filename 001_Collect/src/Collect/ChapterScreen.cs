@@ -137,7 +137,7 @@ Levels, if you will. This Gun is now Level 2, and after two more upgrades it wil
 make.' NAME frowned as HE contemplated the amount of Gold HE would need to continue upgrading HIS Guns. 
 'The Zombis will die of old age before I can buy all these upgrades,' HE mumbled. Rusti grinned and said,
 'I guess it's time for me to share my last secret with you. But this one could cost your life, so I need
-to make sure you are a Gold-Gathering Master. When you have found " + 150 + @" Gold Coins total, I'll show you the path to riches and dangers beyond comprehension!'
+to make sure you are a Gold-Gathering Master. When you have found " + ChapterMonitoring.CoinsToUnlockHard + @" Gold Coins total, I'll show you the path to riches and dangers beyond comprehension!'
 ",
         // Chapter 11 
         @"

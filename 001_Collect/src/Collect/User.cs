@@ -51,7 +51,7 @@ namespace Collect
                 // Both a chapter of at least 9 and more than 150 all-time coins are required.
                 // Coins already spent still count toward the 150.
                 if (ChapterMonitoring.GetCurrentChapter(Gamertag) < 9) { return false; }
-                else return TotalCoins > 150;
+                else return TotalCoins > ChapterMonitoring.CoinsToUnlockHard;
             }
         }
 

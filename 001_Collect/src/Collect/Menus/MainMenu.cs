@@ -97,7 +97,7 @@ namespace Collect.Menus
             }
             else if (cmd == "Buy Guns")
 			{
-				if (ChapterMonitoring.GetCurrentChapter(profile.Gamertag) == 5) {
+				if (ChapterMonitoring.GetCurrentChapter(profile.Gamertag) == ChapterMonitoring.ChapterIxPreventsGunPurch) {
 					menu.Owner.AddScreen(new MessageBoxScreen("You simply MUST try out my enchanted Gear!\nI won't take No for an answer!"), pi);
 					return;
 				}
