@@ -273,7 +273,7 @@ namespace Collect
                 statMins[i] = float.MaxValue;
             
             // for each kind of gun
-            for (int gunIndex = 0; gunIndex < 5; ++gunIndex) {
+            for (int gunIndex = 0; gunIndex < GunCount; ++gunIndex) {
                 // initialize each stat
                 for (int gunLevel = 0; gunLevel < Stats[gunIndex].Length; ++gunLevel) {
                     // Power, Accuracy, ShotsPerSec, ZoomDist, SlowdownFactor

@@ -132,7 +132,7 @@ namespace Collect
                 baseRv = 6;
             if (gunsBought == 4)
                 baseRv = 7;
-            if (gunsBought == 5)
+            if (gunsBought == GunData.GunCount)
                 baseRv = 8;
             if (gunsUpgraded > 0)
                 baseRv = 9;
@@ -149,7 +149,7 @@ namespace Collect
             }
             // Every gear bit is set and all five guns are maxed.
             if ((u.GearBought == ((1 << GearShop.GearNames.Length) - 1)) &&
-                    gunsMaxxed == 5)
+                    gunsMaxxed == GunData.GunCount)
                     baseRv = 12;
         }
         return baseRv;

@@ -184,7 +184,7 @@ namespace Collect {
                 Conditions[1] |= ((GS.Players[ix].Controller == GS.ControllingPlayer) &&
                     GS.Players[ix].UData != null && GS.Players[ix].UData.EnemiesKilledTotal > 0);
                 if(GS.Players[ix].UData != null) {
-                    for(int gn = 0; gn < 5 &&
+                    for(int gn = 0; gn < GunData.GunCount &&
                         (!Conditions[4] || !Conditions[5]); gn++) {
                         // gn > 0 means owning any gun besides the pistol sets flag 4.
                         Conditions[4] |= gn > 0 && GS.Players[ix].UData.GunLevels[gn] > 0;

@@ -104,7 +104,7 @@ namespace Collect.Menus
 				// Stays false when there is no profile. Otherwise it is true only if all five guns
 				// have a level above zero.
 				bool allMaxed = profile != null;
-				for (int i = 0; i < 5 && allMaxed != false; i++)
+				for (int i = 0; i < GunData.GunCount && allMaxed != false; i++)
 					allMaxed &= profile.GunLevels[i] > 0;
 				menu.Owner.AddScreen(new GunShopMenu(allMaxed), pi);
 			}

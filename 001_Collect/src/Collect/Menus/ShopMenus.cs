@@ -38,7 +38,7 @@ namespace Collect.Menus
 			this.AllowDetails = showDetails;
 
 			// The entry list and purchase logic assume exactly five guns.
-			if (GunNames.Length != 5)
+			if (GunNames.Length != GunData.GunCount)
 				throw new InvalidOperationException( "Wait wait wait... too many guns, not enough updates" );
 		}
 
@@ -65,7 +65,7 @@ namespace Collect.Menus
 				usr = Gamer.SignedInGamers[base.ControllingPlayer.Value].Tag as User;
 			}
 
-			for (int i = 0; i < 5; ++i)
+			for (int i = 0; i < GunData.GunCount; ++i)
 			{
 				// With no User every gun shows as unowned at level 0.
 				base.MenuEntries.Add( new GunShopMenuItem( i, usr != null ? usr.GunLevels[i] : 0, AllowDetails ) );
@@ -203,7 +203,7 @@ namespace Collect.Menus
 			{
 				// Starts at 1 for the pistol at index 0; the loop counts only the other four guns.
 				Int32 itemsOwned = 1;
-				for (Int32 i = 1; i < 5; ++i)
+				for (Int32 i = 1; i < GunData.GunCount; ++i)
 				{
 					if (u.GunLevels[i] > 0)
 						++itemsOwned;
