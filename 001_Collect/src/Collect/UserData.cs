@@ -49,7 +49,7 @@ namespace Collect {
             HScores.fillPageThatContainsGamertagFromFullList(0, OneEntryTmp, gamertag);
             User u = null;
             if (OneEntryTmp[0] != null && OneEntryTmp[0].Gamertag == gamertag 
-                && OneEntryTmp[0].Tags.Length==102) {
+                && OneEntryTmp[0].Tags.Length==User.TotalBytes) {
                 u = User.CreateFromScoreEntry(OneEntryTmp[0], VersionNumber);
             }
             CachedData[gamertag] = u;
@@ -270,8 +270,8 @@ namespace Collect {
                     }
                     // A profile entry is 102 tag bytes in the current format, which GetUserData
                     // also requires.
-                    if (highscores.GetTagCount(0) != 102) 
-                        highscores.SetTagCount(0, 102);
+                    if (highscores.GetTagCount(0) != User.TotalBytes) 
+                        highscores.SetTagCount(0, User.TotalBytes);
                     for(int i=1; i<=8; i++)
                         resaveToUpgrade|=setTagsForList((ListData)i);
                     }
@@ -280,7 +280,7 @@ namespace Collect {
                 if(resaveToUpgrade) SaveAll();
             } catch {
                 highscores = new TopScoreListContainer(Lists, MaxSize);
-                highscores.SetTagCount(0, 102);
+                highscores.SetTagCount(0, User.TotalBytes);
                 for(int i=1; i<=8; i++) setTagsForList((ListData)i);
             }
         }
