@@ -31,7 +31,7 @@ namespace Collect.Menus {
       }
       else if (input.IsMenuCancel(ControllingPlayer, out idx)) {
         // Cancelling puts the previewed music volume back to the saved one.
-        if (!IsSfx) { try { MediaPlayer.Volume = Sounds.SavedMusicVolume * 0.4f; } catch { } }
+        if (!IsSfx) { try { MediaPlayer.Volume = Sounds.SavedMusicVolume * Sounds.MusicMultiplier; } catch { } }
         OnCancel(idx);
       }
 
@@ -47,7 +47,7 @@ namespace Collect.Menus {
           Sounds.Play(SoundEffects.MenuMove);
           Sounds.SavedEffectVolume = oldSfx;
         }
-        else { try { MediaPlayer.Volume = val * 0.4f; } catch { } }
+        else { try { MediaPlayer.Volume = val * Sounds.MusicMultiplier; } catch { } }
       }
     }
 
@@ -58,7 +58,7 @@ namespace Collect.Menus {
       }
       else {
         Sounds.SavedMusicVolume = val;
-        try { MediaPlayer.Volume = val * 0.4f; } catch { }
+        try { MediaPlayer.Volume = val * Sounds.MusicMultiplier; } catch { }
       }
       Sounds.SaveSettings();
       ExitScreen();
