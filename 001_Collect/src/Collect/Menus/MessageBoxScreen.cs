@@ -221,7 +221,7 @@ namespace Collect.Menus
 			Rectangle botDest = botHead;
 			// Moves the top head 100 px, the height of one segment, above the fill so the two
 			// pieces meet.
-			topDest.Offset( rect.X, rect.Y - 100 );
+			topDest.Offset( rect.X, rect.Y - TEXH );
 			botDest.X = rect.X;
 			botDest.Y = rect.Bottom;
 			
