@@ -96,7 +96,7 @@ namespace Collect.Menus {
             }
             if (join) {
                 // Character values 15-18 map to index 0-3, the same offset used for DwarfNames.
-                LastSelectedPlayerIx = (int)Chars[(int)ControllingPlayer.Value] - 15;
+                LastSelectedPlayerIx = Chars[(int)ControllingPlayer.Value] - CharacterTypes.Ballin;
                 DoneSelecting(this, new System.EventArgs());
             }
             else if (escape) ExitScreen();
@@ -137,8 +137,8 @@ namespace Collect.Menus {
             int j = 0;
             while (j < Chars.Length) {
                 for (j = 0; j < Chars.Length; j++) {
-                    if ((int)ret > 18) ret = CharacterTypes.Ballin;
-                    if ((int)ret < 15) ret = CharacterTypes.Lamp;
+                    if (ret > CharacterTypes.Lamp) ret = CharacterTypes.Ballin;
+                    if (ret < CharacterTypes.Ballin) ret = CharacterTypes.Lamp;
                     if (i != j && ret == Chars[j]) {
                         if (dir == 0) dir = 1;
                         ret = (CharacterTypes)(((int)ret) + dir);
@@ -187,7 +187,7 @@ namespace Collect.Menus {
                 // Chars indexes PreviewSprites directly, so a joined slot must hold a valid
                 // character value.
                 PreviewSprites[(int)Chars[i]].Draw(Owner.SpriteBatch, cent, alph, 0, Vector2.One*2);
-                string charName=ChapterScreen.DwarfNames[(int)Chars[i]-15];
+                string charName=ChapterScreen.DwarfNames[Chars[i]-CharacterTypes.Ballin];
                 Owner.SpriteBatch.DrawString(Owner.Font, charName, cent+Vector2.UnitY*100, Color.White, 0,
                                 Util.Utils.GetCenter(Owner.Font, charName), 1, SpriteEffects.None, 0);
                 }
