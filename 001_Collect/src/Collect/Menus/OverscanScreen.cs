@@ -37,7 +37,7 @@ namespace Collect.Menus
 			PlayerIndex p;
 			// Checks all four pads and keyboards, but skips every index other than the controlling
 			// player when one is set.
-			for (int i = 0; i < 4; i++)
+			for (int i = 0; i < InputState.MaxInputs; i++)
 			{
 				if (ControllingPlayer.HasValue && ((int)ControllingPlayer.Value) != i)
 					continue;
