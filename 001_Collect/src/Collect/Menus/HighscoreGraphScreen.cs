@@ -297,10 +297,10 @@ namespace Collect.Menus {
             cur = lefttop;
             Owner.SpriteBatch.DrawString(font, 0 + "",
                 cur, AxesColor,
-                (float)Math.PI / -8.0f, Utils.GetCenter(font, 0 + "") * 2, .9f, SpriteEffects.None, 0);
+                MathHelper.Pi / -8.0f, Utils.GetCenter(font, 0 + "") * 2, .9f, SpriteEffects.None, 0);
             Owner.SpriteBatch.DrawString(font, HighScore + "",
                 lefttop + Vector2.UnitX * GraphSize, AxesColor,
-                (float)Math.PI / -8.0f,
+                MathHelper.Pi / -8.0f,
                 Utils.GetCenter(font, HighScore + "") * 2, .9f, SpriteEffects.None, 0);
             cur.X += step;
             if(Scorestep > 0) {
@@ -309,7 +309,7 @@ namespace Collect.Menus {
                     Utils.DrawLine(Owner.SpriteBatch, cur - offset, cur - offset - Vector2.UnitY * GraphSize.Y * .9f, 1, AxesColor);
                     Owner.SpriteBatch.DrawString(font, ix + "",
                         cur, AxesColor,
-                        (float)Math.PI / -8.0f, Utils.GetCenter(font, ix + "") * 2, .9f, SpriteEffects.None, 0);
+                        MathHelper.Pi / -8.0f, Utils.GetCenter(font, ix + "") * 2, .9f, SpriteEffects.None, 0);
                     cur.X += step;
                 }
             }
