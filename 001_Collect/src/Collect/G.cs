@@ -327,7 +327,7 @@ namespace Collect
         private void updateUptime()
         {
             PlayerIndex pi;
-            for (pi = PlayerIndex.One; (int)pi <= (int)PlayerIndex.Four; pi++)
+            for (pi = PlayerIndex.One; pi <= PlayerIndex.Four; pi++)
             {
                 if (Gamer.SignedInGamers[pi] != null && Gamer.SignedInGamers[pi].Tag != null)
                 {

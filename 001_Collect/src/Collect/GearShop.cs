@@ -26,7 +26,7 @@ namespace Collect {
       get {
         var idx = ControllingPlayer.Value;
         var gm = Gamer.SignedInGamers[idx];
-        return gm == null ? null : ((Gamer)gm).Tag as User;
+        return gm == null ? null : gm.Tag as User;
       }
     }
     public override void LoadContent() {

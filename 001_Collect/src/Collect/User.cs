@@ -232,7 +232,7 @@ namespace Collect
 
                         user.TotalCoins = br.ReadUInt64();
                         user.DaysPlayed = br.ReadUInt16();
-                        user.UptimeMins = (ulong)br.ReadUInt64();
+                        user.UptimeMins = br.ReadUInt64();
 
                         for (int i = 0; i < user.MinsTracked.Length; ++i)
                         {
@@ -293,7 +293,7 @@ namespace Collect
 
                         user.TotalCoins = br.ReadUInt64();
                         user.DaysPlayed = br.ReadUInt16();
-                        user.UptimeMins = (ulong)br.ReadUInt64();
+                        user.UptimeMins = br.ReadUInt64();
 
                         for (int i = 0; i < user.MinsTracked.Length; ++i)
                         {
@@ -350,7 +350,7 @@ namespace Collect
 
                         user.TotalCoins = br.ReadUInt64();
                         user.DaysPlayed = br.ReadUInt16();
-                        user.UptimeMins = (ulong)br.ReadUInt64();
+                        user.UptimeMins = br.ReadUInt64();
 
                         for (int i = 0; i < user.MinsTracked.Length; ++i)
                         {

@@ -159,7 +159,7 @@ namespace Collect.Menus
 		{
 			// This pulses between 0.2 and 0.95 on a two-second cycle, and drives the flashing of
 			// the upgrade preview and the arrow.
-			float newAlph = .2f+.75f*MathHelper.SmoothStep(0, 1, (float)(Math.Abs(1000*(gameTime.TotalGameTime.Seconds%2) - gameTime.TotalGameTime.Milliseconds) / 1000.0f));
+			float newAlph = .2f+.75f*MathHelper.SmoothStep(0, 1, Math.Abs(1000*(gameTime.TotalGameTime.Seconds%2) - gameTime.TotalGameTime.Milliseconds) / 1000.0f);
 			Owner.SpriteBatch.Begin(SpriteSortMode.Deferred, null, SamplerState.PointClamp, null, null);
 			MainMenu.DrawPlayerCoins(this, new Vector2(1090, 512), false);
 

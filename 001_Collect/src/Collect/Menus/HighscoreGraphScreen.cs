@@ -326,7 +326,7 @@ namespace Collect.Menus {
             for(int index = 0; index < Buckets.Length; index++) {
                 // Bars above BucketMax are clamped to full height. A BucketMax of 0 (no scores at
                 // all) gives NaN or infinity here.
-                float heightPercentage = (float)Math.Min(1, ((float)Buckets[index] / (float)BucketMax));
+                float heightPercentage = Math.Min(1, ((float)Buckets[index] / (float)BucketMax));
                 if(index != MyBucket) {
                     Utils.DrawLine(Owner.SpriteBatch, cur + down, cur + down * (1 - heightPercentage), barWidth - 1,
                         Color.Black * .42f);
