@@ -144,7 +144,7 @@ namespace Collect
                     zoomMult = 1.14f;
             }
                         
-            var ret = new UpgradableGun(
+            return new UpgradableGun(
                 p,
                 Stats[weaponIndex][Math.Max(0, gunLevel-1)],
                 onFire,
@@ -152,8 +152,6 @@ namespace Collect
                 zoomMult,
                 slowMult
             );
-            
-            return ret;
         }
         
         public static void DrawGun(SpriteBatch sb, int gunId, Vector2 location, float alpha, Vector2 scale)

@@ -53,8 +53,7 @@ namespace Collect
         
         protected override Projectile[] OnFire(Vector2 location, float angle)
         {
-            var ret = OnFireFunc(this, location, angle);
-            return ret;
+            return OnFireFunc(this, location, angle);
         }
         
         public override Projectile[] Update(GameTime gt, Vector2 location, float angle, bool triggerAim, bool triggerFire)

@@ -278,7 +278,7 @@ namespace Collect.Menus
 
                 // Rescales on the first frame and then once every 21 frames. The counter counts
                 // down from 20 to 0 before the next rescale.
-                int i; if ((i = dontResizeEveryFrame--) <= 0)
+                if (dontResizeEveryFrame-- <= 0)
                 {
 					if( (dontResizeEveryFrame = 20) > 0 )
 						SetMenuTextScale(1.42f);
