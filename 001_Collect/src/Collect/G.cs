@@ -226,7 +226,7 @@ namespace Collect
         {
             Texture2D tex = null;
 
-            Texture2D tileTextures = Content.Load<Texture2D>(string.Format(WallTexFormat, dir));
+            Texture2D wallTexture = Content.Load<Texture2D>(string.Format(WallTexFormat, dir));
 
             Point lowestChunk = Point.Zero;
 
@@ -280,17 +280,17 @@ namespace Collect
             }
 
             TDEngine.RectangleObject[] wallRects 
-                = TDEngine.LevelWalls.CreateWallsFromTexture(tileTextures, 16, Color.Black);
+                = TDEngine.LevelWalls.CreateWallsFromTexture(wallTexture, 16, Color.Black);
 
             TDEngine.RectangleObject[] extraWallRects
-                = TDEngine.LevelWalls.CreateWallsFromTexture(tileTextures, 16, Color.Blue);
+                = TDEngine.LevelWalls.CreateWallsFromTexture(wallTexture, 16, Color.Blue);
 
             // Extra walls come first. allWallRects and wallRects are passed as separate layers to
             // DwarfLevel.
             TDEngine.RectangleObject[] allWallRects = extraWallRects.Concat(wallRects).ToArray();
 
             TDEngine.RectangleObject[] pathNodeBoxes 
-                = TDEngine.LevelWalls.CreateWallsFromTexture(tileTextures, 16, Color.Yellow);
+                = TDEngine.LevelWalls.CreateWallsFromTexture(wallTexture, 16, Color.Yellow);
 
             // Each yellow box becomes one path node at its centre.
             Vector2[] pathNodes = new Vector2[pathNodeBoxes.Length];
@@ -311,15 +311,15 @@ namespace Collect
         {
             // Uptime and save checks react only when the UTC minute number changes, not when a set
             // time has passed.
-            int minChange = DateTime.UtcNow.Minute;
-            if (minChange != curMinute)
+            int minute = DateTime.UtcNow.Minute;
+            if (minute != curMinute)
             {
-                curMinute = minChange;
+                curMinute = minute;
                 // Adds one minute to every signed-in gamer whose Tag holds a User.
                 updateUptime();
             }
 
-            updateSaveInterval(minChange);
+            updateSaveInterval(minute);
 
             base.Update(gameTime);
         }
