@@ -108,13 +108,13 @@ namespace Collect {
             byte[] tags = new byte[HSTagOther + HSTagBytesPerPlayer * (totalPlayers - 1)];
             // This counts the empty seats among the others, and it is written first so a reader
             // knows how many names follow.
-            byte notInBase26 = 0;
-            for (int i = 0; i < otherGts.Length; i++) if (otherGts[i] == null) notInBase26++;
+            byte emptySeats = 0;
+            for (int i = 0; i < otherGts.Length; i++) if (otherGts[i] == null) emptySeats++;
             using (var ms = new MemoryStream(tags)) using (var bw = new BinaryWriter(ms)) {
-                    bw.Write(notInBase26);
+                    bw.Write(emptySeats);
                     // Names are written only while some seat is filled; each goes out as a
                     // length-prefixed BinaryWriter string into the fixed buffer.
-                    if (notInBase26 < totalPlayers - 1)
+                    if (emptySeats < totalPlayers - 1)
                         for (int i = 0; i < otherGts.Length; i++)
                             if (otherGts[i] != null && otherGts[i] != gt && otherGts[i].Trim().Length>0) bw.Write(otherGts[i]);
                 }
@@ -290,10 +290,10 @@ namespace Collect {
         /// </summary>
         private bool setTagsForList(ListData list) {
             int k = (int)list;
-            int x=((k-1)%4)*HSTagBytesPerPlayer;
-            if(x>0) x+=HSTagOther;
-            if (HScores.GetTagCount(k)==x) return false;
-            HScores.SetTagCount(k, x);
+            int tagCount=((k-1)%4)*HSTagBytesPerPlayer;
+            if(tagCount>0) tagCount+=HSTagOther;
+            if (HScores.GetTagCount(k)==tagCount) return false;
+            HScores.SetTagCount(k, tagCount);
             return true;
         }
         private int checkVersion(IsolatedStorage iso) {
