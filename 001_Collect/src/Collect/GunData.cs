@@ -210,11 +210,11 @@ namespace Collect
             if (sniper.SniperBurst != null) {
                 // Delay before each follow-up sniper shot. Level 0 gives 5*15 = 75 ms and level 3
                 // gives 2*18 = 36 ms.
-                var durataionBetween = TimeSpan.FromMilliseconds((5 - sniper.GData.UpgradeLevel) * (15 + sniper.GData.UpgradeLevel));
+                var durationBetween = TimeSpan.FromMilliseconds((5 - sniper.GData.UpgradeLevel) * (15 + sniper.GData.UpgradeLevel));
                 // Arms one timer per burst slot; UpgradableGun.Update counts them down one after
                 // another.
                 for (int i = 0; i < sniper.SniperBurst.Length; ++i)
-                    sniper.SniperBurst[i] = durataionBetween;
+                    sniper.SniperBurst[i] = durationBetween;
             }
             
             return fireStandardShot(sniper, loc, ang);
@@ -236,11 +236,11 @@ namespace Collect
             var gcs = pjm.GridCellSize;
             for (int i = 0; i < RocketBlastParticles; ++i) {
                 var rnd = Utils.RandomFloat();
-                var ppp = Utils.RandomFloat() * dist + vel;
+                var speed = Utils.RandomFloat() * dist + vel;
                 // Each fragment's direction lies on the chord between two neighbouring ring
                 // points, and its speed falls between 300 and 380.
-                var vecc = ppp * Vector2.Lerp(RingPoints[i], RingPoints[(i+1)%RocketBlastParticles], rnd);
-                BlastTmp[i] = new Projectile(hitLoc, vecc) {
+                var velocity = speed * Vector2.Lerp(RingPoints[i], RingPoints[(i+1)%RocketBlastParticles], rnd);
+                BlastTmp[i] = new Projectile(hitLoc, velocity) {
                     Tag = new ProjTag(sourceTag.Player, gun) { IsRocketBlast = true }
                 };
                 BlastTmp[i].DistanceToLive = blastLen;
