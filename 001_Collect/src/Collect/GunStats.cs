@@ -33,8 +33,8 @@ namespace Collect {
       float effic = 8*(2*SlowdownFactor-1/2f) + (float)Math.Pow(ZoomDist, pow)/400;
       // The final score weights offense at 84% and mobility plus zoom at 16%.
       float strength = 0.84f * offense + 0.16f * effic;
-      var ret = "{0,-9} Lv{1}: {2,5:0.0} {3,4}c  ({4,4:0.0}*{5,4:0.0}*{6,4:0.00})={7,6:0.00}, Speed({8:0.00})*Zoom({9,4})={10,6:0.00}";
-      return String.Format(ret, GunData.GunNames[WeaponIndex], UpgradeLevel, strength,
+      var format = "{0,-9} Lv{1}: {2,5:0.0} {3,4}c  ({4,4:0.0}*{5,4:0.0}*{6,4:0.00})={7,6:0.00}, Speed({8:0.00})*Zoom({9,4})={10,6:0.00}";
+      return String.Format(format, GunData.GunNames[WeaponIndex], UpgradeLevel, strength,
         GunData.GunLevelPrices[WeaponIndex][UpgradeLevel], Power, ShotsPerSec, Accuracy, offense, 
         SlowdownFactor, ZoomDist, effic);
     }

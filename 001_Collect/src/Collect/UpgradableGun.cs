@@ -61,14 +61,14 @@ namespace Collect
             Projectile[] shots = null;
             var ret = base.Update(gt, location, angle, triggerAim, triggerFire);
             if (SniperBurst != null) {
-                var go = 0;
+                var slot = 0;
                 // Finds the first burst timer still running; spent slots stay at or below zero
                 // until fireRifle rearms them.
-                for (; go < SniperBurst.Length && SniperBurst[go] <= TimeSpan.Zero; ++go) ;
-                if (go < SniperBurst.Length) {
-                    var cur = SniperBurst[go];
+                for (; slot < SniperBurst.Length && SniperBurst[slot] <= TimeSpan.Zero; ++slot) ;
+                if (slot < SniperBurst.Length) {
+                    var cur = SniperBurst[slot];
                     cur = cur.Subtract(gt.ElapsedGameTime);
-                    SniperBurst[go] = cur;
+                    SniperBurst[slot] = cur;
                     if (cur <= TimeSpan.Zero)
                         shots = new[] { CreateShot(location, angle) };
                 }
