@@ -196,19 +196,19 @@ namespace Collect
         private void HandleInput()
         {
             Inp.Update();
-            PlayerIndex waste;
+            PlayerIndex pad;
             // Input is ignored for the first 10 frames, so a button held at the moment of the
             // crash does not act.
             if( delayFrames-- > 0 ) return;
 
-            if( Inp.IsNewButtonPress( Buttons.A, null, out waste ) )
+            if( Inp.IsNewButtonPress( Buttons.A, null, out pad ) )
             {
                 exit = true;
                 return;
             }
-            if( Inp.IsNewButtonPress( Buttons.X, null, out waste ) )
+            if( Inp.IsNewButtonPress( Buttons.X, null, out pad ) )
             {
-                sendCrashReport( waste );
+                sendCrashReport( pad );
             }
         }
         /// <summary>
