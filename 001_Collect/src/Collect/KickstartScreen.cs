@@ -61,10 +61,10 @@ namespace Collect
 			// Days are truncated from TotalDays while hours come from the Hours component. After
 			// the end time every field goes negative.
 			int days = (int)diff.TotalDays;
-			int time = diff.Hours;
+			int hours = diff.Hours;
 			int min = diff.Minutes;
 			int sec = diff.Seconds;
-			string str = string.Format("{0:00}:{1:00}:{2:00}:{3:00}", days, time, min, sec);
+			string str = string.Format("{0:00}:{1:00}:{2:00}:{3:00}", days, hours, min, sec);
 			Owner.SpriteBatch.Begin(SpriteSortMode.Deferred, null, SamplerState.PointClamp, null, null);
 			Owner.SpriteBatch.Draw(bgimg, Vector2.Zero, Color.White);
 			Owner.SpriteBatch.Draw(animTex, new Vector2(878, 087), Color.White);
