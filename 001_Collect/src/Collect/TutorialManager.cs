@@ -223,13 +223,13 @@ namespace Collect {
                 return;
             }
             SpriteFont spf = G.Inst.Fonts[3];
-            string n = Tuts[tutix].Text;
+            string text = Tuts[tutix].Text;
             // Word-wrapping is cached per text in a static dictionary, so each string is measured
             // only once for all managers.
-            if(!FormattedTuts.ContainsKey(n)) {
-                string swid = n;
-                Utils.MeasureTextBox(spf, ref swid, 760, 1);
-                FormattedTuts[n] = swid;
+            if(!FormattedTuts.ContainsKey(text)) {
+                string wrapped = text;
+                Utils.MeasureTextBox(spf, ref wrapped, 760, 1);
+                FormattedTuts[text] = wrapped;
             }
             // Fades in over the first half second and out over the last half second. At 8.2 s, the
             // tip is fully opaque from 0.5 s to 7.7 s.
@@ -239,12 +239,12 @@ namespace Collect {
                 (float)(TutMax - tuttime).Milliseconds / 500f :
                 1;
             // A drop shadow offset by 2.5 px, with alpha squared so it fades faster than the text.
-            spb.DrawString(spf, FormattedTuts[n], tutorialPos + Vector2.One * 2.5f,
-                Color.Black * (.4f * alpha * alpha), 0, Utils.GetCenter(spf, FormattedTuts[n]),
+            spb.DrawString(spf, FormattedTuts[text], tutorialPos + Vector2.One * 2.5f,
+                Color.Black * (.4f * alpha * alpha), 0, Utils.GetCenter(spf, FormattedTuts[text]),
                 1.2f, SpriteEffects.None, 0);
-            spb.DrawString(spf, FormattedTuts[n], tutorialPos,
+            spb.DrawString(spf, FormattedTuts[text], tutorialPos,
                 Color.White * alpha, 0,
-                Utils.GetCenter(spf, FormattedTuts[n]), 1.2f, SpriteEffects.None, 0);
+                Utils.GetCenter(spf, FormattedTuts[text]), 1.2f, SpriteEffects.None, 0);
         }
 
         private void LoadData(string gt) {
