@@ -138,13 +138,13 @@ namespace Collect
                 baseRv = 9;
             if (baseRv == 9 && u.IsHardUnlocked)
                 baseRv = 10;
-            bool fhn = u.GamesFinishedH > 0 || u.GamesRetiredH > 0;
+            bool playedHard = u.GamesFinishedH > 0 || u.GamesRetiredH > 0;
             // Hard-mode activity also counts any hard high score on levels 1 to 4.
-            for(int i = 0; i < 4 && !fhn; i++)
-                fhn = u.GetHighScoreDay(true, i+1) > 0 || u.GetHighScoreAll(true, i+1) > 0;
+            for(int i = 0; i < 4 && !playedHard; i++)
+                playedHard = u.GetHighScoreDay(true, i+1) > 0 || u.GetHighScoreAll(true, i+1) > 0;
             if (chapp == 10)
             {
-                if (fhn)
+                if (playedHard)
                     baseRv = 11;
             }
             // Every gear bit is set and all five guns are maxed.
