@@ -84,7 +84,7 @@ namespace Collect.Menus {
                 }
                 count += ScoresBuf.Length;
             }
-            ulong tmpl = 0;
+            ulong playerCoins = 0;
 
 
             ulong below = 0;
@@ -96,13 +96,13 @@ namespace Collect.Menus {
             // the .25 is lost to float rounding, so the index is also capped at the last bucket.
             float bucketStep = (highScore + .25f) / Buckets.Length;
             if(UData != null) {
-                // tmpl holds the player's coins for the percentile count. Without user data it
-                // stays 0, so no score counts as below and MyBucket stays 0.
-                MyBucket = Math.Min(Buckets.Length - 1, (int)((tmpl = UData.TotalCoins) / bucketStep));
+                // playerCoins holds the player's coins for the percentile count. Without user data
+                // it stays 0, so no score counts as below and MyBucket stays 0.
+                MyBucket = Math.Min(Buckets.Length - 1, (int)((playerCoins = UData.TotalCoins) / bucketStep));
             }
             for(int ix = 0; ix < scores.Count; ix++) {
                 Buckets[Math.Min(Buckets.Length - 1, (int)(scores[ix] / bucketStep))]++;
-                if((uint)scores[ix] < tmpl) {
+                if((uint)scores[ix] < playerCoins) {
                     below++;
                 }
             }
@@ -119,7 +119,7 @@ namespace Collect.Menus {
                     PlayerMsg = String.Format(MsgLow50, (int)((1 - scorePercent) * 100));
                 } else if(scorePercent < .9f) {
                     PlayerMsg = String.Format(MsgLow90, (int)((1 - scorePercent) * 100));
-                } else if(tmpl < HighScore) {
+                } else if(playerCoins < HighScore) {
                     PlayerMsg = String.Format(MsgLow999, ((1 - scorePercent) * 100));
                 } else {
                     PlayerMsg = MsgHigh;
@@ -190,7 +190,7 @@ namespace Collect.Menus {
 
         private static Color AxesColor = Color.Lerp(Color.Red, Color.Black, .94f) * .5f;
         public override void Draw(GameTime gameTime) {
-            string t1 = "Most Coins Collected";
+            string title = "Most Coins Collected";
             if(background == null) {
                 background =
                     Owner.Game.Content.Load<Texture2D>("scroll");
@@ -201,9 +201,9 @@ namespace Collect.Menus {
             Vector2 _center =
                     Utils.GetCenter(Owner.GraphicsDevice.Viewport);
             drawBackground(_center);
-            Owner.SpriteBatch.DrawString(Owner.Font, t1,
+            Owner.SpriteBatch.DrawString(Owner.Font, title,
                 _center - Vector2.UnitY * GraphSize.Y * .5f, Color.Black,
-                0, Utils.GetCenter(Owner.Font, t1), 2, SpriteEffects.None, 0);
+                0, Utils.GetCenter(Owner.Font, title), 2, SpriteEffects.None, 0);
             drawAxes(_center);
             drawGraph(_center, GraphSize, gameTime);
             drawNumbers(_center);
