@@ -69,22 +69,22 @@ namespace Collect.Menus
         /// </summary>
         internal static void DrawSyncStatus(GameScreen screen)
         {
-            Color isLive = Color.Gray * .5f;
-            Color status = isLive;
+            Color liveColor = Color.Gray * .5f;
+            Color status = liveColor;
             foreach (var sig in Gamer.SignedInGamers)
             {
                 if (null != sig)
                 {
                     if (sig.IsSignedInToLive)
                     {
-                        isLive = Color.Red;
+                        liveColor = Color.Red;
                     }
                 }
             }
 
-            if (isLive == Color.Red && UserData.Inst.HSO.MyAction != OnlineDataSyncManager.Action.NONE)
+            if (liveColor == Color.Red && UserData.Inst.HSO.MyAction != OnlineDataSyncManager.Action.NONE)
             {
-                isLive = UserData.Inst.HSO.MyAction == OnlineDataSyncManager.Action.PROCESS ? Color.SpringGreen : Color.Orange;
+                liveColor = UserData.Inst.HSO.MyAction == OnlineDataSyncManager.Action.PROCESS ? Color.SpringGreen : Color.Orange;
                 var ost = UserData.Inst.HSO.MyState;
                 var mode = UserData.Inst.HSO.MyMode;
                 if (ost == OnlineDataSyncManager.State.INVALID)
@@ -99,7 +99,7 @@ namespace Collect.Menus
                 { status = Color.Green; }
             }
 
-            drawBox(screen.Owner.SpriteBatch, new Vector2(150, 535), isLive * screen.TransitionAlpha);
+            drawBox(screen.Owner.SpriteBatch, new Vector2(150, 535), liveColor * screen.TransitionAlpha);
             drawBox(screen.Owner.SpriteBatch, new Vector2(150, 580), status * screen.TransitionAlpha);
             SpriteFont f = screen.Owner.Font;
             screen.Owner.SpriteBatch.DrawString(f, "Sync Status", new Vector2(170, 522), Color.White * screen.TransitionAlpha);
