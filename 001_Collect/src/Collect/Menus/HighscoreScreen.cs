@@ -148,23 +148,23 @@ namespace Collect.Menus {
       return tmp;
     }
 
-    private static string readTags(byte[] p, int maxPlayers) {
-      if (p == null || p.Length == 0) return "";
-      using (MemoryStream ms = new MemoryStream(p))
+    private static string readTags(byte[] tags, int maxPlayers) {
+      if (tags == null || tags.Length == 0) return "";
+      using (MemoryStream ms = new MemoryStream(tags))
       using (BinaryReader br = new BinaryReader(ms)) {
         int i, guestCount = br.ReadByte();
         // The tag data is a guest count followed by the non-guest names; when every partner is a
         // guest, only the count is shown.
         if (guestCount == maxPlayers) return guestCount + " Guest" + (guestCount == 1 ? "" : "s");
-        string tmp = "";
+        string names = "";
         try {
           for (i = 0; i < maxPlayers - guestCount; i++) {
-            tmp += " " + br.ReadString() + (i != maxPlayers - 1 ? "," : "");
+            names += " " + br.ReadString() + (i != maxPlayers - 1 ? "," : "");
           }
         }
         catch (EndOfStreamException) { }
         catch (FormatException) { }
-        return tmp + (guestCount <= 0 ? "" : " & " + (guestCount == 1 ? "1 Guest" : guestCount + " Guests"));
+        return names + (guestCount <= 0 ? "" : " & " + (guestCount == 1 ? "1 Guest" : guestCount + " Guests"));
       }
     }
 
