@@ -103,10 +103,10 @@ namespace Collect.Menus
 				}
 				// Stays false when there is no profile. Otherwise it is true only if all five guns
 				// have a level above zero.
-				bool allMaxed = profile != null;
-				for (int i = 0; i < GunData.GunCount && allMaxed != false; i++)
-					allMaxed &= profile.GunLevels[i] > 0;
-				menu.Owner.AddScreen(new GunShopMenu(allMaxed), pi);
+				bool allOwned = profile != null;
+				for (int i = 0; i < GunData.GunCount && allOwned != false; i++)
+					allOwned &= profile.GunLevels[i] > 0;
+				menu.Owner.AddScreen(new GunShopMenu(allOwned), pi);
 			}
 			else if (cmd == "Buy Gear")
 			{
@@ -197,9 +197,9 @@ namespace Collect.Menus
 			// later MainMenu instances.
 			if (Unads == null)
 			{
-				var aa = UnAd.GetDefaultAds(Owner.Game.Content, new int[] { 4, 5, 2, 3, 6, 1, 7 });
+				var ads = UnAd.GetDefaultAds(Owner.Game.Content, new int[] { 4, 5, 2, 3, 6, 1, 7 });
 
-				Unads = new UnAdComp(Owner.Game, null, aa, Owner.Font, Owner.Game.Content.Load<Texture2D>("the-dranoren-plain"));
+				Unads = new UnAdComp(Owner.Game, null, ads, Owner.Font, Owner.Game.Content.Load<Texture2D>("the-dranoren-plain"));
 				Unads.AButtonTex = Owner.Game.Content.Load<Texture2D>("a_button");
 				Unads.FontScaleTitle *= 1.08f;
 			}
