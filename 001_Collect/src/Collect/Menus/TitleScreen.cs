@@ -16,13 +16,13 @@ namespace Collect.Menus {
         /// above zero the splash image is drawn instead of the title.
         /// </summary>
         private TimeSpan introTime = Utils.FourSeconds + Utils.HalfSecond;
-        private Texture2D dwarf, thun;
+        private Texture2D dwarf, logo;
         private SpriteFont font;
 
         public override void LoadContent() {
             dwarf = Owner.Game.Content.Load<Texture2D>("dwarf-icon");
             font = Owner.Game.Content.Load<SpriteFont>("mainfont0");
-            thun = Owner.Game.Content.Load<Texture2D>("the-dranoren-plain");
+            logo = Owner.Game.Content.Load<Texture2D>("the-dranoren-plain");
             SignedInGamer.SignedIn += SignedInGamer_SignedIn;
             SignedInGamer.SignedOut += SignedInGamer_SignedOut;
             Sounds.Play(MusicTracks.TitleScreens);
@@ -129,8 +129,8 @@ namespace Collect.Menus {
                 // Alpha fades in over the first second: at 4.5 s left it is 2 * (4 - 4.0) = 0, at
                 // 3.5 s it reaches 2 and is clamped to 1. Below half a second it fades out: at 0.4
                 // s it is 3 * 0.3 = 0.9.
-                float thransAlpha = Math.Min(1.0f, introTime < Utils.HalfSecond ? 3.0f * ((float)introTime.TotalSeconds - 0.1f) : 2.0f * (4 - ((float)introTime.TotalSeconds - 0.5f)));
-                Owner.SpriteBatch.Draw(thun, new Vector2(640f, 360f), null, Color.White * thransAlpha, 0f, thun.GetCenter(), 1f, SpriteEffects.None, 0f);
+                float splashAlpha = Math.Min(1.0f, introTime < Utils.HalfSecond ? 3.0f * ((float)introTime.TotalSeconds - 0.1f) : 2.0f * (4 - ((float)introTime.TotalSeconds - 0.5f)));
+                Owner.SpriteBatch.Draw(logo, new Vector2(640f, 360f), null, Color.White * splashAlpha, 0f, logo.GetCenter(), 1f, SpriteEffects.None, 0f);
             }
             else {
                 drawText("Dwarf", 137f);
