@@ -215,16 +215,16 @@ namespace Collect
             else throw new ArgumentException("Cannot create User from score data, no version exists: " + version);
         }
 
-        public static User CreateFromScoreEntryV2(ScoreMgmt.TopScoreEntry tseV1)
+        public static User CreateFromScoreEntryV2(ScoreMgmt.TopScoreEntry tse)
         {
             // Only a tag block whose length exactly matches the table entry for this layout is
             // accepted. The fields must be read in exactly the order ToScoreEntry writes them.
-            if (tseV1.Tags.Length != UserData.TotalBytesByVersion[3]) { throw new InvalidOperationException("Data error, we're very sorry. " + 6); }
+            if (tse.Tags.Length != UserData.TotalBytesByVersion[3]) { throw new InvalidOperationException("Data error, we're very sorry. " + 6); }
 
-            User user = new User(tseV1.Gamertag);
+            User user = new User(tse.Gamertag);
             try
             {
-                using (MemoryStream ms = new MemoryStream(tseV1.Tags))
+                using (MemoryStream ms = new MemoryStream(tse.Tags))
                 {
                     using (BinaryReader br = new BinaryReader(ms))
                     {
