@@ -28,11 +28,11 @@ namespace Collect.Menus
             // The index is stored because the match is created later, from the setup screen's
             // event. Any entry after the first means hard mode.
             selectedLevel = entryIndex;
-            PlayerJoinScreen gs = new PlayerJoinScreen();
+            PlayerJoinScreen pjs = new PlayerJoinScreen();
             // The handler is attached after the screen is added, so setup completion can't start
             // the match early.
-            Owner.AddScreen(gs, ControllingPlayer);
-            gs.DoneSelecting += onFinishPlayerSetup;
+            Owner.AddScreen(pjs, ControllingPlayer);
+            pjs.DoneSelecting += onFinishPlayerSetup;
             base.OnSelectEntry(entryIndex, playerIndex);
         }
 
