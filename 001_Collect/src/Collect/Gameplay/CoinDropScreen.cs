@@ -564,7 +564,7 @@ namespace Collect.Gameplay
                 {
                     // Each enemy type's cry is the EnBoogie sound shifted by the type index. Hard
                     // mode lowers the pitch by 0.5.
-                    Sounds.Play((SoundEffects)(SoundEffects.EnBoogie + key), 1f, this.GS.IsHardMode ? -0.5f : 0f, 0f);
+                    Sounds.Play(SoundEffects.EnBoogie + key, 1f, this.GS.IsHardMode ? -0.5f : 0f, 0f);
                 }
 
                 this.spawned = true;

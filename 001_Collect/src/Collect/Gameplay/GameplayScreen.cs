@@ -356,14 +356,14 @@ namespace Collect.Gameplay
             int others = fixedRound / 5;
             // For easy round 7 (rnd 1, others 1) this gives 4 + 2*0 + 2 = 6 boogies, because 1/1.1
             // truncates to 0.
-            boogieCount = 4 + 2*(int)((float)rnd / 1.1f) + (int)((float)others * 2.25f);
+            boogieCount = 4 + 2*(int)(rnd / 1.1f) + (int)(others * 2.25f);
             // Golems rise by two per step inside a group of five, drop to the group base on the
             // fifth step (rnd 4), then rise again. For rnd 1, others 1 this gives 2*(1+2) = 6.
             golemCount = 2*(others + (rnd == 4 ? 0 : rnd + 1));
-            birdCount = (int)Math.Ceiling((float)rnd / 2.1f) + 2 * others;
+            birdCount = (int)Math.Ceiling(rnd / 2.1f) + 2 * others;
             // For rnd 1, others 1 this gives (int)(2*0.75) + 0 = 1 behemoth.
-            behemothCount = (int)((float)(rnd + others) * 0.75f) + rnd/2;
-            flyerCount = (int)(fixedRound/(float)5.5f + (float)rnd*1.3f * (rnd + others) / (float)10);
+            behemothCount = (int)((rnd + others) * 0.75f) + rnd/2;
+            flyerCount = (int)(fixedRound/5.5f + rnd*1.3f * (rnd + others) / 10);
             // The Max(0, ...) only matters for negative inputs. That happens when round is 0 or
             // below on easy, where fixedRound goes negative.
             greenCount = Math.Max(0, others * 3 + rnd / 3);
@@ -1171,7 +1171,7 @@ namespace Collect.Gameplay
         {
             ProjTag t = e.Projectile.Tag as ProjTag;
             if (t.Gun.WeaponIndex == 4 && !t.IsRocketBlast) // Rocket
-                GunData.CreateRocketExplosion(Projectiles, e.Projectile.Tag as ProjTag, e.Projectile.Position);
+                GunData.CreateRocketExplosion(Projectiles, t, e.Projectile.Position);
         }
 
         private void onPlayerHit(Player p, Enemy enemy, Vector2 tmp)

@@ -254,7 +254,7 @@ namespace Collect.Gameplay
                 int gunIdx = (p[0].Tag as ProjTag).Gun.WeaponIndex;
 
                 // Relies on the firing sounds being laid out in gun index order after the pistol.
-                Sounds.Play( (SoundEffects)(SoundEffects.Fire0 + gunIdx) );
+                Sounds.Play( SoundEffects.Fire0 + gunIdx );
                 for( int i = 0; i < p.Length; i++ ) pmgr.Add( ref p[i] );
             }
         }

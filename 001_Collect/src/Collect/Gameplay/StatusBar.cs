@@ -183,7 +183,7 @@ namespace Collect.Gameplay
       // Health 3 or more shows frame 0; lower health moves down the four-row heart sheet, clamped
       // to frame 3.
       frame.Y += HeartFrame.Height * Math.Max(0, Math.Min(3, (3 - (p.Health))));
-      Vector2 where = new Vector2(PlayerStatusWidth - (HeartFrame.Width * 2) - 1F, 24f + (2.0F * (float)HeartFrame.Height) / 2.0F);
+      Vector2 where = new Vector2(PlayerStatusWidth - (HeartFrame.Width * 2) - 1F, 24f + (2.0F * HeartFrame.Height) / 2.0F);
       var hgage = new Vector2(1, 1 - 0.184f * Math.Abs(gt.TotalGameTime.Milliseconds - 500.0f) / 500.0f);
       sb.Draw(Hearts, location + where, frame, Color.White, 0F, Vector2.UnitY * HeartFrame.Height / 2, hgage * 2, SpriteEffects.None, 0F);
     }
@@ -255,7 +255,7 @@ namespace Collect.Gameplay
       var font = G.Inst.Fonts[2];
       Vector2 point = new Vector2(CoinFrame.Center.X, CoinFrame.Center.Y);
       Vector2 slimPoint = point * 1.1f;
-      float h = coinCount <= 4 ? slimPoint.Y :Math.Max(slimPoint.Y, (float) (font.LineSpacing));
+      float h = coinCount <= 4 ? slimPoint.Y :Math.Max(slimPoint.Y, font.LineSpacing);
       Vector2 pos = new Vector2(r.Center.X, r.Bottom)-(0.5f*h)* Vector2.UnitY;
       if (coinCount == 1)
       {
