@@ -419,7 +419,7 @@ namespace Collect.Gameplay
         public Vector2 FindEmptyLocation(float radius, bool offscreen)
         {
             // If offscreen, assume camera viewport greater than 1250
-            Vector2 ifc;
+            Vector2 correction;
             // The 1250x703 box around the camera is treated as "on screen". This matches
             // MaxCamWidthForOffscreenSpawn.
             Rectangle camBox = new Rectangle(0, 0, 1250, 703);
@@ -442,7 +442,7 @@ namespace Collect.Gameplay
                 }
 
                 foreach (PhysicalShape sh in Level.GetWalls(0).Walls)
-                    if (sh.Collision(spawnPoint, radius, out ifc))
+                    if (sh.Collision(spawnPoint, radius, out correction))
                     {
                         colliding = true;
                         break;
@@ -518,17 +518,17 @@ namespace Collect.Gameplay
         private void handlePlayerInput(int i, InputState input)
         {
             Player pd = Players[i];
-            int iidx = (int)pd.Controller;
+            int padIndex = (int)pd.Controller;
 
             Vector2 left = Vector2.Zero, right = Vector2.Zero;
 
             if (pd.AIP == null)
             {
-                left += Utils.GetWSAD(input.CurrentKeyboardStates[iidx]);
-                left += input.CurrentGamePadStates[iidx].ThumbSticks.Left;
+                left += Utils.GetWSAD(input.CurrentKeyboardStates[padIndex]);
+                left += input.CurrentGamePadStates[padIndex].ThumbSticks.Left;
 
-                right += Utils.GetUDLR(input.CurrentKeyboardStates[iidx]);
-                right += input.CurrentGamePadStates[iidx].ThumbSticks.Right;
+                right += Utils.GetUDLR(input.CurrentKeyboardStates[padIndex]);
+                right += input.CurrentGamePadStates[padIndex].ThumbSticks.Right;
             }
             else
                 pd.AIP.GetTwinStick(ref left, ref right);
@@ -572,9 +572,9 @@ namespace Collect.Gameplay
                 // X (button or key) cycles the weapon forward and Y cycles it backward. The sound
                 // plays if the player had a weapon before or after the change.
                 bool doForward = input.IsNewButtonPress(Buttons.X, pd.Controller, out whichPad) || input.IsNewKeyPress(Keys.X, pd.Controller, out whichPad);
-                bool valid = pd.Weapon != null;
+                bool hadWeapon = pd.Weapon != null;
                 pd.ChangeGun(doForward);
-                if (pd.Weapon != null || valid)
+                if (pd.Weapon != null || hadWeapon)
                     Sounds.Play(SoundEffects.GunSwitch, 0.2f);
             }
             // A gamepad that disconnects also pauses the game. This includes keyboard-only players
@@ -607,9 +607,9 @@ namespace Collect.Gameplay
                 spd = "stand";
             }
 
-            string def = pd.AnimFacing + "-" + spd;
-            if (pd.DrawSprite.AnimationId != def)
-                pd.DrawSprite.SetAnimation(def);
+            string anim = pd.AnimFacing + "-" + spd;
+            if (pd.DrawSprite.AnimationId != anim)
+                pd.DrawSprite.SetAnimation(anim);
         }
 
         public override void Update(GameTime gameTime, bool otherScreenHasFocus, bool coveredByOtherScreen)
@@ -953,10 +953,10 @@ namespace Collect.Gameplay
             lastMinutePaused = isPaused;
 
             // Track play time in blocks of three hours
-            const int COM = 3;
+            const int HOURS_PER_SLOT = 3;
             // The hour of day maps to slots 0..7 of MinsTracked. For example, 14:00 UTC goes to
             // slot 4.
-            int hourAdjusted = now.Hour / COM;
+            int hourAdjusted = now.Hour / HOURS_PER_SLOT;
 
             for (int i = 0; i < Players.Length; i++)
                 if (Players[i].UData != null)
@@ -1031,14 +1031,14 @@ namespace Collect.Gameplay
 
                     // Naive enemy-on-enemy thing.
                     // Easy fix - each can only move the other half its overlapping distance
-                    Vector2 temp;
+                    Vector2 correction;
                     // Only enemies later in the same bucket are pushed apart. Neighbours in other
                     // buckets are not checked, and each pair is handled once.
                     for (int i = j + 1; i < kvp.Value.Count; i++)
-                        if (e.Shape.Collision(kvp.Value[i].Location, kvp.Value[i].Shape.BoundingRadius, out temp))
+                        if (e.Shape.Collision(kvp.Value[i].Location, kvp.Value[i].Shape.BoundingRadius, out correction))
                         {
-                            e.Location -= temp / 2;
-                            kvp.Value[i].Location += temp / 2;
+                            e.Location -= correction / 2;
+                            kvp.Value[i].Location += correction / 2;
                         }
                 }
             }
@@ -1133,14 +1133,14 @@ namespace Collect.Gameplay
 
         private void onEnemyDead(Enemy e, Player p)
         {
-            Rectangle a = e.VisibleBounds;
-            a.Inflate(20, 16);
-            if (Cam.Bounds.Intersects(a)) 
+            Rectangle bounds = e.VisibleBounds;
+            bounds.Inflate(20, 16);
+            if (Cam.Bounds.Intersects(bounds)) 
                 DeadEnemies.AddDeadEnemy(e);
 
             int index = e.EnemyTypeIndex;
 
-            const float ENEMY_RESPAWN = 1, MAX_EXTRA_FROM_KILLSTREAK = 6, losqkillbonus = 0.25f;
+            const float ENEMY_RESPAWN = 1, MAX_EXTRA_FROM_KILLSTREAK = 6, MIN_EXTRA_FROM_KILLSTREAK = 0.25f;
             const float POWER_OF_REVIVE = 0.142f;
             // The kill is counted after kills is read, so the first kill of the round uses 0.
             int kills = enemiesKilledRound++;
@@ -1149,7 +1149,7 @@ namespace Collect.Gameplay
             // Later kills in a round respawn more slowly, and rounds past 11 respawn fastest.
             // Example: round 0, first kill gives 1 * lerp(6, 0.25, 1/12) ≈ 5.5 seconds. By round
             // 11 the multiplier is 0.25.
-            float respawnTime = respawnModTime * MathHelper.Lerp(MAX_EXTRA_FROM_KILLSTREAK, losqkillbonus, Math.Min(1, (Round + 1) / 12f));
+            float respawnTime = respawnModTime * MathHelper.Lerp(MAX_EXTRA_FROM_KILLSTREAK, MIN_EXTRA_FROM_KILLSTREAK, Math.Min(1, (Round + 1) / 12f));
 
             RespawnTimes[index].Add(TimeSpan.FromSeconds(respawnTime));
 
@@ -1174,12 +1174,12 @@ namespace Collect.Gameplay
                 GunData.CreateRocketExplosion(Projectiles, t, e.Projectile.Position);
         }
 
-        private void onPlayerHit(Player p, Enemy enemy, Vector2 tmp)
+        private void onPlayerHit(Player p, Enemy enemy, Vector2 correction)
         {
             if (p.Health <= 0) return;
 
-            Vector2 enemCorrect = -tmp * 0.5f;
-            Vector2 playerCorrect = tmp * 0.5f;
+            Vector2 enemCorrect = -correction * 0.5f;
+            Vector2 playerCorrect = correction * 0.5f;
 
             // While invincible, the enemy takes the whole push-back and the player doesn't move.
             if (p.Invincible > TimeSpan.Zero)
@@ -1257,11 +1257,11 @@ namespace Collect.Gameplay
 
             if (gameover)
             {
-                int val;
-                Sounds.Play(SoundEffects.Gameover, 1, 0, 0, out val);
+                int soundMs;
+                Sounds.Play(SoundEffects.Gameover, 1, 0, 0, out soundMs);
                 // The game-over delay is set 5% longer than the length reported for the game-over
                 // sound, so the sound finishes before DoGameOver runs.
-                gameoverCountdown = TimeSpan.FromMilliseconds(val * 1.05f);
+                gameoverCountdown = TimeSpan.FromMilliseconds(soundMs * 1.05f);
             }
         }
 
