@@ -184,17 +184,17 @@ namespace Collect.Gameplay
             if( this.Velocity == Vector2.Zero )
                 return "stand";
 
-            String d = "front";
+            String anim = "front";
 
             // Ties go to the vertical animations.
             if( Math.Abs( this.Velocity.Y ) >= Math.Abs( this.Velocity.X ) )
-                d = this.Velocity.Y < 0 ? "back" : "front";
+                anim = this.Velocity.Y < 0 ? "back" : "front";
             else
-                d = this.Velocity.X < 0 ? "left" : "right";
+                anim = this.Velocity.X < 0 ? "left" : "right";
 
-            d += "-walk";
+            anim += "-walk";
 
-            return d;
+            return anim;
         }
 
         protected Player GetClosestPlayer( bool includeDead, bool includeInvincible, float maxDist )
@@ -486,7 +486,7 @@ namespace Collect.Gameplay
 
             // proceed to the closest path node neighbor
             else if( ( nodeTarget.Location - Location ).LengthSquared() < 196 )
-                changeDirection2();
+                changeDirection();
 
             // grab a vector pointing at the target
             Vector2 patrol = Vector2.Normalize( nodeTarget.Location - Location );
@@ -497,7 +497,7 @@ namespace Collect.Gameplay
             base.Update( gt );
         }
 
-        private void changeDirection2()
+        private void changeDirection()
         {
             if( nodeTarget == null )
                 return;
@@ -689,8 +689,8 @@ namespace Collect.Gameplay
                 Acceleration = Vector2.Zero;
             else
             {
-                Vector2 gtlc = p.Location - Location;
-                if( gtlc.LengthSquared() <= 360 * 360 )
+                Vector2 toPlayer = p.Location - Location;
+                if( toPlayer.LengthSquared() <= 360 * 360 )
                 {
                     gotoNode = null;
                     Acceleration = 600 * Vector2.Normalize( p.Location - Location );
@@ -714,8 +714,8 @@ namespace Collect.Gameplay
 
 	internal class Greenie : Enemy
 	{
-		private PathNode pn;
-        private PathNode pnn;
+		private PathNode coinNode;
+        private PathNode nextNode;
 		private Coin coin;
         
 		private bool isChaseMode = false;
@@ -736,16 +736,16 @@ namespace Collect.Gameplay
                 coin = GS.Coins.GetCoinNearestTo( Location );
                 if( coin == null ) return; // nonsafe, but no big deal.
 
-                pn = Paths.GetClosestPathNode( 0, coin.Location );
+                coinNode = Paths.GetClosestPathNode( 0, coin.Location );
                 atCoin = false;
             }
 
             // Equal only once the Greenie is routing toward the coin's own node.
-            bool samePathNode = pn == pnn;
+            bool samePathNode = coinNode == nextNode;
 
             if( atCoin )
             {
-                Vector2 pt2c = pn.Location - Location;
+                Vector2 pt2c = coinNode.Location - Location;
                 if( pt2c.LengthSquared() > ( 1000.0 * 1000.0 ) )
                     atCoin = false;
             }
@@ -755,42 +755,42 @@ namespace Collect.Gameplay
                 // Integer arithmetic: 1000*2/3 is 666, used both as range and acceleration.
                 Player p = this.GetClosestPlayer( false, true, 1000 * 2 / 3 );
                 isChaseMode = p != null
-                        && ( pn.Location - Location ).LengthSquared() < ( 1000.0*1000.0 );
+                        && ( coinNode.Location - Location ).LengthSquared() < ( 1000.0*1000.0 );
             }
             else if( isChaseMode )
             {
                 Player p = this.GetClosestPlayer( false, true, 1000 * 2 / 3 );
                 isChaseMode = isChaseMode = p != null
-                        && ( pn.Location - Location ).LengthSquared() <= ( 1000.0 * 1000.0 );
+                        && ( coinNode.Location - Location ).LengthSquared() <= ( 1000.0 * 1000.0 );
                 if( !isChaseMode )
-                    pnn = null;
+                    nextNode = null;
 
                 if( p != null )
                     Acceleration = 1000 * 2 / 3 * Vector2.Normalize( p.Location - Location );
             }
-            else if( pnn == null )
-                pnn = Paths.GetClosestPathNode( 0, Location );
+            else if( nextNode == null )
+                nextNode = Paths.GetClosestPathNode( 0, Location );
 
-            if( !isChaseMode && pnn != null )
+            if( !isChaseMode && nextNode != null )
             {
                 float dsq;
-                if( atCoin || ( ( dsq = ( pnn.Location - Location ).LengthSquared() ) < 30 /*unit radius*/ * 30 && samePathNode ) )
+                if( atCoin || ( ( dsq = ( nextNode.Location - Location ).LengthSquared() ) < 30 /*unit radius*/ * 30 && samePathNode ) )
                 {
                     // spin around?
                     atCoin = true;
                     // Seconds 0..3 give directions (-1,0), (0,-1), (1,0) and (0,1), one second
                     // each, so it circles near the coin.
                     int i = gt.TotalGameTime.Seconds % 4;
-                    Vector2 e = new Vector2( i % 2 == 0 ? i - 1 : 0, i % 2 == 1 ? i - 2 : 0 );
-                    Acceleration = e * ( 1000 * 2 / 3 );
+                    Vector2 dir = new Vector2( i % 2 == 0 ? i - 1 : 0, i % 2 == 1 ? i - 2 : 0 );
+                    Acceleration = dir * ( 1000 * 2 / 3 );
                 }
                 else
                 {
                     // Dsq is assigned only when atCoin is false, which is always the case in this
                     // branch.
                     if( dsq < 30 * 30 )
-                        pnn = pnn.PathData[pn];
-                    Acceleration = Vector2.Normalize( pnn.Location - Location ) * ( 1000 * 2 / 3 );
+                        nextNode = nextNode.PathData[coinNode];
+                    Acceleration = Vector2.Normalize( nextNode.Location - Location ) * ( 1000 * 2 / 3 );
                 }
             }
 
@@ -804,7 +804,7 @@ namespace Collect.Gameplay
         private int pathIx;
         private bool isChasing;
 
-        private PathNode[] N = new PathNode[3];
+        private PathNode[] loopNodes = new PathNode[3];
 
         private int loopBuildTries = 3; // bails after 3 tries
 
@@ -819,10 +819,10 @@ namespace Collect.Gameplay
         {
             // A null first corner means no loop exists yet; it is built lazily because Update
             // needs the level's path graph.
-            if( N[0] == null )
+            if( loopNodes[0] == null )
             {
-                buildPathLoop( ref N[0], ref N[1], ref N[2] );
-                nextNode = N[0];
+                buildPathLoop( ref loopNodes[0], ref loopNodes[1], ref loopNodes[2] );
+                nextNode = loopNodes[0];
             }
 
             Vector2 dir = nextNode.Location - Location;
@@ -851,9 +851,9 @@ namespace Collect.Gameplay
                 p2e = new Vector2( 100000, 100000 );
                 // update the pathIx
                 for( int i = 0; i < 3; i++ )
-                    if( ( N[i].Location - Location ).LengthSquared() < p2e.LengthSquared() )
+                    if( ( loopNodes[i].Location - Location ).LengthSquared() < p2e.LengthSquared() )
                     {
-                        p2e = N[i].Location - Location;
+                        p2e = loopNodes[i].Location - Location;
                         pathIx = i;
                     }
 
@@ -883,26 +883,26 @@ namespace Collect.Gameplay
         private void onReachedNode()
         {
             // we've made it to a specific pathnode, head to the next one.
-            if( N.Contains( nextNode ) )
+            if( loopNodes.Contains( nextNode ) )
                 pathIx = ( pathIx + 1 ) % 3;
 
             // PathData maps a goal node to the next hop toward it, so the enemy moves one hop at a
             // time around the three-node loop.
-            nextNode = nextNode.PathData[N[pathIx]];
+            nextNode = nextNode.PathData[loopNodes[pathIx]];
         }
 
         private void buildPathLoop( ref PathNode close, ref PathNode n1, ref PathNode n2 )
         {
-            // Once the tries run out this returns without assigning, leaving N as it was; on the
-            // first call N[0] stays null.
+            // Once the tries run out this returns without assigning, leaving loopNodes as it was;
+            // on the first call loopNodes[0] stays null.
             if( loopBuildTries-- <= 0 )
                 return;
 
-            Pathfinder f = GS.Level.Paths;
+            Pathfinder paths = GS.Level.Paths;
 
-            int cnt = f.Nodes[0].Length;
+            int cnt = paths.Nodes[0].Length;
 
-            PathNode closest = f.GetClosestPathNode( 0, this.Location );
+            PathNode closest = paths.GetClosestPathNode( 0, this.Location );
 
             PathNode rndNode1 = null, rndNode2 = null;
 
@@ -913,7 +913,7 @@ namespace Collect.Gameplay
             while( minDist < 2000 )
             {
                 // grab a pathnode far away from where i'm starting
-                rndNode1 = f.Nodes[0][Utils.Random.Next( cnt )];
+                rndNode1 = paths.Nodes[0][Utils.Random.Next( cnt )];
                 minDist = Math.Abs( rndNode1.Location.X - closest.Location.X )
                             + Math.Abs( rndNode1.Location.Y - closest.Location.Y );
 
@@ -925,7 +925,7 @@ namespace Collect.Gameplay
             while( minDist < 1000 )
             {
                 // grab another one that's far away from where i'm starting too
-                rndNode2 = f.Nodes[0][Utils.Random.Next( cnt )];
+                rndNode2 = paths.Nodes[0][Utils.Random.Next( cnt )];
 
                 float d12 = Math.Abs( rndNode2.Location.X - rndNode1.Location.X )
                             + Math.Abs( rndNode2.Location.Y - rndNode1.Location.Y );
@@ -940,24 +940,24 @@ namespace Collect.Gameplay
 
             // ensure they're not connected by cycling all the nodes
             PathNode[] n = new PathNode[] { closest, rndNode1, rndNode2 };
-            bool equid = true;
-            for( int i = 0; i < 3 && equid; i++ )
+            bool validLoop = true;
+            for( int i = 0; i < 3 && validLoop; i++ )
             {
                 // Walks the precomputed next-hop chain from each loop node to the following one;
                 // if the third node lies on that route, the loop collapses and the build is
                 // retried.
                 PathNode first = n[i], goal = n[( i + 1 ) % 3], other = n[( i + 2 ) % 3],
                     traverse = first;
-                while( traverse != goal && equid )
+                while( traverse != goal && validLoop )
                     if( ( traverse = traverse.PathData[goal] ) == other )
-                        equid = false;
+                        validLoop = false;
             }
 
             close = closest;
             n1 = rndNode1;
             n2 = rndNode2;
 
-            if( !equid )
+            if( !validLoop )
             {
                 // Recursion is bounded by loopBuildTries, so after three failed builds the last
                 // rejected nodes are kept.
