@@ -760,7 +760,7 @@ namespace Collect.Gameplay
             else if( isChaseMode )
             {
                 Player p = this.GetClosestPlayer( false, true, 1000 * 2 / 3 );
-                isChaseMode = isChaseMode = p != null
+                isChaseMode = p != null
                         && ( coinNode.Location - Location ).LengthSquared() <= ( 1000.0 * 1000.0 );
                 if( !isChaseMode )
                     nextNode = null;
