@@ -384,11 +384,11 @@ namespace Collect.Gameplay
             // Wall cells are 200-unit grid buckets, widened by WallCellMargin on every side. For
             // example, a wall spanning x 390..610 covers columns (355/200)=1 through (645/200)=3.
             // The result is cached per shape, so a wall that moves keeps its old cells.
-            wc = new Rectangle( (int)( ( brect.X - WallCellMargin ) / 200f ),
-                                (int)( ( brect.Y - WallCellMargin ) / 200f ), 1, 1 );
+            wc = new Rectangle( (int)( ( brect.X - WallCellMargin ) / GameplayScreen.EnemyBucket ),
+                                (int)( ( brect.Y - WallCellMargin ) / GameplayScreen.EnemyBucket ), 1, 1 );
 
-            wc.Width = (int)( ( brect.Right + WallCellMargin ) / 200f ) - wc.X;
-            wc.Height = (int)( ( brect.Bottom + WallCellMargin ) / 200f ) - wc.Y;
+            wc.Width = (int)( ( brect.Right + WallCellMargin ) / GameplayScreen.EnemyBucket ) - wc.X;
+            wc.Height = (int)( ( brect.Bottom + WallCellMargin ) / GameplayScreen.EnemyBucket ) - wc.Y;
 
             WallCells.Add( wall, wc );
             return wc;
