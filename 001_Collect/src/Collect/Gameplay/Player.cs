@@ -50,10 +50,10 @@ namespace Collect.Gameplay
         {
             get
             {
-                var gt = Gamer.SignedInGamers[Controller];
-                if( gt != null )
+                var gamer = Gamer.SignedInGamers[Controller];
+                if( gamer != null )
                 {
-                    return gt.Tag as User;
+                    return gamer.Tag as User;
                 }
                 return null;
             }
@@ -160,18 +160,18 @@ namespace Collect.Gameplay
         {
             MaxSpeed = 300;
             // Without its own profile, this player uses the controlling player's gear.
-            User tmp = (UData != null ? UData : GScreen.Players[GScreen.GetControllingPlayerNum()].UData);
+            User user = (UData != null ? UData : GScreen.Players[GScreen.GetControllingPlayerNum()].UData);
             // With no profile at all, or with fists, speed stays at the plain 300.
-            if( tmp == null || Weapon == null ) return;
+            if( user == null || Weapon == null ) return;
             if( Weapon.WeaponIndex == 0 )
             {
-                MaxSpeed *= tmp.HasGear( GearItems.RunFasterPistol ) ? 1.25f : 1f;
+                MaxSpeed *= user.HasGear( GearItems.RunFasterPistol ) ? 1.25f : 1f;
             }
             MaxSpeed *= Weapon.MoveSpeed;
             // Aiming runs 0..1 and blends the slowdown in, so a half aim gives half the penalty.
             if( Weapon.Aiming > 0 )
             {
-                MaxSpeed *= MathHelper.Lerp( 1f, tmp.HasGear( GearItems.Adderall ) ? 0.9f : 0.62f, Weapon.Aiming );
+                MaxSpeed *= MathHelper.Lerp( 1f, user.HasGear( GearItems.Adderall ) ? 0.9f : 0.62f, Weapon.Aiming );
             }
         }
 
