@@ -46,10 +46,10 @@ namespace Collect.Gameplay {
 					Coins.Add( new Point( j, k ), new List<Coin>() );
 				}
 			}
-			var df = Coin.Template.Animations[Coin.Template.Animations.Keys.First()].Frames[0].SourceFrame;
+			var firstFrame = Coin.Template.Animations[Coin.Template.Animations.Keys.First()].Frames[0].SourceFrame;
 			// The scale draws the first frame of the first animation at CoinHitSize, so every coin
 			// appears the same size as its hit box.
-			CoinScale = new Vector2( Coin.CoinHitSize / df.Width, Coin.CoinHitSize / df.Height );
+			CoinScale = new Vector2( Coin.CoinHitSize / firstFrame.Width, Coin.CoinHitSize / firstFrame.Height );
 		}
 
 		public int CoinCount { get; private set; }
@@ -140,12 +140,12 @@ namespace Collect.Gameplay {
 			Coin ret = null;
 			// With no coins, the result is null.
 			if( CoinCount > 0) {
-				int score;
+				int i;
 				foreach( var k in OccupiedBuckets.Keys ) {
-					for( score = 0; score < Coins[k].Count; score++ ) {
-						if( closest > ( dist = ( Coins[k][score].Location - loc ).LengthSquared() ) ) {
+					for( i = 0; i < Coins[k].Count; i++ ) {
+						if( closest > ( dist = ( Coins[k][i].Location - loc ).LengthSquared() ) ) {
 							closest = dist;
-							ret = Coins[k][score];
+							ret = Coins[k][i];
 						}
 					}
 				}
