@@ -184,15 +184,15 @@ namespace Collect.Gameplay
       // to frame 3.
       frame.Y += HeartFrame.Height * Math.Max(0, Math.Min(3, (3 - (p.Health))));
       Vector2 where = new Vector2(PlayerStatusWidth - (HeartFrame.Width * 2) - 1F, 24f + (2.0F * HeartFrame.Height) / 2.0F);
-      var hgage = new Vector2(1, 1 - 0.184f * Math.Abs(gt.TotalGameTime.Milliseconds - 500.0f) / 500.0f);
-      sb.Draw(Hearts, location + where, frame, Color.White, 0F, Vector2.UnitY * HeartFrame.Height / 2, hgage * 2, SpriteEffects.None, 0F);
+      var heartScale = new Vector2(1, 1 - 0.184f * Math.Abs(gt.TotalGameTime.Milliseconds - 500.0f) / 500.0f);
+      sb.Draw(Hearts, location + where, frame, Color.White, 0F, Vector2.UnitY * HeartFrame.Height / 2, heartScale * 2, SpriteEffects.None, 0F);
     }
 
     static float nameScale(string name)
     {
-      var vd = Utils.GetCenter(NameFont, name) * 2 * 1;
+      var nameSize = Utils.GetCenter(NameFont, name) * 2 * 1;
       // The name shrinks to fit its box but never grows past scale 1.
-      return 1 * Math.Min(1, Math.Min((PlayerNameWidth - 2) / vd.X, PlayerNameHeight / (vd.Y * 1)));
+      return 1 * Math.Min(1, Math.Min((PlayerNameWidth - 2) / nameSize.X, PlayerNameHeight / (nameSize.Y * 1)));
     }
     static void drawGameStatus(GameTime gt, GameplayScreen gs)
     {
