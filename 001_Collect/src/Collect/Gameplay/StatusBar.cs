@@ -110,7 +110,6 @@ namespace Collect.Gameplay
     /// <param name="gs">The game screen; holds the player info.</param>
     public static void DrawStatus(GameTime gt, GameplayScreen gs)
     {
-      var sb = gs.Owner.SpriteBatch;
       // SavedSize.Y is the usable height inside 720; half of the margin offsets the bar from the
       // edge, e.g. (720-670)/2 = 25.
       Vector2 v = new Vector2(130, (720 - SavedSize.Y)/2);
