@@ -267,11 +267,11 @@ namespace Collect.Gameplay
                             Utils.GetCenter(f, "Score:") * RAlign, 3, SpriteEffects.None, 0);
             drawCoinage(new Vector2(830, 104), GS.CoinsCollected, f, Color.White);
 
-            Vector2 bonusCountLoc = new Vector2(895, 180);
-            Vector2 bonusRevealLoc = new Vector2(990, 180);
+            Vector2 bonusRevealLoc = new Vector2(895, 180);
+            Vector2 bonusCountLoc = new Vector2(990, 180);
 
-            drawExplodingChest(bonusCountLoc);
-            drawMovingChests(bonusRevealLoc, bonusCountLoc);
+            drawExplodingChest(bonusRevealLoc);
+            drawMovingChests(bonusCountLoc, bonusRevealLoc);
 
             Owner.SpriteBatch.DrawString(f, "Bonuses:", new Vector2(635, 180), Color.White * 0.92f, 0.0f,
                             Utils.GetCenter(f, "Bonuses:") * RAlign, 1.75f, SpriteEffects.None, 0);
