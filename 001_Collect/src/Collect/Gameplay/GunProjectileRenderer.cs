@@ -34,13 +34,13 @@ namespace Collect.Gameplay
             if (projTag.IsRocketBlast) {
                 // The remaining distance is clamped to 0..1, so the scale stays 2 until the last
                 // unit and then drops to 1.
-                var onme = p.DistanceToLive - 0;
-                if (onme > 1)
-                    onme = 1;
-                else if (onme < 0)
-                    onme = 0;
+                var remaining = p.DistanceToLive - 0;
+                if (remaining > 1)
+                    remaining = 1;
+                else if (remaining < 0)
+                    remaining = 0;
                 
-                return 1 * (onme * onme) + 1;
+                return 1 * (remaining * remaining) + 1;
             }
             
             return 0.75f;
