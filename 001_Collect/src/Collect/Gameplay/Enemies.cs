@@ -251,12 +251,12 @@ namespace Collect.Gameplay
                 Vector2 aspect = camInfo.AspectRatio;
 
                 # region DrawShadow
-                Vector2 shadowCenter = BulletBox.Size;
+                Vector2 boxSize = BulletBox.Size;
 
                 // shadow origin
-                Vector2 sdwOffset = offset + Vector2.UnitY * ( aspect.Y * shadowCenter.Y ) * .5f;
+                Vector2 sdwOffset = offset + Vector2.UnitY * ( aspect.Y * boxSize.Y ) * .5f;
                 // aspect ratio
-                Vector2 sdwAsp = new Vector2( .9f, .62f ) * ( shadowCenter.X / G.Inst.ShadowCircle.Width );
+                Vector2 sdwAsp = new Vector2( .9f, .62f ) * ( boxSize.X / G.Inst.ShadowCircle.Width );
 
                 camInfo.SpriteBatch.Draw( G.Inst.ShadowCircle, sdwOffset, null,
                   Color.Black * ( 0.18f * ASprite.Alpha ), 0f, Utils.GetCenter( G.Inst.ShadowCircle ),
